@@ -274,6 +274,7 @@ namespace UnityEngine
             FlushStarts();
             Run(m => m.LateUpdate);
             Scenes.RunAsync();
+            MediaRunner.Frame();
             RenderRunner.Frame();
             ScreenRecord.BeginFrame();
             GUIRunner.Frame();

@@ -172,7 +172,38 @@ namespace UnityEngine
 namespace UnityEngine.InputSystem
 {
     // Stand-in for the Input System package's devices: no gamepad or joystick is plugged in here.
-    public class InputDevice { }
-    public class Gamepad : InputDevice { public static Gamepad current => null; }
+    public class InputDevice { public int deviceId { get; internal set; } }
+    public class InputControl<T> where T : struct
+    {
+        internal T value;
+        public T ReadValue() => value;
+    }
+    public class ButtonControl : InputControl<float>
+    {
+        internal bool pressed, pressedThisFrame;
+        public bool isPressed => pressed;
+        public bool wasPressedThisFrame => pressedThisFrame;
+    }
+    public class StickControl : InputControl<Vector2> { }
+    public class DpadControl : InputControl<Vector2> { }
+    public class Gamepad : InputDevice
+    {
+        public static Gamepad current => null;
+        public StickControl leftStick { get; } = new StickControl();
+        public StickControl rightStick { get; } = new StickControl();
+        public DpadControl dpad { get; } = new DpadControl();
+        public ButtonControl leftTrigger { get; } = new ButtonControl();
+        public ButtonControl rightTrigger { get; } = new ButtonControl();
+        public ButtonControl buttonSouth { get; } = new ButtonControl();
+        public ButtonControl buttonEast { get; } = new ButtonControl();
+        public ButtonControl buttonWest { get; } = new ButtonControl();
+        public ButtonControl buttonNorth { get; } = new ButtonControl();
+        public ButtonControl leftShoulder { get; } = new ButtonControl();
+        public ButtonControl rightShoulder { get; } = new ButtonControl();
+        public ButtonControl selectButton { get; } = new ButtonControl();
+        public ButtonControl startButton { get; } = new ButtonControl();
+        public ButtonControl leftStickButton { get; } = new ButtonControl();
+        public ButtonControl rightStickButton { get; } = new ButtonControl();
+    }
     public class Joystick : InputDevice { public static Joystick current => null; }
 }

@@ -17,6 +17,19 @@ namespace UnityEngine
         public static void SetResolution(int width, int height, FullScreenMode fullscreenMode) { W = width; H = height; fullScreenMode = fullscreenMode; }
     }
 
+    public class Display
+    {
+        public static Display main { get; } = new Display();
+        public int systemWidth => Screen.W;
+        public int systemHeight => Screen.H;
+    }
+
+    public static class ColorUtility
+    {
+        static string Hex(float v) => Mathf.RoundToInt(Mathf.Clamp01(v) * 255f).ToString("X2");
+        public static string ToHtmlStringRGB(Color color) => Hex(color.r) + Hex(color.g) + Hex(color.b);
+    }
+
     public static class Cursor
     {
         public static CursorLockMode lockState { get; set; }

@@ -140,6 +140,9 @@ namespace UnityEngine
         public Transform parent { get => parentT; set => SetParent(value, true); }
         public Transform root { get { var t = this; while (t.parentT != null) t = t.parentT; return t; } }
         public int childCount => children.Count;
+        // Transforms in this transform's whole hierarchy (its root and everything under it).
+        public int hierarchyCount => Count(root);
+        static int Count(Transform t) { int n = 1; foreach (var c in t.children) n += Count(c); return n; }
         public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
         public bool IsChildOf(Transform p)

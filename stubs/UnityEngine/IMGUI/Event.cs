@@ -1,0 +1,37 @@
+// Stand-in for UnityEngine.Event and EventType (Unity engine, IMGUI): the event that OnGUI is
+// handling, made by GUIRunner from the frame's input.
+namespace UnityEngine
+{
+    public enum EventType
+    {
+        MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6,
+        Repaint = 7, Layout = 8, Ignore = 11, Used = 12
+    }
+
+    public sealed class Event
+    {
+        // Set only while OnGUI runs; null elsewhere, as in Unity.
+        public static Event current { get; internal set; }
+
+        public EventType type { get; internal set; }
+        internal KeyCode keyCode;
+        internal char character;
+        internal int button;
+        internal Vector2 delta;
+        // The pointer in screen pixels, top-left origin.
+        internal Vector2 screenMouse;
+
+        // The pointer in the current GUI space: through the inverse of GUI.matrix, then relative to
+        // the current group, area or scroll view.
+        public Vector2 mousePosition => GUIState.ToLocal(screenMouse);
+
+        internal bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseMove || type == EventType.MouseDrag;
+
+        public void Use()
+        {
+            // Unity refuses to use Repaint and Layout events.
+            if (type == EventType.Repaint || type == EventType.Layout) return;
+            type = EventType.Used;
+        }
+    }
+}
