@@ -143,7 +143,7 @@ public class WEArmory : MonoBehaviour
     {
         // The armoury closes itself when a battle starts or the network leaves the offline state,
         // unless WEBunker.On is set.
-        if (open && !WEBunker.On && (WENet.InBattle || WENet.State != WENet.St.Offline)) Close();
+        if (open && !WEBunker.On && (WENet.InBattle || WENet.State != WEState.Offline)) Close();
         // The 3D stage is torn down once no view has drawn it for 0.4 s. Every view that renders
         // sets lastDraw, which keeps it alive. The RenderTexture is released before it is
         // destroyed, and gun and shown are cleared so the next ShowWeapon rebuilds from scratch.

@@ -10,6 +10,9 @@ public static class WEBlood
         if (Application.isBatchMode || !zone) return;
         var torso = zone.Owner;
         if (!torso) return;
+        // The stain goes on the body's skin, child of the struck part's bone.
+        var skin = WESkin.Of(torso);
+        if (skin) skin.AddWound(zone.transform, point, normal);
     }
     static Material poolMat;
     static Mesh disc;

@@ -11,6 +11,7 @@ public class WEBrand : MonoBehaviour
     private static WEBrand inst;
     private GameObject background;
 
+    [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
     public static void Ensure()
     {
         // A destroyed instance tests false here, so a new one is created.

@@ -8,7 +8,7 @@ using DordaLin;
 public class WECar : WEVehicle
 {
     public string KindName = "M1114";
-    public WEVehKind Kind;
+    public new WEVehKind Kind;
     public WEBrain DriverBrain;
     public bool Puppet;
     public float LastUsed;
@@ -682,7 +682,7 @@ public class WECar : WEVehicle
     }
 
     public WEBrain SeatBrain(int i) { return i >= 0 && i < seat.Length ? seat[i].B : null; }
-    public int Riders { get { int n = 0; for (int i = 0; i < seat.Length; i++) if (seat[i].B) n++; return n; } }
+    public new int Riders { get { int n = 0; for (int i = 0; i < seat.Length; i++) if (seat[i].B) n++; return n; } }
     public int SeatOf(WEBrain b) { if (b) for (int i = 0; i < seat.Length; i++) if (seat[i].B == b) return i; return -1; }
     /// <summary>Is the rider in this seat drawn? Never for the possessed soldier; otherwise only
     /// the kind's visible seats.</summary>

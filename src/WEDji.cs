@@ -188,7 +188,7 @@ public class WEDji : UnityEngine.MonoBehaviour {
             if (WETouch.GetKey(UnityEngine.KeyCode.Keypad8))    s.CamPitch = UnityEngine.Mathf.Min(15f,  s.CamPitch + 60 * UnityEngine.Time.unscaledDeltaTime);
             if (WETouch.GetKey(UnityEngine.KeyCode.Keypad2))    s.CamPitch = UnityEngine.Mathf.Max(-90f, s.CamPitch - 60 * UnityEngine.Time.unscaledDeltaTime);
             if (WETouch.GetKeyDown(UnityEngine.KeyCode.Keypad5)) CycleZoom(s);
-            if (WETouch.GetKeyDown(UnityEngine.KeyCode.Keypad0)) s.Thermal = !s.Thermal;
+            if (WETouch.GetKeyDown(UnityEngine.KeyCode.Keypad0) || WETouch.GetKeyDown(UnityEngine.KeyCode.T)) s.Thermal = !s.Thermal;   // T: the pad's D-pad left
             // remember the base fov once per camera and clamp the zoomed one
             if (fovCam != cam) { fovCam = cam; baseFov = cam.fieldOfView; }
             // With a base of 60, zoom 8 gives 7.5. The result is held within 4..120.
@@ -262,7 +262,8 @@ public class WEDji : UnityEngine.MonoBehaviour {
         UnityEngine.GUI.depth = -40;
         var ds = new WEDroneHud.DjiState { CamPitch = s.CamPitch, Zoom = s.Zoom, Thermal = s.Thermal,
                              Grenades = s.Grenades, LightUntil = s.LightUntil, Home = s.Home };
-        WEDroneHud.DjiButtons btns = null;
+        WEDroneHud.DjiButtons btns = video ? null : new WEDroneHud.DjiButtons { Rec = WEDronePov.ToggleRecording, Zoom = () => CycleZoom(s), IR = () => s.Thermal = !s.Thermal,
+            CamUp = () => s.CamPitch = UnityEngine.Mathf.Min(15f, s.CamPitch + 15), CamDown = () => s.CamPitch = UnityEngine.Mathf.Max(-90f, s.CamPitch - 15), Back = WEMap.ToggleTablet };
         WEDroneHud.Dji(d, ds, WEDronePov.Recording, WEDronePov.RecordSeconds,
                       UnityEngine.Screen.width, UnityEngine.Screen.height, btns);
     }

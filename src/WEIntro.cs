@@ -58,7 +58,7 @@ public class WEIntro : MonoBehaviour
         shown = true;
         Active = true;
         var logo = Resources.Load<Texture2D>("dordalin_studio");
-        if (!logo) return;
+        if (!logo) { Active = false; return; }
         // Qualité d'affichage : ces textures ignorent la limite de mipmaps et sont
         // filtrées en trilinéaire.
         foreach (var n in new[] { "dordalin_studio", "dordalin_menu", "dordalin_notice" })

@@ -151,7 +151,7 @@ public class WEMultiplayer : MonoBehaviour
 
     // ------------------------------------------------------------------ input blocking
 
-    static bool HasOnline { get { return !string.IsNullOrEmpty("203.0.113.10"); } }
+    static bool HasOnline { get { return !string.IsNullOrEmpty(WEConfig.Server); } }
     void ShowBlocker(bool on)
     {
         // A full-screen raycast target stops every tap/drag from reaching the game behind the panel.
@@ -188,14 +188,14 @@ public class WEMultiplayer : MonoBehaviour
     {
         // With no session, the next lobby must send the saved soldier again and reset its
         // once-only flag.
-        if (WENet.State == WEState.None) sentSaved = false;
+        if (WENet.State == WEState.Offline) sentSaved = false;
         // Hides the menu and its input shade as soon as the battle starts.
         if (WENet.InBattle && open) { open = false; ShowBlocker(false); }
         // Back to the home lobby after the match: the whole UI returns.
         if (!WENet.InBattle && !open && WENet.State == WEState.Lobby) { open = true; ShowBlocker(true); }
         // Polls only on the Online page and only outside a session; Refresh spaces calls 5 s
         // apart.
-        if (open && page == Page.Online && WENet.State == WEState.None && Time.unscaledTime > nextRefresh) Refresh();
+        if (open && page == Page.Online && WENet.State == WEState.Offline && Time.unscaledTime > nextRefresh) Refresh();
     }
 
     void Refresh()
@@ -210,7 +210,7 @@ public class WEMultiplayer : MonoBehaviour
             // Counted before Query, so a callback that runs straight away still balances.
             pending++;
             int captured = prt;
-            WENet.Query("203.0.113.10", captured, (WENet.ServerInfo info) =>
+            WENet.Query(WEConfig.Server, captured, (WENet.ServerInfo info) =>
             {
                 // Keyed by port: each reply replaces the previous one for that server.
                 servers[captured] = info;
@@ -276,9 +276,9 @@ public class WEMultiplayer : MonoBehaviour
         GUILayout.BeginArea(area, sPanel);
         // Clears the war-lobby latch whenever there is no session, so a later friends' game isn't
         // drawn as the war.
-        if (WENet.State == WEState.None) warSeen = false;
+        if (WENet.State == WEState.Offline) warSeen = false;
         // Any session replaces the page choice with the lobby.
-        if (WENet.State != WEState.None) Lobby(area.width - 56f);
+        if (WENet.State != WEState.Offline) Lobby(area.width - 56f);
         else if (page == Page.Online) Online();
         else if (page == Page.Direct) Direct();
         else if (page == Page.Offline) Offline();
@@ -400,7 +400,7 @@ public class WEMultiplayer : MonoBehaviour
         offBots = Mathf.Clamp(offBots, 1, OffBotMax);
         GUILayout.EndHorizontal();
         // Beyond the phone's soldier cap the others arrive as reinforcements instead.
-        int cap = WENet.PhoneSoldierCap;
+        int cap = WENet.ServerSoldierCap;
         // Counts both sides plus the player: 10 per side gives 21, checked against the phone's
         // cap.
         if (offBots * 2 + 1 > cap) GUILayout.Label(WELang.T("Your phone keeps") + " " + cap + " " + WELang.T("soldiers alive at once: the others arrive as reinforcements (smooth game)."), sSmall);
@@ -512,7 +512,7 @@ public class WEMultiplayer : MonoBehaviour
                 // Checked again at click time. An invalid name sends the player Home with the
                 // reason in the status line.
                 if (!ValidName(playerName, out bad)) { WENet.Status = bad; page = Page.Home; }
-                else WENet.Join((WEAccount.Vip ? "★" : "") + playerName.Trim(), "203.0.113.10", prt);
+                else WENet.Join((WEAccount.Vip ? "★" : "") + playerName.Trim(), WEConfig.Server, prt);
             }
             GUI.enabled = true;
             GUILayout.EndHorizontal();
@@ -561,8 +561,8 @@ public class WEMultiplayer : MonoBehaviour
     static string MapName(string scene)
     {
         // Scene names missing from WEScenes.Maps are shown as they are.
-        int mi = System.Array.FindIndex(WEScenes.Maps, m => m.Item1 == scene);
-        return mi >= 0 ? WEScenes.Maps[mi].Item2 : scene;
+        int mi = System.Array.FindIndex(WEScenes.Maps, m => m.Item2 == scene);
+        return mi >= 0 ? WEScenes.Maps[mi].Item1 : scene;
     }
     /// <summary>Upper-cases a label and puts a space between its letters.</summary>
     static string Spaced(string t) { var sb = new System.Text.StringBuilder(); string u = t.ToUpperInvariant(); foreach (char ch in u) { if (sb.Length > 0) sb.Append(' '); sb.Append(ch); } return sb.ToString(); }
@@ -959,14 +959,14 @@ public class WEMultiplayer : MonoBehaviour
             GUILayout.BeginHorizontal();
             // mi is -1 for a map not in the list; "<" then picks Length − 2 and ">" picks 0. With
             // 5 maps at index 0, "<" wraps to 4.
-            int mi = Array.FindIndex(WEScenes.Maps, m => m.Item1 == WENet.Map);
+            int mi = Array.FindIndex(WEScenes.Maps, m => m.Item2 == WENet.Map);
             GUILayout.Label(WELang.T("Map:"), sLabel, GUILayout.Width(80f));
             // Only the leader gets arrows. A map change resends the current bot code unchanged.
             if (WENet.IsLeader && GUILayout.Button("<", sButton, GUILayout.Width(64f), GUILayout.Height(56f)))
-                WENet.SetMatch(WEScenes.Maps[(mi + WEScenes.Maps.Length - 1) % WEScenes.Maps.Length].Item1, WENet.BotCode);
+                WENet.SetMatch(WEScenes.Maps[(mi + WEScenes.Maps.Length - 1) % WEScenes.Maps.Length].Item2, WENet.BotCode);
             GUILayout.Label(MapName(WENet.Map), sLabel, GUILayout.Width(260f));
             if (WENet.IsLeader && GUILayout.Button(">", sButton, GUILayout.Width(64f), GUILayout.Height(56f)))
-                WENet.SetMatch(WEScenes.Maps[(mi + 1) % WEScenes.Maps.Length].Item1, WENet.BotCode);
+                WENet.SetMatch(WEScenes.Maps[(mi + 1) % WEScenes.Maps.Length].Item2, WENet.BotCode);
             GUILayout.Space(40f);
             GUILayout.EndHorizontal();
             GUILayout.BeginHorizontal();

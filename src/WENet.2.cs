@@ -269,6 +269,7 @@ public partial class WENet : MonoBehaviour {
         if (!Dedicated && my && my.Possessed == victim)
             WERealism.SetKiller(name, pid, side, weapon);
         if (I == null || !Active || !IsHost) return;
+        WEKillLog.Kill(victim, killer);
         foreach (var q in Players) {
             if (q.Soldier != victim || q.Conn == null) continue;
             string n = name, p = pid, w2 = weapon; int s = side;
@@ -579,7 +580,7 @@ public partial class WENet : MonoBehaviour {
         DordaLin.WEMatch.Map = Map;
         DordaLin.WEMatch.Mode = !WarHost || Map == "Bunker" || WECine.On
             ? DordaLin.WEGameMode.Solo
-            : DordaLin.WEGameMode.Conquest;
+            : DordaLin.WEGameMode.Capture;
         WEFactions.SetupTeams(false);
         if (Dedicated) {
             // dedicated server : load the battle scene directly

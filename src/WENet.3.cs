@@ -104,7 +104,7 @@ public partial class WENet : MonoBehaviour
                 // defaults to true and OneLife to false.
                 WEFrontline.Points = r.BaseStream.Position < r.BaseStream.Length ? r.ReadBoolean() : true;
                 // The short-circuit reads OneLife only when bytes remain.
-                WEOneLife.Mode = r.BaseStream.Position < r.BaseStream.Length && r.ReadBoolean();
+                WEOneLife.On = r.BaseStream.Position < r.BaseStream.Length && r.ReadBoolean();
                 WEEndScreen.Hide(); // retour en partie (le nouvel état périme l'écran de fin)
                 BeginBattle();
                 break;

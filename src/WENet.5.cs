@@ -197,7 +197,7 @@ public partial class WENet : MonoBehaviour
                 bool mineHit = I && I.mySoldierId != 0 && I.puppets.TryGetValue(I.mySoldierId, out var mp)
                     && mp.Brain && mp.Brain.Body && zone.Owner == mp.Brain.Body.Body;
                 if (!mineHit)
-                    b.Host.Strike(null, zone, hit.point, hit.normal, dir, 1200f);
+                    b.Host.Strike(null, zone, hit.point, hit.normal, dir, 1200f, true);
                 // mon tir sur un autre soldat : point touché envoyé à l'hôte, relatif à l'os
                 if (!mineHit && own && I && I.server != null && zone.Owner
                     && I.puppetOf.TryGetValue(zone.Owner, out ushort victim))

@@ -323,6 +323,7 @@ public partial class WENet : MonoBehaviour
 
         if (WarHost) PersistentTick();
         if (IsHost) DropSilent();
+        if (Dedicated) WEVipSlots.Tick(this);
 
         // Only run game steps during a live battle; the lobby/menu is just chat.
         if (State != WEState.InGame) return;
@@ -475,6 +476,7 @@ public partial class WENet : MonoBehaviour
             {
                 WESquads.Gone(c.Player);
                 Players.Remove(c.Player);
+                WEAntiCheat.Forget(c.Player.Soldier);
                 Despawn(c.Player.Soldier);
                 c.Player.Soldier = null;
                 if (LeaderId == c.Player.Id)
@@ -489,9 +491,9 @@ public partial class WENet : MonoBehaviour
 
     void HostMessage(WEConn c, byte type, BinaryReader r)
     {
-        // Type 50 is answered before any player check, then the connection is closed and forgotten
-        // without a player.
-        if (type == 50)
+        // Type 50 from a connection without a player is the server browser's query: answered, then
+        // the connection is closed and forgotten. From a player, 50 is a squad order (ApplyRequest).
+        if (type == 50 && c.Player == null)
         {
             WEPlayer lead = Players.Find(x => x.Id == LeaderId);
             Send(c, 150, w =>

@@ -4,7 +4,7 @@ using DordaLin;
 
 /// Smartphone carried by the possessed soldier: selfie orbit or rear camera with zoom,
 /// flash, photos and video recording. Emotes are triggered while it is out.
-public class WEPhone : MonoBehaviour
+public partial class WEPhone : MonoBehaviour
 {
     public static bool Open { get; private set; }
     private static WEPhone inst;
@@ -129,7 +129,7 @@ public class WEPhone : MonoBehaviour
 
     void Update()
     {
-        if (WETouch.GetKeyDown(KeyCode.F5)) Toggle();   // manual PC trigger
+        if ((WETouch.GetKeyDown(KeyCode.F5) || WETouch.GetKeyDown(KeyCode.F8)) && (Open || Owned)) Toggle();   // manual PC trigger, or the Phone control (TEL)
     }
 
     void LateUpdate()
@@ -226,7 +226,7 @@ public class WEPhone : MonoBehaviour
 
         if (recSince >= 0 && rec != null)
         {
-            rec.Frame(rt);
+            rec.Frame(rt); rec.FlushAudio();
             // Recordings stop on their own after 180 seconds.
             if (rec.Elapsed > 180f) StopRec();
         }
@@ -251,7 +251,7 @@ public class WEPhone : MonoBehaviour
         string msg;
         rec = WEVideo.Begin("phone", out msg, 768, 432, 15);
         if (rec == null) { recSince = -1; this.msg = msg; msgUntil = Time.unscaledTime + 3; return; }
-        recSince = Time.unscaledTime;
+        recSince = Time.unscaledTime; rec.EnableAudio(); Ears.Hear(rec);
     }
 
     void StopRec()

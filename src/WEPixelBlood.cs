@@ -162,6 +162,7 @@ public class WEPixelBlood : MonoBehaviour {
                 if (cam && (cam.transform.position - t.position).sqrMagnitude > 90 * 90) continue;
                 dead[b] = new Dead { T0 = now, NextDrip = now, NextPool = now + 0.6f };
                 Impact(t.position + Vector3.up * 0.1f, Vector3.up, Random.onUnitSphere, 26);
+                WEBloodFlow.Begin(t.position);
             }
         }
         gone.Clear();

@@ -96,6 +96,11 @@ public class WEScene : MonoBehaviour
         }
     }
 
+    // Each scene gets its WEScene as it loads; the first scene loads after BeforeSceneLoad.
+    [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
+    private static void Place() => SceneManager.sceneLoaded += (s, m) => { GameObject o = new GameObject("Scene"); o.SetActive(false);
+        o.AddComponent<WEScene>().Scene = s.name == WEScenes.BootScene ? Kind.Boot : s.name == WEScenes.MenuScene ? Kind.Menu : Kind.Battle; o.SetActive(true); };
+
     private void Awake()
     {
         switch (Scene)

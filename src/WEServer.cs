@@ -11,7 +11,7 @@ using DordaLin;
 /// <summary>
 /// Server-side state for one player.
 /// </summary>
-public class WEPlayer {
+public partial class WEPlayer {
   public int Id;
   public string Name = "Player";
   public int Team, Squad, Jacket, Helmet, Vest;

@@ -21,8 +21,8 @@ public class WESettings : MonoBehaviour
 
     public static bool Open { get { return open; } }
 
-    private static readonly string[] TabsPhone = { "SOUND", "CONTROLS", "GRAPHICS", "WEAPON" };
-    private static readonly string[] TabsPc = { "SOUND", "CONTROLS", "GRAPHICS", "HUD", "WEAPON" };
+    private static readonly string[] TabsPhone = { "SOUND", "CONTROLS", "GRAPHICS", "INTERFACE", "GAME", "WEAPON" };
+    private static readonly string[] TabsPc = { "SOUND", "CONTROLS", "GRAPHICS", "INTERFACE", "HUD", "GAME", "WEAPON" };
     // On the phone the HUD is adjusted in battle (gear inside the game), so that tab
     // only shows on PC.
     private static string[] Tabs { get { return WEPcHud.Pc ? TabsPc : TabsPhone; } }
@@ -235,6 +235,8 @@ public class WESettings : MonoBehaviour
             case "SOUND": changed = SoundTab(); break;
             case "CONTROLS": changed = ControlsTab(); break;
             case "HUD": changed = PcHudTab(); break;
+            case "INTERFACE": changed = InterfaceTab(); break;
+            case "GAME": changed = GameTab(); break;
             // The weapon tab saves its own values through WEKinView.UserSave, so changed stays
             // false and WEPrefs.Apply is not run for it.
             case "WEAPON": WeaponTab(); break;

@@ -250,7 +250,8 @@ public partial class WESkin : MonoBehaviour
         {
             if (!pool && !poolTried && body.Pelvis.Body)
             {
-                _ = body.PelvisVelocity.sqrMagnitude;
+                // The pool spreads under a body that has come to rest (under 0.2 m/s).
+                if (body.PelvisVelocity.sqrMagnitude < 0.04f) { poolTried = true; pool = WEBlood.Ground(pelvis.position, 0.3f, true); poolBorn = Time.time; }
             }
             // Radius goes from 0.3 to 1.45 over 45 s on a square-root curve, so the pool spreads
             // fast at first. At 11.25 s it is 0.875. Depth is 85 % of width.

@@ -15,6 +15,7 @@ void LateUpdate() {
     WEDismember.Forget(this); Destroy(gameObject);    // drop the captured hidden set too (recycled brain)
     return;
   }
+  Refresh();   // outfit, tape, wounds, blood and body heat, before Show applies this frame's view
   var bt = WEBattle.Instance;
   bool firstP = bt && bt.Mode == WEBattle.ViewMode.Possessed && bt.Possessed == brain;
   if (firstP && (ForceFull || EmoteView)) firstP = false;      // the cutscene shows the full body (emotes) : the ArmIK/RefPose posing is off there
@@ -198,7 +199,7 @@ static Texture2D SnowTex(string baseName) {
   var sat = new double[(W + 1) * (H + 1)];
   for (int y = 0; y < H; y++) { double row = 0; for (int x = 0; x < W; x++) { row += lum[y * W + x]; sat[(y + 1) * (W + 1) + (x + 1)] = sat[y * (W + 1) + (x + 1)] + row; } }
   float warp = W / 512f;                                          // bakes authored at 512
-  var snow = new Color(0.86f, 0.875f, 0.89f), cav = new Color(0.27f, 0.29f, 0.26f), mid = new Color(0.42f, 0.44f, 0.40f);
+  Color snow = new Color(0.86f, 0.875f, 0.89f), cav = new Color(0.27f, 0.29f, 0.26f), mid = new Color(0.42f, 0.44f, 0.40f);
   for (int y = 0; y < H; y++)
     for (int x = 0; x < W; x++) {
       int x0 = Mathf.Max(0, x - R), x1 = Mathf.Min(W, x + R + 1), y0 = Mathf.Max(0, y - R), y1 = Mathf.Min(H, y + R + 1);

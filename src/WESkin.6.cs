@@ -137,6 +137,7 @@ public partial class WESkin : MonoBehaviour
             if (shell.Length > 0) want.Add(shell);
             if (LK("headset", 0, 2) == 1) want.Add("RU_Headphones_01");
         }
+        if (curNvg && (shell.StartsWith("Helmet") || shell.StartsWith("RU_Helmet"))) want.Add("HelmetNVGPresetC");   // the night vision kit on the helmet
         head = null;
         body = null;
         helmet = null;

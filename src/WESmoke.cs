@@ -9,7 +9,8 @@ public sealed class WESmoke : MonoBehaviour
     const float Grow = 6f,
         Hold = 35f,
         Fade = 8f,
-        MaxR = 6f;
+        MaxR = 6f,
+        Lift = 1.6f;
     readonly List<ParticleSystem> parts = new List<ParticleSystem>();
     float born;
     Vector3 drift;
@@ -29,10 +30,10 @@ public sealed class WESmoke : MonoBehaviour
         }
     }
     /// <summary>
-    /// Lifts the center with the cloud's size but never above Fuse. At full radius 6, 0.45 * 6 =
+    /// Lifts the center with the cloud's size but never above Lift. At full radius 6, 0.45 * 6 =
     /// 2.7 is capped to 1.6.
     /// </summary>
-    public Vector3 Center => transform.position + Vector3.up * Mathf.Min(Fuse, Radius * 0.45f);
+    public Vector3 Center => transform.position + Vector3.up * Mathf.Min(Lift, Radius * 0.45f);
 
     public static WESmoke Spawn(Vector3 at)
     {

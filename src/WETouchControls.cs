@@ -351,7 +351,7 @@ public class WETouchControls : MonoBehaviour
             var t = Input.GetTouch(i);
             // Touch positions are bottom-up; button rects are top-down.
             Vector2 p = new Vector2(t.position.x, Screen.height - t.position.y);
-            if (t.phase == TouchPhase.Began)
+            if (t.phase == UnityEngine.TouchPhase.Began)
             {
                 if (doneRect.Contains(p)) { Editing = false; editing = null; PlayerPrefs.Save(); return; }
                 // Reset deletes the stored values of the current screen's buttons only. It then
@@ -369,7 +369,7 @@ public class WETouchControls : MonoBehaviour
                         if (buttons[k].rect.Contains(p)) { editing = buttons[k]; grabOffset = p - buttons[k].rect.center; editFinger = t.fingerId; break; }
                 }
             }
-            else if (t.phase == TouchPhase.Moved || t.phase == TouchPhase.Stationary)
+            else if (t.phase == UnityEngine.TouchPhase.Moved || t.phase == UnityEngine.TouchPhase.Stationary)
             {
                 // Size and opacity drags keep working while the finger stays down, even after it
                 // leaves the bar; SetSize and SetAlpha clamp to the ends.
@@ -595,6 +595,7 @@ public class WETouchControls : MonoBehaviour
         drawer.Add(new Btn("CALIB. MANETTE", KeyCode.None, Kind.Tap, 0, 0, 0.4f));
         drawer.Add(new Btn("LANGUE : FRANÇAIS", KeyCode.None, Kind.Tap, 0, 0, 0.4f));
         drawer.Add(new Btn("RÉAPPARAÎTRE", KeyCode.None, Kind.Tap, 0, 0, 0.4f));
+        drawer.Add(new Btn("SCOTCH ARME", KeyCode.None, Kind.Tap, 0, 0, 0.4f));
     }
 
     /// <summary>
@@ -719,7 +720,7 @@ public class WETouchControls : MonoBehaviour
         // The first open overlay in this order wins; game detection runs only when none is open.
         mode = WECine.On ? Mode.Hidden : WEMap.Open ? Mode.Map
             : WEPhone.Open ? Mode.Phone
-            : ((WELoadout.Open || WEDrones.CrateOpen || WEVehPanel.Open || WEHealth.MenuOpen
+            : ((DordaLin.WELoadout.Open || WEDrones.CrateOpen || WEVehPanel.Open || WEHealth.MenuOpen
             || WEBunker.MenuOpen || WEWelcome.Open) ? Mode.Menu : (TreatOpen() ? Mode.Treat : DetectMode()));
         if (mode != lastMode)
         {
@@ -749,8 +750,8 @@ public class WETouchControls : MonoBehaviour
             var t = Input.GetTouch(i);
             switch (t.phase)
             {
-                case TouchPhase.Began: Began(t, buttons); break;
-                case TouchPhase.Moved: case TouchPhase.Stationary: Moved(t); break;
+                case UnityEngine.TouchPhase.Began: Began(t, buttons); break;
+                case UnityEngine.TouchPhase.Moved: case UnityEngine.TouchPhase.Stationary: Moved(t); break;
                 default: Ended(t, buttons); break;
             }
         }
@@ -1278,11 +1279,11 @@ public class WETouchControls : MonoBehaviour
             selDown = -1f; selDone = false;
         }
         bool mainMenu = WEHealth.MenuOpen || WEVehPanel.Open || WESettings.Open || WESpawnPick.Showing || WEBunker.MenuOpen || WEWelcome.Open;
-        bool uiNav = (mainMenu || (WEGameMaster.On && PadCursor)) && !WELoadout.Open;
+        bool uiNav = (mainMenu || (WEGameMaster.On && PadCursor)) && !DordaLin.WELoadout.Open;
         // The cursor runs when the player has toggled it on, or whenever a main menu is open.
         if (PadCursor || (uiNav && mainMenu))
         {
-            if (!WELoadout.Open) // the load-out sheet handles the pad itself
+            if (!DordaLin.WELoadout.Open) // the load-out sheet handles the pad itself
             {
                 // Snap the cursor onto the first button of a new screen
                 if (!PadCursorShown && WETap.FirstButton(out Vector2 first) && !WETap.OnButton(PadCursorPos))
@@ -1327,7 +1328,7 @@ public class WETouchControls : MonoBehaviour
         }
         PadCursorShown = false;
         padAWas = padBtns[0]; padBWas = padBtns[1];
-        if (WELoadout.Open)
+        if (DordaLin.WELoadout.Open)
         {
             // Release held keys and mouse buttons while the load-out sheet is open
             foreach (var k in padHeld) Release(k);
@@ -1400,7 +1401,7 @@ public class WETouchControls : MonoBehaviour
         if (padBtns[7]) padNow.Add(KeyCode.Escape);
         if (padRun) padNow.Add(KeyCode.LeftShift);
         if (dy > 0.5f && IsDefault(10)) padNow.Add(WENet.Active ? KeyCode.I : KeyCode.F);
-        if (dy < -0.5f && IsDefault(11)) padNow.Add(WEDrones.LocalJammerShown ? KeyCode.J : KeyCode.V);
+        if (dy < -0.5f && IsDefault(11)) padNow.Add(WEDrones.LocalJammerShown ? KeyCode.J : KeyCode.F7);
         DordaLin.WEBattle wb = DordaLin.WEBattle.Instance;
         if (wb && wb.AimingDownSights)
         {

@@ -50,7 +50,7 @@ public static partial class WETrenchField
             ts.Add(i); ts.Add(i + 2); ts.Add(i + 1); ts.Add(i); ts.Add(i + 3); ts.Add(i + 2);          // down
         }
     }
-    static GameObject MeshObject(Transform parent, string name, List<Vector3> vs, List<int> ts, Material m, int layer, bool collide)
+    static GameObject MeshObject(Transform parent, string name, List<Vector3> vs, List<int> ts, Material m, int layer, bool collide = false)
     {
         var go = new GameObject(name); go.transform.SetParent(parent, false); go.layer = layer;
         // 16-bit indices stop at 65535, so bigger meshes switch to 32-bit.

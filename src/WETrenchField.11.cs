@@ -203,6 +203,15 @@ public static partial class WETrenchField
 
     static void NetOver(Vector2 p, Vector2 along, float len, Props props)
     {
+        // A camouflage net 2 m over the trench, on a pole at each corner.
+        Quaternion f = Facing(along);
+        props.Net(World(p.x, p.y, y0 + 2f), f, new Vector3(3.6f, 0.04f, len));
+        Vector2 a = North(along);
+        for (int k = 0; k < 4; k++)
+        {
+            Vector2 c = p + along * (len * ((k & 1) == 0 ? -0.5f : 0.5f)) + a * ((k & 2) == 0 ? -1.8f : 1.8f);
+            props.Box(Props.K.Wood, World(c.x, c.y, y0 + 1f), f, new Vector3(0.08f, 2f, 0.08f));
+        }
     }
 
     static void Cellar(Vector2 p, Vector2 entry, Props props)     // the walked shaft - the dugout's mouth

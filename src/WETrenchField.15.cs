@@ -147,7 +147,6 @@ public static partial class WETrenchField
 
     // prefab pieces, mesh + the world->local matrix that seats each one
     // centred on the origin, ground at y = 0, its length along x
-    class YardPiece { public Mesh Mesh; public Matrix4x4 C; public float Len; public Vector3 Size; public bool Ok; }
 
     static YardPiece LoadPiece(string name, bool longX)
     {

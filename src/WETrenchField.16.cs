@@ -40,12 +40,12 @@ public static partial class WETrenchField
     };
 
     // ---- Zigzag strips ----
-    static readonly float[] StripRoadW = AndriivkaRoadW;
+    static float[] StripRoadW = AndriivkaRoadW;
     /// <summary>
     /// These are the same array objects as the Andriivka tables, not copies, so a change to one
     /// shows in both.
     /// </summary>
-    static readonly Vector2[][] StripRoads = AndriivkaRoads;
+    static Vector2[][] StripRoads = AndriivkaRoads;
     /// <summary>
     /// One width per belt, in the same order as StripBelts.
     /// </summary>
@@ -254,7 +254,7 @@ public static partial class WETrenchField
         new List<KeyValuePair<string, Vector3>>();
     static readonly List<KeyValuePair<Vector3, Vector3>> DoorViews =
         new List<KeyValuePair<Vector3, Vector3>>();
-    static readonly float Cell = 0.7f;
+    static float Cell = 0.7f;
     static readonly List<Vector4> trenchSegs = new List<Vector4>();
     static readonly List<GameObject> debris = new List<GameObject>();
     static readonly List<Vector3> housePads = new List<Vector3>();
@@ -267,7 +267,7 @@ public static partial class WETrenchField
     static readonly float[] UrbanStreets = { -120f, -40f, 40f, 120f };
     static readonly float[] UrbanCross = { 60f, 150f, 240f };
     static readonly Dictionary<GameObject, Mesh> townBoxes = new Dictionary<GameObject, Mesh>();
-    static readonly List<MeshRenderer> ShadowScatter = new List<MeshRenderer>();
+    public static readonly List<MeshRenderer> ShadowScatter = new List<MeshRenderer>();
     /// <summary>
     /// These must match the names passed to Scatter.Emit exactly. UploadNames holds every entry
     /// here plus grass and barbed wire.
@@ -486,10 +486,13 @@ public static partial class WETrenchField
 
         public void Log(Vector3 at, Quaternion rot, float radius, float length)
         {
+            // The built-in cylinder is 1 wide and 2 tall along its y.
+            Add(K.Log, Cyl(), Matrix4x4.TRS(at, rot, new Vector3(radius * 2f, length * 0.5f, radius * 2f)));
         }
 
         public void Net(Vector3 at, Quaternion rot, Vector3 size)
         {
+            Add(K.Net, Cube(), Matrix4x4.TRS(at, rot, size));
         }
 
         // Tall, thin pieces are stretched down into the ground; logs and

@@ -451,7 +451,9 @@ public static partial class WETrenchField
     }
 
     static bool Protected(Vector3 w) {
-        return false;
+        // The original quarter at the middle of the city keeps its own scenery.
+        float u, v; ToUV(w, out u, out v);
+        return InCore(u, v, 0f);
     }
 
     static bool InCityBlocks(float u, float v, float m) {

@@ -489,7 +489,7 @@ public static partial class WETrenchField
                         if (Mathf.Abs(u2 - RiverU(v)) < len * 0.5f + 12) continue;
                         if (NearSpot(u2, v, 20 + len * 0.5f)) continue;
                         if (OnRoad(u2, v, Mathf.Min(len, foot) * 0.5f - 1)) continue;
-                        cityPlan.Add(new CityBuilding(){Tpl = tpl, U = u2, V = v, Face = fl[1]});
+                        cityPlan.Add(new CityBuilding(){Tpl = tpl, U = u2, V = v, Face = V * fl[1]});
                         // The pad radius is half the diagonal, e.g. len 20 and foot 15 give 12.5.
                         // Later houses test against these pads.
                         housePads.Add(new Vector3(u2, v, Mathf.Sqrt(len * len + foot * foot) * 0.5f));

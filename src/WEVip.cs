@@ -115,7 +115,7 @@ public class WEVip : MonoBehaviour
             // right.
             float bw = (rw - 42f) * 0.5f;
             WETap.Button(new Rect(rx + 14, ry + h * 0.19f, bw, h * 0.09f), "LOAD MY SAVE", sBtn, WEAccount.LoadCloud);
-            WETap.Button(new Rect(rx + 28 + bw, ry + h * 0.19f, bw, h * 0.09f), "MERGE BOTH", sBtn, WEAccount.LoadCloud);
+            WETap.Button(new Rect(rx + 28 + bw, ry + h * 0.19f, bw, h * 0.09f), "MERGE BOTH", sBtn, WEAccount.MergeCloud);
         }
         else GUI.Label(new Rect(rx + 14, ry + h * 0.19f, rw - 28, h * 0.09f), WELang.T("✓ Progress saved on your Discord account"), sSmall);
         y = page.y + h * 0.47f;

@@ -103,13 +103,24 @@ namespace DordaLin
         }
         public void Glass(Vector3 at, bool breaks) { }
         public void GlassTinkle(Vector3 at, float strength) { }
-        public void Ricochet(Vector3 at) { }
+        public void Ricochet(Vector3 at) { WEBoom.Near(WESounds.Any("Ricochet"), at, 0.8f * Volume, 60f); }
         public void Distant(Vector3 at, bool blast, float loudness = 1f) { }
         public void Impact(Vector3 at, WEImpactSound kind, float loudness = 1f) { }
-        public void BodyFall(Vector3 at, float strength) { }
-        public void RifleDrop(Vector3 at, float speed) { }
+        public void BodyFall(Vector3 at, float strength) { if (BodyFalls) WEBoom.Near(WESounds.Any("BodyFall"), at, Mathf.Clamp01(strength) * Volume, 25f); }
+        public void RifleDrop(Vector3 at, float speed) { if (MetalClatter) WEBoom.Near(WESounds.Any("RifleDrop"), at, Mathf.Clamp01(speed / 5f) * Volume, 25f); }
         public void Heartbeat(float level) { }
-        public void Click(Vector3 at) { }
-        public void BulletPassed(Vector3 from, Vector3 to, float speed) { }
+        public void Click(Vector3 at) { WEBoom.Near(WESounds.Any("Click"), at, 0.6f * Volume, 10f); }
+        public void BulletPassed(Vector3 from, Vector3 to, float speed)
+        {
+            // Heard where the line passes the listener, within 6 m and clear of the muzzle: a
+            // supersonic round cracks, a subsonic one whizzes.
+            var ears = FindFirstObjectByType<AudioListener>();
+            if (!ears) return;
+            Vector3 ear = ears.transform.position, line = to - from;
+            Vector3 passed = from + line * Mathf.Clamp01(Vector3.Dot(ear - from, line) / Mathf.Max(0.001f, line.sqrMagnitude));
+            float miss = Vector3.Distance(ear, passed);
+            if (miss < 6f && Vector3.Distance(ear, from) > 2f)
+                WEBoom.Near(WESounds.Any(speed > SpeedOfSound ? "Crack" : "Whiz"), passed, (1f - miss / 6f) * Volume, 10f);
+        }
     }
 }

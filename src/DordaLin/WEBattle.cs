@@ -213,7 +213,7 @@ namespace DordaLin
             if (!GetComponent<WEDroneCam>()) gameObject.AddComponent<WEDroneCam>();
             if (WEAudio.Instance) WEAudio.Instance.Ambience = false;   // a battle is fought in the open
             AudioListener.volume = MasterVolume;
-            if (WEMatch.Mode == WEGameMode.Capture) WEFrontGame.Begin(this);
+            if (WEMatch.Mode == WEGameMode.Capture) WEFrontGame.Begin(this).StartRound();
         }
 
         void OnDestroy()
@@ -438,7 +438,7 @@ namespace DordaLin
 
         void Update()
         {
-            if (WEGameState.Current == WEGameState.Phase.MainMenu) return;
+            if (WEGameState.Current == WEGameState.State.Menu) return;
             BattleTime += Time.deltaTime;
             TrackDeaths();
             // The clock and kill tracking keep running under a blocking screen; only camera and

@@ -320,40 +320,90 @@ namespace DordaLin
 
         // ------------------------------------------------------------------ first aid
 
-        public bool CallingMedic => false;
-        public bool MedicComing => false;
-        public bool Aiding => false;
-        public bool Treating => false;
-        public bool NeedsRescue => false;
-        public float AidProgress => 0f;
-        public float TreatProgress => 0f;
-        public string AidLabel => "";
-        public string RescueEnd => "";
-        public WEBrain Dragging => null;
-        public WEBrain DraggedBy => null;
-        public float TreatedAt => -100f;
-        public float CaptiveSince => -100f;
-        public bool SealedChest => false;
-        public bool Decompressed => false;
-        public bool Stopping => false;
-        public WEBrain TreatableNear() { return null; }
-        public WEBrain DraggableNear() { return null; }
-        public bool IsSplinted(WEBone part) { return false; }
-        public bool MedBandage(WEBrain p, WEBone part) { return false; }
-        public bool MedTourniquet(WEBrain p, WEBone limb) { return false; }
-        public bool MedSeal(WEBrain p) { return false; }
-        public bool MedNeedle(WEBrain p) { return false; }
-        public bool MedSplint(WEBrain p, WEBone part) { return false; }
-        public bool MedInject(WEBrain p) { return false; }
-        public bool MedTransfusion(WEBrain p) { return false; }
-        public bool MedLift(WEBrain p) { return false; }
-        public static float TransfuseStep(WEBrain p, float dt) { return 0f; }
+        private float medicCalledAt = -100f;
+        private string rescueEnd = "";
+        /// <summary>He called for a medic within 30 s, still needs one and none is on his way.</summary>
+        public bool CallingMedic => Alive && Time.time - medicCalledAt < 30f && !MedicComing && (NeedsRescue || WEHealth.BleedMaskOf(this) != 0);
+        public bool MedicComing => rescuerOf.TryGetValue(this, out WEBrain rescuer) && rescuer && rescuer.rescuePatient == this;
+        public bool Aiding => rescuePatient;
+        public bool Treating => WEHealth.IsTreating(this);
+        public bool NeedsRescue => Alive && DownNow(this);
+        /// <summary>A rescue in thirds: reaching the man, dragging him, treating him.</summary>
+        public float AidProgress => !rescuePatient ? 0f : rescueStage >= 2 ? (2f + WEHealth.ProgressOf(this)) / 3f : rescueStage / 3f;
+        public float TreatProgress => WEHealth.ProgressOf(this);
+        public string AidLabel => !rescuePatient ? "" : rescueStage == 0 ? "Going to " + rescuePatient.name
+            : rescueStage == 1 ? "Dragging " + rescuePatient.name
+            : Treating ? WEHealth.ItemOf(this) + " on " + rescuePatient.name : "Treating " + rescuePatient.name;
+        public string RescueEnd => rescueEnd;
+        public WEBrain Dragging => WEHealth.DraggedOf(this);
+        public WEBrain DraggedBy => WEHealth.DraggerOf(this);
+        public float TreatedAt { get { WEHealth.State s = WEHealth.Peek(this); return s != null ? s.TreatedAt : -100f; } }
+        public float CaptiveSince => surrendered ? surrenderedAt : -100f;
+        public bool SealedChest { get { WEHealth.State s = WEHealth.Peek(this); return s != null && s.SealedChest; } }
+        public bool Decompressed { get { WEHealth.State s = WEHealth.Peek(this); return s != null && s.Decompressed; } }
+        /// <summary>His bleeding is being stopped: a treatment runs on him while he bleeds.</summary>
+        public bool Stopping { get { WEHealth.State s = WEHealth.Peek(this); return s != null && s.Treating && s.Mask != 0; } }
+        public WEBrain TreatableNear() { return Nearest(false); }
+        public WEBrain DraggableNear() { return Nearest(true); }
+        /// <summary>The nearest friend within reach who is down, or with down false also one who bleeds.</summary>
+        private WEBrain Nearest(bool down)
+        {
+            WEBrain best = null;
+            float bestD = WEHealth.Reach;
+            foreach (WEBrain b in All)
+            {
+                if (!b || b == this || !b.Alive || b.Team != Team) { continue; }
+                WEHealth.State s = WEHealth.Peek(b);
+                if (s == null || !(s.Down || (!down && s.Mask != 0))) { continue; }
+                float d = Flat(b.Here - Here).magnitude;
+                if (d < bestD) { bestD = d; best = b; }
+            }
+            return best;
+        }
+        public bool IsSplinted(WEBone part) { WEHealth.State s = WEHealth.Peek(this); return s != null && part && s.Splinted[WEHealth.PartOf(part)]; }
+        public bool MedBandage(WEBrain p, WEBone part) { return WEHealth.Give(this, p, WEHealth.Bandage, part ? WEHealth.PartOf(part) : -1); }
+        public bool MedTourniquet(WEBrain p, WEBone limb) { return WEHealth.Give(this, p, WEHealth.Tourniquet, limb ? WEHealth.PartOf(limb) : -1); }
+        public bool MedSeal(WEBrain p) { return WEHealth.Give(this, p, WEHealth.Seal, 1); }
+        public bool MedNeedle(WEBrain p) { return WEHealth.Give(this, p, WEHealth.Needle, 1); }
+        public bool MedSplint(WEBrain p, WEBone part) { return WEHealth.Give(this, p, WEHealth.Splint, part ? WEHealth.PartOf(part) : -1); }
+        public bool MedInject(WEBrain p) { return WEHealth.Give(this, p, WEHealth.Injector, -1); }
+        public bool MedTransfusion(WEBrain p) { return WEHealth.Give(this, p, WEHealth.Fluids, -1); }
+        public bool MedLift(WEBrain p) { return WEHealth.Lift(this, p); }
+        /// <summary>Runs a fluid bag into a man; the blood he took this step.</summary>
+        public static float TransfuseStep(WEBrain p, float dt)
+        {
+            if (!p || p.TransfusionLeft <= 0f) { return 0f; }
+            float step = Mathf.Min(p.TransfusionLeft, WEHealth.BagRate * dt);
+            p.TransfusionLeft -= step;
+            return WEHealth.AddBlood(p, step);
+        }
         public static IEnumerable<WEBone> Below(WESkeleton body, WEBone limb)
         {
             if (limb) { yield return limb; }
         }
-        public void CallMedic() { }
-        public void Surrender() { }
+        /// <summary>Calls for a medic: the next rescue scan runs at once.</summary>
+        public void CallMedic()
+        {
+            medicCalledAt = Time.time;
+            nextRescueScan = 0f;
+            Notice(MedicComing ? "A medic is on his way" : "Medic!");
+        }
+
+        /// <summary>Raises his hands, as a bot does who gives up.</summary>
+        public void Surrender()
+        {
+            if (surrendered || !Alive) { return; }
+            surrendered = true;
+            surrenderedAt = Time.time;
+            calmSince = -1f;
+            LeaveCover();
+            bounding = false;
+            burstLeft = 0;
+            Input.Surrender = true;
+            WEGun g = target.Rifle;
+            if (g && g.Held && !g.Stowed) { g.Stow(); }
+            nSurrender++;
+        }
 
         public static string RoleName(Role r)
         {
@@ -650,7 +700,7 @@ namespace DordaLin
         {
             WEGun g = target.Rifle;
             if (g && g.Stowed && !Piloting && !Input.Surrender && !target.Throwing && !Switching
-                && target.Phase == WEBodyPhase.Standing && target.GripCheck() == default)
+                && target.Phase == WEBodyPhase.Walking && target.GripCheck() == default)
             {
                 g.Unstow();
             }
@@ -1371,7 +1421,7 @@ namespace DordaLin
             // Throws at a foe not seen for 2 s: 10–30 m away, with 35% chance per look, looks 2–4
             // s apart, and 15–25 s between throws.
             if (Grenades <= 0 || Time.time < nextGrenadeLook
-                || target.Throwing || Switching || Reloading || target.Phase != WEBodyPhase.Standing)
+                || target.Throwing || Switching || Reloading || target.Phase != WEBodyPhase.Walking)
             {
                 return false;
             }
@@ -1433,7 +1483,7 @@ namespace DordaLin
                 o.Face = true; o.FaceTo = p;
                 // Bends to pick up only when standing, facing within 35° of the rifle, and at most
                 // every 3.5 s.
-                if (!target.PickingUp && target.Phase == WEBodyPhase.Standing
+                if (!target.PickingUp && target.Phase == WEBodyPhase.Walking
                     && Vector3.Angle(Flat(target.Body.Pelvis.transform.forward), d) < 35f
                     && Time.time >= nextPickup)
                 {
@@ -1522,10 +1572,10 @@ namespace DordaLin
 
             // Obstacle probe at most every 0.3 s, only when walking upright and not already in a
             // move.
-            if (Time.time >= nextVault && o.Speed > 0.5f && target.Phase == WEBodyPhase.Standing && target.Moving == WESoldierBody.MoveKind.None)
+            if (Time.time >= nextVault && o.Speed > 0.5f && target.Phase == WEBodyPhase.Walking && target.Moving == WESoldierBody.MoveKind.None)
             {
                 nextVault = Time.time + 0.3f;
-                WESoldierBody.MoveKind kind = target.Probe(dir, out Vector3 landing, out Vector3 _, out Vector3 _, out Collider _);
+                WESoldierBody.MoveKind kind = target.Probe(dir, out Vector3 _, out Vector3 _, out Vector3 landing, out Collider _);
                 bool stuck = stuckSince >= 0f && Time.time - stuckSince > 1.2f;
                 // The landing must be at least 0.6 m short of the walk target. Climbing is only
                 // tried after 1.2 s of being stuck.
@@ -1545,7 +1595,7 @@ namespace DordaLin
                 stuckFrom = me;
                 stuckSince = Time.time;
             }
-            else if (Time.time - stuckSince > 2f && o.Speed > 0.3f && target.Phase == WEBodyPhase.Standing)
+            else if (Time.time - stuckSince > 2f && o.Speed > 0.3f && target.Phase == WEBodyPhase.Walking)
             {
                 // Repeats within 14 s and 3 m build up; otherwise the count starts at 1.
                 if (Time.time - lastStuckAt < 14f && Flat(me - lastStuckPos).magnitude < 3f) { stuckCount++; }
@@ -1974,7 +2024,7 @@ namespace DordaLin
             // A human throws smoke while he has any, else a frag. The count is only spent once the
             // throw has begun.
             bool smoke = human && Smokes > 0;
-            if ((Grenades <= 0 && !smoke) || target.Throwing || Switching || target.Phase != WEBodyPhase.Standing) { return; }
+            if ((Grenades <= 0 && !smoke) || target.Throwing || Switching || target.Phase != WEBodyPhase.Walking) { return; }
             throwAt = aim;
             if (!target.BeginThrow(aim, LetGo)) { return; }
             throwingSmoke = smoke;
@@ -2001,7 +2051,7 @@ namespace DordaLin
                 heldGrenade = null;
             }
             Vector3 velocity;
-            if (target.Phase == WEBodyPhase.Standing && !target.Body.Dead)
+            if (target.Phase == WEBodyPhase.Walking && !target.Body.Dead)
             {
                 Vector3 eye = target.Body.Head.Body.position;
                 Vector3 to = throwAt - eye;
@@ -2033,7 +2083,7 @@ namespace DordaLin
             if (stowedForThrow && !target.Throwing)
             {
                 // The gun comes back only if it is still the selected one and he is standing.
-                if (stowedForThrow.Stowed && target.Rifle == stowedForThrow && target.Phase == WEBodyPhase.Standing) { stowedForThrow.Unstow(); }
+                if (stowedForThrow.Stowed && target.Rifle == stowedForThrow && target.Phase == WEBodyPhase.Walking) { stowedForThrow.Unstow(); }
                 stowedForThrow = null;
             }
             if (target.Throwing) { target.SteerThrow(throwAt); }
@@ -2219,7 +2269,7 @@ namespace DordaLin
             }
             if (restingByHand)
             {
-                if (input.Move.sqrMagnitude > 0.01f || !target.Armed || target.Rifle.Pistol || target.Phase != WEBodyPhase.Standing) { restingByHand = false; }
+                if (input.Move.sqrMagnitude > 0.01f || !target.Armed || target.Rifle.Pistol || target.Phase != WEBodyPhase.Walking) { restingByHand = false; }
                 else { RestOn(Flat(input.AimPoint - Here), ref o, true); }
             }
             // A jump press is kept for 0.35 s and retried each step until it works. Bunker mode
@@ -2283,7 +2333,14 @@ namespace DordaLin
             Notice(took.Length > 0 ? "Supplies: took " + took : "Nothing here you are short of");
         }
 
-        public void SendForSupplies() { }
+        /// <summary>Takes what he is short of from his side's crate, when he stands at it.</summary>
+        public void SendForSupplies()
+        {
+            if (!Alive) { return; }
+            if (!WEBaseCrate.Near(Team, Here, 2.4f)) { Notice("No supply crate within reach"); return; }
+            string took = WEBaseCrate.Resupply(this);
+            Notice(took.Length > 0 ? "Supplies: took " + took : "Nothing here you are short of");
+        }
 
         private void Notice(string text)
         {
@@ -2322,7 +2379,7 @@ namespace DordaLin
         private bool ReadyToLaunch()
         {
             if (Duty != Role.Operator || Drones <= 0 || Drone || PlayerControlled || Time.time < nextDrone) { return false; }
-            if (!target.CanHoldRifle || target.Phase != WEBodyPhase.Standing || Time.time - target.LastAttackTime < 4f) { return false; }
+            if (!target.CanHoldRifle || target.Phase != WEBodyPhase.Walking || Time.time - target.LastAttackTime < 4f) { return false; }
             if (EnemyVisible && EnemyRange < 35f) { return false; }
             return DroneArea(out _);
         }
@@ -2436,7 +2493,7 @@ namespace DordaLin
             // Runs once per drone end, after the goggle delay and only when no longer piloting.
             if (gogglesUpAt < 0f || Time.time < gogglesUpAt || Piloting) { return; }
             gogglesUpAt = -1f;
-            if (Primary && Primary.Stowed && target.Rifle == Primary && target.Phase == WEBodyPhase.Standing) { Primary.Unstow(); }
+            if (Primary && Primary.Stowed && target.Rifle == Primary && target.Phase == WEBodyPhase.Walking) { Primary.Unstow(); }
         }
 
         private void DropController()
@@ -2825,6 +2882,7 @@ namespace DordaLin
                 Debug.Log("[WE] secours : " + (patient ? patient.name : "?") + " relevé par " + name + " en "
                     + Mathf.RoundToInt(Time.time - rescueSince).ToString() + " s");
             }
+            rescueEnd = (saved ? "Saved " : "Left ") + (patient ? patient.name : "?");
             rescuePatient = null;
             rescueStage = 0;
             hasSafe = false;

@@ -161,16 +161,20 @@ var rb=o.AddComponent<Rigidbody>();
 rb.mass=0.35f;
 rb.velocity=inherit+Vector3.down*0.5f;
 rb.angularVelocity=Random.insideUnitSphere*3f;
-StartCoroutine(Freeze(rb));
+StartCoroutine(Freeze(rb,landing));
 mags.Enqueue(o);
 // Only 24 magazines are kept, and the oldest are destroyed first.
 while(mags.Count>MaxMagazines){var old=mags.Dequeue();if(old)Destroy(old);}
 }
 
-IEnumerator Freeze(Rigidbody rb)
+IEnumerator Freeze(Rigidbody rb,AudioClip landing)
 {
-// After SettleAfter seconds the physics is removed, leaving a static mesh.
-yield return new WaitForSeconds(SettleAfter);
+// The landing sounds when the magazine stops falling; after SettleAfter seconds the physics is
+// removed, leaving a static mesh.
+float t=0f;
+while(landing&&rb&&t<SettleAfter&&(t<.1f||rb.velocity.y<-.5f)){t+=Time.deltaTime;yield return null;}
+if(landing&&rb&&t<SettleAfter&&WEAudio.Instance)WEAudio.Instance.Foley(rb.position,landing,.8f,20f);
+yield return new WaitForSeconds(SettleAfter-t);
 if(!rb)yield break;
 var col=rb.GetComponent<Collider>();
 Destroy(rb);

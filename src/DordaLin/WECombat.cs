@@ -184,6 +184,7 @@ namespace DordaLin
 
             // Remember who last hurt the man.
             var owner = zone.Owner ? zone.Owner.GetComponent<WESoldierBody>() : null;
+            if (WESafeZone.Blocks(shooter ? shooter.Brain : null, owner ? owner.Brain : null, true)) return;
             // Self-harm and ownerless blows leave the last attacker unchanged.
             if (owner && shooter && shooter != owner)
             {
@@ -415,6 +416,10 @@ namespace DordaLin
         {
             var body = target.Body;
             if (!body || body.Dead || !target.Brain || !target.Brain.Alive)
+            {
+                return;
+            }
+            if (WESafeZone.Blocks(thrower ? thrower.Brain : null, target.Brain, false))
             {
                 return;
             }

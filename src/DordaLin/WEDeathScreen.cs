@@ -4,7 +4,7 @@ using UnityEngine.UI;
 namespace DordaLin
 {
     /// <summary>The player's end-of-round screen: tracks which effect plays and for how long.</summary>
-    public sealed class WEDeathScreen : MonoBehaviour
+    public sealed partial class WEDeathScreen : MonoBehaviour
     {
         public enum Kind { None, Headshot, FadeOut, Dark }
 

@@ -174,12 +174,13 @@ namespace DordaLin {
             // holds the first arrivals back until at least 3 s.
             for (int t = 0; t < 2; t++) { nextWave[t] = Time.time + 2f; lastWave[t] = Time.time; }
             Director.Event(WEFrontline.Points ? "Capture: take all 5 points and hold them 2 minutes to win (25 min max)"
-                : WEOneLife.Mode ? "ONE LIFE: you only have one life. 100 tickets per side, the round ends at 0"
+                : WEOneLife.On ? "ONE LIFE: you only have one life. 100 tickets per side, the round ends at 0"
                 : "Frontline: push the enemy back, 100 tickets per side", -1);
         }
 
         void Update() {
             if (!Director || WEGameState.Current == WEGameState.State.Menu) return;
+            if (Director.Possessed) PlayerTeam = Director.Possessed.Team;
             if (Time.time >= nextCount) {
                 // the rates below assume the tick length they were tuned at; after a pause,
                 // a lost frame or a hitch that gap is what keeps one big advance alive
@@ -212,7 +213,7 @@ namespace DordaLin {
                 var roster = unitOf[team];
                 for (int i = 0; i < roster.Count; i++) {
                     var b = roster[i];
-                    if (b && b.Alive && b.Captive == CaptiveState.None) { downSince[team].Remove(i); continue; }
+                    if (b && b.Alive && b.Captive == WEBrain.Captivity.None) { downSince[team].Remove(i); continue; }
                     if (!downSince[team].ContainsKey(i)) downSince[team][i] = Time.time;
                 }
             }
@@ -258,6 +259,9 @@ namespace DordaLin {
             Director.Event(Director.Teams[winner].Name + " wins: " + (string.IsNullOrEmpty(EndReason) ? "the enemy is spent" : EndReason), winner);
             // Bots stop attacking. A player-controlled man is left alone.
             foreach (var b in WEBrain.All) if (b && b.Alive && !b.PlayerControlled) b.Attack = false;
+            // The result panel, here and on every client (message 161).
+            WEEndScreen.Show(winner, EndReason, WENet.Map, WENet.EndScreenSeconds);
+            WENet.BroadcastAll(161, w => { w.Write((byte)winner); w.Write(EndReason); w.Write(WENet.Map); w.Write((byte)WENet.EndScreenSeconds); });
             // Listeners run after Winner and EndReason are set.
             Ended?.Invoke(winner);
         }
@@ -332,7 +336,7 @@ namespace DordaLin {
             downSince[team].Remove(index);
             // Credits never go below 0.
             if (!p.Unlimited) p.Credits = Mathf.Max(0f, p.Credits - 1f);
-            if (old && old.Alive && old.Captive == CaptiveState.None) old.RosterIndex = -1;      // get back up instead of being cloned
+            if (old && old.Alive && old.Captive == WEBrain.Captivity.None) old.RosterIndex = -1;      // get back up instead of being cloned
             Hold(b, p);
             return b;
         }
@@ -399,7 +403,7 @@ namespace DordaLin {
 
         /// <summary>Still in the fight, not sitting garrisoned: a man inside a bunker is Alive but has
         /// let go of his controls, which is why this is checked everywhere and not just Alive.</summary>
-        public static bool Standing(WEBrain b) => b && b.Body && b.Alive && b.Captive == CaptiveState.None && !b.HandsRaised;
+        public static bool Standing(WEBrain b) => b && b.Body && b.Alive && b.Captive == WEBrain.Captivity.None && !b.HandsRaised;
         /// <summary>
         /// Requires Body to be set. Standing checks that, while this does not.
         /// </summary>

@@ -4,7 +4,7 @@ namespace DordaLin {
     public sealed class WEGameState : MonoBehaviour {
         public enum State { Menu, Playing, Paused }
         public static State Current { get; private set; } = State.Playing;
-        public static bool Blocking => Current != State.Playing;
+        public static bool Blocking => Current != State.Playing || WEEndScreen.Open;
         public static string Version => WEScenes.VersionLine;     // read by the menu
         WEBattle director;
         Canvas menuCanvas;

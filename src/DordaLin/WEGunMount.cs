@@ -49,7 +49,7 @@ namespace DordaLin
 
         public bool Casings = true;
 
-        public WEGunMount(WEVehicle vehicle, int seat, Vector3 pivot, WEWeaponDef def) { }
+        public WEGunMount(WEVehicle vehicle, int seat, Vector3 pivot, WEWeaponDef def) { Def = def; Seat = seat; Pivot = pivot; }
         public float Off(Vector3 point, out bool inArc) { inArc = false; return 0f; }
         public Vector3 TurretPoint(Vector3 local) => default;
         public Vector3 Grip(int side) => default;

@@ -9,7 +9,7 @@ namespace DordaLin
     /// </summary>
     public sealed class WEGunSounds : ScriptableObject
     {
-        public const string Path = "";
+        public const string Path = "DordaLin/GunSounds";
 
         [Serializable] public sealed class Cue
         {
@@ -50,7 +50,9 @@ namespace DordaLin
             get
             {
                 // Unity's bool test on an object, so a destroyed bank is rebuilt as well as a
-                // missing one. HideAndDontSave keeps it hidden and unsaved.
+                // missing one: the library asset at Path, else an empty one. HideAndDontSave keeps
+                // that hidden and unsaved.
+                if (!bank) bank = Resources.Load<WEGunSounds>(Path);
                 if (!bank)
                 {
                     bank = CreateInstance<WEGunSounds>();
@@ -94,10 +96,9 @@ namespace DordaLin
         {
             Set set = For(def);
             if (set == null) return null;
-            AudioClip[] pool = set.Shots;
-            // Integer Range excludes the top, so the index stays inside the pool. An empty or null
-            // pool gives null.
-            return pool != null && pool.Length > 0 ? pool[UnityEngine.Random.Range(0, pool.Length)] : null;
+            AudioClip[] pool = inBurst && set.AutoShots is { Length: > 0 } ? set.AutoShots : set.Shots;
+            // The variant picks the take, wrapped into the pool. An empty or null pool gives null.
+            return pool != null && pool.Length > 0 ? pool[Mathf.Abs(variant) % pool.Length] : null;
         }
     }
 }

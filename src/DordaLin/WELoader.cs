@@ -22,18 +22,19 @@ namespace DordaLin
         {
             // While a load runs, a new request only replaces the queued scene, so the last caller
             // wins.
-            if (current != null) { next = scene; return; }
+            if (current != null) { next = scene; current.full |= full; return; }
             // Batch mode has no screen to cover, so the load happens at once.
             if (Application.isBatchMode) { SceneManager.LoadScene(scene); return; }
             var go = new GameObject("Loading screen");
             // The cover must outlive the scene it hides.
             DontDestroyOnLoad(go);
             current = go.AddComponent<WELoader>();
-            current.scene = scene;
+            current.scene = scene; current.full = full;
             current.Build();
         }
 
         string scene;
+        bool full;   // a battle: its shaders are warmed behind the cover
         CanvasGroup group;
 
         void Build()
@@ -96,7 +97,7 @@ namespace DordaLin
             // hitch. Warming the materials the new scene already holds, while the cover
             // is up, avoids that.
             string prepared = scene + "/" + WEScenes.CurrentMap;
-            if (!warmed.Contains(prepared) && !Application.isBatchMode)
+            if (full && !warmed.Contains(prepared) && !Application.isBatchMode)
             {
                 warmed.Add(prepared);
                 WEHitch.Mark("shaders : préparation");
@@ -140,7 +141,7 @@ namespace DordaLin
                 // current is cleared by hand because OnDestroy only runs at the end of the frame.
                 // Without that, Load would just queue the scene again.
                 string go = next; next = null; current = null;
-                if (SceneManager.GetActiveScene().name != go) Load(go, false);
+                if (SceneManager.GetActiveScene().name != go) Load(go, full);
             }
         }
 

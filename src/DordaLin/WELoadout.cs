@@ -232,9 +232,9 @@ namespace DordaLin
             // Proximity is checked again because EQUIP can be pressed from the button callback.
             if (!NearCrate(b)) { Close(); return; }
             int jacket = (top & 15) | ((pants & 15) << 4);
-            // Gear bits are 1 for the launcher, 2 for the jammer and 4 for the pack. Launcher plus
-            // pack gives 5.
-            int gear = (rpg ? 1 : 0) | (jammer ? 2 : 0) | (WEBravo.EquippedGear("g:pack") ? 4 : 0);
+            // Gear bits are 1 for the launcher, 2 for the jammer and 4 for the pack, and the night
+            // vision (8) and parachute (16) stay as equipped. Launcher plus pack gives 5.
+            int gear = (rpg ? 1 : 0) | (jammer ? 2 : 0) | (WEBravo.EquippedGear("g:pack") ? 4 : 0) | (WEBravo.GearBits() & (8 | 16));
             // Stored before sending, so a client reopening the menu sees this choice.
             lastRpg = rpg; lastJammer = jammer;
             if (WENet.Active)

@@ -86,6 +86,7 @@ namespace DordaLin
 
         public void Ricochet(Vector3 at, Vector3 away, Vector3 normal)
         {
+            if (WEAudio.Instance) WEAudio.Instance.Ricochet(at);
         }
 
         public void PortPuff(Vector3 port, Vector3 right, float heat) { }

@@ -71,8 +71,8 @@ namespace DordaLin
 
         protected Spec spec;
         protected WESeatPlace[] places;
-        public WESeatPlace[] Places => Array.Empty<WESeatPlace>();
-        public WEGunMount Gun => null;
+        public WESeatPlace[] Places => places ?? Array.Empty<WESeatPlace>();
+        public WEGunMount Gun => gun;
         protected WEGunMount gun;
         public WESoldierBody[] Riders { get; set; } = Array.Empty<WESoldierBody>();
         public WEBrain[] Claims { get; set; } = Array.Empty<WEBrain>();
@@ -139,8 +139,23 @@ namespace DordaLin
         public Vector3 World(Vector3 local) => default(Vector3);
         public Vector3 Local(Vector3 world) => default(Vector3);
 
-        public static T Create<T>(Vector3 at, Quaternion rotation, int team) where T : WEVehicle =>
-            default(T);
+        public static T Create<T>(Vector3 at, Quaternion rotation, int team) where T : WEVehicle
+        {
+            // Built while inactive, so OnEnable registers the vehicle in All only once it is whole.
+            GameObject go = new GameObject(typeof(T).Name);
+            go.SetActive(false);
+            go.transform.SetPositionAndRotation(at, rotation);
+            T v = go.AddComponent<T>();
+            v.Team = team;
+            v.Describe();
+            v.Model(out Transform[] wheelModels, out Transform steering);
+            v.Colliders();
+            v.Body = go.AddComponent<Rigidbody>();
+            if (v.spec.Mass > 0f) v.Body.mass = v.spec.Mass;
+            v.Body.centerOfMass = v.spec.CentreOfMass;
+            go.SetActive(true);
+            return v;
+        }
 
         /// <summary>
         /// Static, so one list covers every vehicle subclass and outlives scene loads.
@@ -155,10 +170,12 @@ namespace DordaLin
 
         protected virtual void OnEnable()
         {
+            if (!All.Contains(this)) All.Add(this);
         }
 
         protected virtual void OnDisable()
         {
+            All.Remove(this);
         }
 
         public Vector3 Seat(int seat) => default(Vector3);

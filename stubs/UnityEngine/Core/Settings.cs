@@ -5,6 +5,25 @@ namespace UnityEngine
     public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
     public enum CursorLockMode { None, Locked, Confined }
     public enum CursorMode { Auto, ForceSoftware }
+    public enum ShadowQuality { Disable, HardOnly, All }
+    public enum SkinWeights { None = 0, OneBone = 1, TwoBones = 2, FourBones = 4, Unlimited = 255 }
+    public enum AnisotropicFiltering { Disable, Enable, ForceEnable }
+    public struct Resolution { public int width, height, refreshRate; }
+    public struct FrameTiming { public double cpuFrameTime, gpuFrameTime; }
+
+    // Frame timing statistics are not collected by this player: no timings are ever ready.
+    public static class FrameTimingManager
+    {
+        public static void CaptureFrameTimings() { }
+        public static uint GetLatestTimings(uint numFrames, FrameTiming[] timings) => 0;
+    }
+
+    public static class ScalableBufferManager
+    {
+        public static float widthScaleFactor { get; private set; } = 1f;
+        public static float heightScaleFactor { get; private set; } = 1f;
+        public static void ResizeBuffers(float widthScale, float heightScale) { widthScaleFactor = Mathf.Clamp01(widthScale); heightScaleFactor = Mathf.Clamp01(heightScale); }
+    }
     public static class SleepTimeout { public const int NeverSleep = -1; public const int SystemSetting = -2; }
 
     public static class Screen
@@ -15,6 +34,8 @@ namespace UnityEngine
         public static int sleepTimeout { get; set; } = SleepTimeout.SystemSetting;
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
         public static void SetResolution(int width, int height, FullScreenMode fullscreenMode) { W = width; H = height; fullScreenMode = fullscreenMode; }
+        public static Rect safeArea => new Rect(0f, 0f, W, H);
+        public static Resolution currentResolution => new Resolution { width = W, height = H, refreshRate = 60 };
     }
 
     public class Display
@@ -42,6 +63,9 @@ namespace UnityEngine
     {
         public static bool supportsAsyncGPUReadback => true;
         public static bool supportsGyroscope => false;
+        public static int processorCount => System.Environment.ProcessorCount;
+        public static int systemMemorySize => (int)(System.GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024 * 1024));
+        public static string operatingSystem => Application.isMobilePlatform ? "Android OS 13 / API-33" : System.Runtime.InteropServices.RuntimeInformation.OSDescription;
     }
 
     public static class QualitySettings
@@ -52,5 +76,12 @@ namespace UnityEngine
         public static void SetQualityLevel(int index, bool applyExpensiveChanges = true) => level = Mathf.Clamp(index, 0, names.Length - 1);
         public static int vSyncCount { get; set; } = 1;
         public static float shadowDistance { get; set; } = 150f;
+        public static ShadowQuality shadows { get; set; } = ShadowQuality.All;
+        public static float lodBias { get; set; } = 1f;
+        public static SkinWeights skinWeights { get; set; } = SkinWeights.FourBones;
+        public static int masterTextureLimit { get; set; }
+        public static int antiAliasing { get; set; }
+        public static AnisotropicFiltering anisotropicFiltering { get; set; } = AnisotropicFiltering.Enable;
+        public static int pixelLightCount { get; set; } = 4;
     }
 }

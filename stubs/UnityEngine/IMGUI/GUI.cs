@@ -81,6 +81,7 @@ namespace UnityEngine
         }
 
         // ---------- buttons ----------
+        public static bool Button(Rect position, string text, GUIStyle style) => Button(position, new GUIContent(text), style);
         public static bool Button(Rect position, GUIContent content, GUIStyle style)
         {
             int id = GUIState.NextId();

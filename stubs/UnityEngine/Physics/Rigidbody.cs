@@ -136,6 +136,7 @@ namespace UnityEngine
         internal Vector3 GetPointVelocity(Vector3 worldPoint) => v + Vector3.Cross(w, worldPoint - worldCenterOfMass);
 
         public void WakeUp() { sleeping = false; stillFor = 0f; }
+        public void Sleep() { sleeping = true; v = w = Vector3.zero; }
         public bool IsSleeping() => sleeping;
 
         static bool IsFinite(Vector3 x) => !(float.IsNaN(x.x) || float.IsNaN(x.y) || float.IsNaN(x.z) || float.IsInfinity(x.x) || float.IsInfinity(x.y) || float.IsInfinity(x.z));

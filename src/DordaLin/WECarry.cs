@@ -1,0 +1,14 @@
+namespace DordaLin
+{
+    /// <summary>How the rifle is held. The default is the relaxed low ready.</summary>
+    public enum WECarry
+    {
+        LowReady,
+        HighReady,
+        Aim,
+        Hip,
+        Sprint,
+        Loose,
+        FirstPerson
+    }
+}

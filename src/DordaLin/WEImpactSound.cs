@@ -1,0 +1,7 @@
+namespace DordaLin
+{
+    /// <summary>The kind of impact WEAudio.Impact is asked to sound.</summary>
+    public enum WEImpactSound
+    {
+    }
+}

@@ -1,0 +1,7 @@
+/// <summary>Where the network session stands.</summary>
+public enum WEState
+{
+    Offline,
+    Lobby,
+    InGame
+}
