@@ -343,6 +343,7 @@ namespace DordaLin
             // ApplyRole, which reads it.
             b.Team = team;
             Configure(b);
+            WESkin.Create(b);
             Host.Register(go.GetComponent<WESoldierBody>());
             b.Equip(BotRifle(team), "g17", 2);
             b.Duty = role;
@@ -975,6 +976,7 @@ namespace DordaLin
                 dead.Add(b);
                 WEBrain who = b.Body.LastAttacker && Time.time - b.Body.LastAttackTime < 180f ? b.Body.LastAttacker.Brain : null;
                 if (who && who.Team != b.Team) { who.Kills++; TeamKills[who.Team]++; }
+                WENet.KilledBy(b, who);
                 // Without a credited attacker, Killer is empty and KillerTeam is -1.
                 AddKill(new Kill { Killer = who ? who.name : "", KillerTeam = who ? who.Team : -1,
                     Victim = b.name, VictimTeam = b.Team, Cause = "", Time = Time.unscaledTime });

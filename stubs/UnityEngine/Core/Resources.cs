@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine.Resources (Unity engine): reads Assets/Resources/<path>.* in the
-// repository. A text file gives a TextAsset, a PNG a blank texture of its size; anything absent
+// repository. A text file gives a TextAsset, a PNG a blank texture of its size, a .wav a clip,
+// a .asset a ScriptableObject of the asked type; anything absent
 // gives null, as Unity does when an asset is missing.
 using System;
 using System.Collections.Generic;
@@ -53,8 +54,79 @@ namespace UnityEngine
                 var (w, h) = PngSize(File.ReadAllBytes(file));
                 o = new Texture2D(w, h);
             }
+            else if (ext == ".wav" && type.IsAssignableFrom(typeof(AudioClip))) o = Wav(file);
+            else if (ext == ".asset" && typeof(ScriptableObject).IsAssignableFrom(type) && !type.IsAbstract) o = Asset(file, type);
             if (o != null) { o.name = Path.GetFileNameWithoutExtension(file); cache[file + "|" + type.FullName] = o; }
             return o;
+        }
+
+        // A PCM .wav (8 or 16 bit) as a clip holding its samples.
+        static AudioClip Wav(string file)
+        {
+            var b = File.ReadAllBytes(file);
+            int channels = 1, rate = 44100, bits = 16, i = 12;
+            while (i + 8 <= b.Length)
+            {
+                string id = Encoding.ASCII.GetString(b, i, 4);
+                int size = BitConverter.ToInt32(b, i + 4);
+                if (id == "fmt ") { channels = BitConverter.ToInt16(b, i + 10); rate = BitConverter.ToInt32(b, i + 12); bits = BitConverter.ToInt16(b, i + 22); }
+                else if (id == "data")
+                {
+                    int bytes = bits / 8, count = Math.Min(size, b.Length - i - 8) / bytes;
+                    var data = new float[count];
+                    for (int k = 0; k < count; k++)
+                    {
+                        int at = i + 8 + k * bytes;
+                        data[k] = bytes == 1 ? (b[at] - 128) / 128f : BitConverter.ToInt16(b, at) / 32768f;
+                    }
+                    var clip = AudioClip.Create(Path.GetFileNameWithoutExtension(file), Math.Max(1, count / channels), channels, rate, false);
+                    clip.SetData(data, 0);
+                    return clip;
+                }
+                i += 8 + size + (size & 1);
+            }
+            return null;
+        }
+
+        // A ScriptableObject asset in Unity's text form: the top-level fields of its one object
+        // (numbers, strings, and {x: , y: , z: } vectors and colours); references stay empty.
+        static Object Asset(string file, Type type)
+        {
+            var so = ScriptableObject.CreateInstance(type);
+            foreach (var raw in File.ReadAllLines(file))
+            {
+                if (!raw.StartsWith("  ") || raw.StartsWith("   ")) continue;
+                int colon = raw.IndexOf(':');
+                if (colon < 0) continue;
+                string key = raw.Substring(2, colon - 2).Trim(), value = raw.Substring(colon + 1).Trim();
+                var f = type.GetField(key, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+                if (f == null || value.Length == 0) continue;
+                var v = Value(f.FieldType, value);
+                if (v != null) f.SetValue(so, v);
+            }
+            return so;
+        }
+        static object Value(Type t, string v)
+        {
+            var inv = System.Globalization.CultureInfo.InvariantCulture;
+            float F(string k)
+            {
+                foreach (var part in v.Trim('{', '}').Split(','))
+                {
+                    var kv = part.Split(':');
+                    if (kv.Length == 2 && kv[0].Trim() == k) return float.Parse(kv[1].Trim(), inv);
+                }
+                return 0f;
+            }
+            if (t == typeof(float)) return float.Parse(v, inv);
+            if (t == typeof(int)) return int.Parse(v, inv);
+            if (t == typeof(bool)) return v != "0" && v != "false";
+            if (t == typeof(string)) return v.Trim('"', '\'');
+            if (t == typeof(Vector3)) return new Vector3(F("x"), F("y"), F("z"));
+            if (t == typeof(Vector2)) return new Vector2(F("x"), F("y"));
+            if (t == typeof(Color)) return new Color(F("r"), F("g"), F("b"), F("a"));
+            if (t.IsEnum) return Enum.ToObject(t, int.Parse(v, inv));
+            return null;
         }
 
         static (int, int) PngSize(byte[] b)

@@ -336,6 +336,9 @@ namespace UnityEngine
         static Rect lastRect = Dummy;
 
         static bool LayoutPass => Event.current != null && Event.current.type == EventType.Layout;
+        // Once an event is used, what follows is laid out afresh and gets dummy rects, as in
+        // Unity: a click that changes what is drawn does not break the rest of the pass.
+        static bool Building => Event.current != null && (Event.current.type == EventType.Layout || Event.current.type == EventType.Used);
         static LayoutGroup Current
         {
             get
@@ -371,7 +374,7 @@ namespace UnityEngine
         }
         internal static void EndCall() { stack.Clear(); ready = false; root = null; areas.Clear(); }
 
-        internal static Rect LastRect => LayoutPass ? Dummy : lastRect;
+        internal static Rect LastRect => Building ? Dummy : lastRect;
 
         static LayoutEntry Next(string what)
         {
@@ -384,14 +387,14 @@ namespace UnityEngine
         // A control's rect: recorded in Layout (a dummy is returned then), handed out afterwards.
         internal static Rect Rect(LayoutEntry entry)
         {
-            if (LayoutPass) { Current.items.Add(entry); return Dummy; }
+            if (Building) { Current.items.Add(entry); return Dummy; }
             var e = Next("control");
             lastRect = e.rect;
             return e.rect;
         }
         internal static Rect ControlRect(GUIContent content, GUIStyle style, GUILayoutOption[] options)
         {
-            if (!LayoutPass) return Rect(null);
+            if (!Building) return Rect(null);
             style ??= GUIStyle.none;
             var size = style.CalcSize(content);
             if (style.wordWrap && style.fixedWidth <= 0f)
@@ -405,7 +408,7 @@ namespace UnityEngine
         // Space (pixels >= 0) and FlexibleSpace (pixels < 0), along the enclosing group.
         internal static void Space(float pixels)
         {
-            if (!LayoutPass) { Next("space"); return; }
+            if (!Building) { Next("space"); return; }
             bool v = Current.vertical;
             var e = new LayoutEntry(GUIStyle.none, 0f, 0f, 0f, 0f, null) { noMargin = true, stretchW = 0f, stretchH = 0f };
             if (pixels >= 0f) { if (v) e.minH = e.maxH = pixels; else e.minW = e.maxW = pixels; }
@@ -415,7 +418,7 @@ namespace UnityEngine
 
         internal static void BeginGroup(bool vertical, GUIStyle style, GUILayoutOption[] options)
         {
-            if (LayoutPass)
+            if (Building)
             {
                 var g = new LayoutGroup(vertical, style, options);
                 Current.items.Add(g);
@@ -432,13 +435,13 @@ namespace UnityEngine
             if (stack.Count <= 1 || !(stack[stack.Count - 1] is LayoutGroup g) || areas.Contains(g))
                 throw new ArgumentException("EndLayoutGroup: BeginLayoutGroup must be called first.");
             stack.RemoveAt(stack.Count - 1);
-            if (!LayoutPass) lastRect = g.rect;
+            if (!Building) lastRect = g.rect;
         }
 
         internal static void BeginArea(Rect screenRect, GUIStyle style)
         {
             LayoutGroup a;
-            if (LayoutPass)
+            if (Building)
             {
                 a = new LayoutGroup(true, style, null) { areaRect = screenRect };
                 areas.Add(a);
@@ -463,7 +466,7 @@ namespace UnityEngine
 
         internal static Vector2 BeginScrollView(Vector2 pos, bool alwaysH, bool alwaysV, GUIStyle hStyle, GUIStyle vStyle, GUILayoutOption[] options)
         {
-            if (LayoutPass)
+            if (Building)
             {
                 var s = new LayoutScroll(alwaysH, alwaysV, hStyle, vStyle, options);
                 Current.items.Add(s);
@@ -482,7 +485,7 @@ namespace UnityEngine
             if (stack.Count <= 1 || !(stack[stack.Count - 1] is LayoutScroll sv))
                 throw new ArgumentException("GUILayout: EndScrollView called without a matching BeginScrollView.");
             stack.RemoveAt(stack.Count - 1);
-            if (!LayoutPass) lastRect = sv.rect;
+            if (!Building) lastRect = sv.rect;
             GUI.EndScrollView();
         }
     }

@@ -195,10 +195,12 @@ namespace UnityEngine
             float inv = 1f / det;
             var tv = o - v0;
             u = Vector3.Dot(tv, pv) * inv;
-            if (u < 0f || u > 1f) return false;
+            // A small margin so that a ray through a shared edge or corner meets one of the triangles.
+            const float edge = 1e-5f;
+            if (u < -edge || u > 1f + edge) return false;
             var qv = Vector3.Cross(tv, e1);
             v = Vector3.Dot(d, qv) * inv;
-            if (v < 0f || u + v > 1f) return false;
+            if (v < -edge || u + v > 1f + edge) return false;
             t = Vector3.Dot(e2, qv) * inv;
             return t >= 0f;
         }
