@@ -15,6 +15,8 @@ namespace UnityEngine
         bool activeSelfFlag = true;
         internal int sceneHandle;
         internal bool destroying;
+        // A prefab asset: in no scene, never active in the hierarchy, copied by Instantiate.
+        internal bool asset;
         int layerValue;
         string tagValue = "Untagged";
 
@@ -53,7 +55,7 @@ namespace UnityEngine
             get
             {
                 if (destroyed) return false;
-                for (var t = tr; t != null; t = t.parentT) if (!t.go.activeSelfFlag) return false;
+                for (var t = tr; t != null; t = t.parentT) if (!t.go.activeSelfFlag || t.go.asset) return false;
                 return true;
             }
         }

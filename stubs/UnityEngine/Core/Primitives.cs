@@ -5,6 +5,7 @@ namespace UnityEngine
     internal static class Primitives
     {
         static Material defaultMaterial;
+        static Material DefaultMaterial => defaultMaterial ??= new Material(Shader.Find("Standard")) { name = "Default-Material" };
 
         internal static Mesh MeshOf(PrimitiveType t) => PrimitiveMeshes.Get(t);
 
@@ -12,8 +13,7 @@ namespace UnityEngine
         {
             var g = new GameObject(t.ToString());
             g.AddComponent<MeshFilter>().sharedMesh = MeshOf(t);
-            if (defaultMaterial == null) defaultMaterial = new Material(Shader.Find("Standard")) { name = "Default-Material" };
-            g.AddComponent<MeshRenderer>().sharedMaterial = defaultMaterial;
+            g.AddComponent<MeshRenderer>().sharedMaterial = DefaultMaterial;
             switch (t)
             {
                 case PrimitiveType.Sphere: g.AddComponent<SphereCollider>(); break;

@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine.Resources (Unity engine): reads Assets/Resources/<path>.* in the
 // repository. A text file gives a TextAsset, a PNG a blank texture of its size, a .wav a clip,
-// a .asset a ScriptableObject of the asked type; anything absent
+// a .asset a ScriptableObject of the asked type, a .prefab a GameObject asset; anything absent
 // gives null, as Unity does when an asset is missing.
 using System;
 using System.Collections.Generic;
@@ -55,6 +55,7 @@ namespace UnityEngine
                 o = new Texture2D(w, h);
             }
             else if (ext == ".wav" && type.IsAssignableFrom(typeof(AudioClip))) o = Wav(file);
+            else if (ext == ".prefab" && type.IsAssignableFrom(typeof(GameObject))) o = Prefabs.Load(file);
             else if (ext == ".asset" && typeof(ScriptableObject).IsAssignableFrom(type) && !type.IsAbstract) o = Asset(file, type);
             if (o != null) { o.name = Path.GetFileNameWithoutExtension(file); cache[file + "|" + type.FullName] = o; }
             return o;
