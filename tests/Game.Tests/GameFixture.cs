@@ -1,17 +1,22 @@
 using System;
 using System.IO;
 using System.Reflection;
+using DordaLin;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Game.Tests
 {
-    // The game keeps its state in statics, as a Unity game does: tests run one at a time, each
-    // with its own data folder (PlayerPrefs) and a set static field put back where needed.
+    // The game keeps its state in statics, as a Unity game does, and the engine stand-in is one
+    // per process: tests run one at a time in one started game, each bringing it to the state it
+    // needs (the menu, or a battle on a map) through the game's own entry points.
     public static class Game
     {
+        static bool booted;
+
         public static void FreshData()
         {
             Application.DataFolder = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
@@ -24,6 +29,53 @@ namespace Game.Tests
         {
             PlayerPrefs.Reload();
             type.GetField(field, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).SetValue(null, value);
+        }
+
+        // Starts the game as the player does (batch mode: the menu loads at once) and runs it to the menu.
+        public static void Boot()
+        {
+            if (booted) return;
+            booted = true;
+            FreshData();
+            for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
+                if (File.Exists(Path.Combine(d.FullName, "Program.sln"))) { Application.ProjectFolder = d.FullName; break; }
+            Application.BatchMode = true;
+            // GAME_LOG=file keeps the game's log of a test run in that file.
+            string log = Environment.GetEnvironmentVariable("GAME_LOG");
+            Debug.Quiet = true;
+            if (log != null) Debug.Listener = (type, text) => File.AppendAllText(log, type + " " + text + "\n");
+            Engine.Boot(typeof(WEScene).Assembly, "Boot");
+            Frames(10);
+        }
+
+        public static void Frames(int n) { for (int i = 0; i < n; i++) Engine.Frame(); }
+        public static void Seconds(float s) => Frames(Mathf.RoundToInt(s * 60f));
+
+        public static string Scene => SceneManager.GetActiveScene().name;
+
+        // Back to the main menu, leaving any battle.
+        public static void Menu()
+        {
+            Boot();
+            if (WENet.Active) WENet.Leave("");
+            if (Scene != "MainMenu") { SceneManager.LoadScene("MainMenu"); Frames(5); }
+        }
+
+        public static int Team(int team) => System.Linq.Enumerable.Count(WEBrain.All, b => b && b.Alive && b.Team == team);
+
+        // An offline battle on a map, as START THE BATTLE on the Offline page starts it; a running
+        // one on the same map is kept.
+        public static WEBattle Battle(string map = "Marnivka", int bots = 3, bool capture = true)
+        {
+            Boot();
+            if (WEBattle.Instance && WEMatch.Map == map && WENet.Active) return WEBattle.Instance;
+            Menu();
+            Assert.True(WENet.HostOffline("Tester", map, capture, 0, bots, bots), "HostOffline");
+            for (int i = 0; i < 600 && !(WEBattle.Instance && WETrenchField.Active); i++) Engine.Frame();
+            Assert.True(WEBattle.Instance, "no battle after 10 s");
+            // The first wave of bots comes a few seconds into the round.
+            for (int i = 0; i < 1200 && !(Team(0) > 0 && Team(1) > 0); i++) Engine.Frame();
+            return WEBattle.Instance;
         }
     }
 }
