@@ -23,15 +23,12 @@ namespace UnityEngine
         public static string version => "0.0.3";
         public static int targetFrameRate { get; set; } = -1;
         public static ThreadPriority backgroundLoadingPriority { get; set; } = ThreadPriority.BelowNormal;
-        public static bool runInBackground { get; set; }
         static string Sub(string name) { var p = Path.Combine(DataFolder, name); Directory.CreateDirectory(p); return p; }
         public static string persistentDataPath => Sub("persistent");
         public static string temporaryCachePath => Sub("cache");
         public static string dataPath => Path.Combine(ProjectFolder, "Assets");
-        public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
 
         public static void Quit() => Engine.Quit();
-        public static void Quit(int exitCode) => Engine.Quit();
         public static void OpenURL(string url) => Console.Out.WriteLine("[open url] " + url);
     }
 }

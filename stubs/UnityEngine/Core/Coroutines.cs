@@ -39,18 +39,6 @@ namespace UnityEngine
         public WaitForSecondsRealtime(float time) { waitTime = time; until = Time.realtimeSinceStartup + time; }
         public override bool keepWaiting => Time.realtimeSinceStartup < until;
     }
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => !predicate();
-    }
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => predicate();
-    }
 
     internal static class Coroutines
     {
@@ -65,11 +53,6 @@ namespace UnityEngine
             return c;
         }
 
-        internal static void Stop(Coroutine c) { Finish(c); }
-        internal static void Stop(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (var c in running.ToArray()) if (c.Owner == (object)owner && c.Routine == routine) Finish(c);
-        }
         internal static void StopAll(MonoBehaviour owner)
         {
             foreach (var c in running.ToArray()) if (c.Owner == (object)owner) Finish(c);

@@ -21,18 +21,9 @@ namespace UnityEngine
         }
 
         public static void Log(object message) => Write(LogType.Log, message?.ToString() ?? "Null");
-        public static void Log(object message, Object context) => Log(message);
         public static void LogWarning(object message) => Write(LogType.Warning, message?.ToString() ?? "Null");
-        public static void LogWarning(object message, Object context) => LogWarning(message);
         public static void LogError(object message) { Errors++; Write(LogType.Error, message?.ToString() ?? "Null"); }
-        public static void LogError(object message, Object context) => LogError(message);
         public static void LogException(Exception exception) { Exceptions++; Write(LogType.Exception, exception?.ToString()); }
         public static void LogException(Exception exception, Object context) => LogException(exception);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
-        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
-        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f) { }
-        public static bool isDebugBuild => false;
     }
 }

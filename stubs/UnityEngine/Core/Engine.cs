@@ -89,11 +89,6 @@ namespace UnityEngine
         {
             foreach (var b in live.ToArray()) if (b is MonoBehaviour && !b.destroyed) SendMessage(b, name, args);
         }
-        internal static void SendToGameObject(GameObject g, string name, params object[] args)
-        {
-            foreach (var c in g.components.ToArray())
-                if (c is MonoBehaviour b && b.isActiveAndEnabled) SendMessage(b, name, args);
-        }
 
         // ---------- lifecycle ----------
         internal static Component NewComponent(Type type, GameObject g)
@@ -219,7 +214,6 @@ namespace UnityEngine
                 if (b is MonoBehaviour mb && b.started && !b.destroyed && b.onEnableCalled && MessagesOf(b.GetType()).OnGUI != null) yield return mb;
         }
         internal static void CallOnGUI(MonoBehaviour mb) => Call(mb, MessagesOf(mb.GetType()).OnGUI);
-        internal static IEnumerable<Behaviour> Live => live.ToArray();
 
         // ---------- timers: Invoke and delayed Destroy ----------
         sealed class Timer { public MonoBehaviour Owner; public string Method; public Action Act; public float At, Repeat; public bool Dead; }
@@ -231,8 +225,6 @@ namespace UnityEngine
         {
             foreach (var t in timers) if (t.Owner == (object)mb && (method == null || t.Method == method)) t.Dead = true;
         }
-        internal static bool IsInvoking(MonoBehaviour mb, string method)
-            => timers.Any(t => !t.Dead && t.Owner == (object)mb && (method == null || t.Method == method));
         static void RunTimers()
         {
             foreach (var t in timers.ToArray())

@@ -43,12 +43,10 @@ namespace UnityEngine
         }
 
         public Transform transform => tr;
-        public GameObject gameObject => this;
         public int layer { get => layerValue; set => layerValue = value; }
         public string tag { get => tagValue; set => tagValue = value; }
         public bool CompareTag(string t) => tagValue == t;
         public bool isStatic { get; set; }
-        public Scene scene => new Scene(sceneHandle);
         public bool activeSelf => activeSelfFlag;
         public bool activeInHierarchy
         {
@@ -97,8 +95,7 @@ namespace UnityEngine
                 return nt;
             }
             foreach (RequireComponent rc in type.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (var need in new[] { rc.m_Type0, rc.m_Type1, rc.m_Type2 })
-                    if (need != null && GetComponent(need) == null) AddComponent(need);
+                if (rc.m_Type0 != null && GetComponent(rc.m_Type0) == null) AddComponent(rc.m_Type0);
             var c = Engine.NewComponent(type, this);
             components.Add(c);
             Engine.ComponentAdded(c);
@@ -111,17 +108,11 @@ namespace UnityEngine
             foreach (var c in components) if (!c.destroyed && type.IsInstanceOfType(c)) return c;
             return null;
         }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null && !(component is Object o && o == null); }
         public T[] GetComponents<T>() => components.Where(c => !c.destroyed && c is T).Cast<T>().ToArray();
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => ChildComponents<T>(includeInactive).FirstOrDefault();
-        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
-        public Component GetComponentInChildren(Type type, bool includeInactive) => ChildComponents<Component>(includeInactive).FirstOrDefault(type.IsInstanceOfType);
         public T[] GetComponentsInChildren<T>() => ChildComponents<T>(false).ToArray();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => ChildComponents<T>(includeInactive).ToArray();
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(ChildComponents<T>(includeInactive)); }
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive)
         {
@@ -132,13 +123,6 @@ namespace UnityEngine
                 if (c != null) return c;
             }
             return default;
-        }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var list = new List<T>();
-            for (var t = tr; t != null; t = t.parentT)
-                if (includeInactive || t.go.activeInHierarchy) list.AddRange(t.go.GetComponents<T>());
-            return list.ToArray();
         }
 
         internal IEnumerable<T> ChildComponents<T>(bool includeInactive)

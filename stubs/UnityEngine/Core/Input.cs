@@ -23,28 +23,21 @@ namespace UnityEngine
         JoystickButton0 = 330, JoystickButton1, JoystickButton2, JoystickButton3
     }
     public enum TouchPhase { Began, Moved, Stationary, Ended, Canceled }
-    public enum TouchType { Direct, Indirect, Stylus }
     public enum IMECompositionMode { Auto, On, Off }
 
     public struct Touch
     {
         public int fingerId { get; set; }
         public Vector2 position { get; set; }
-        public Vector2 rawPosition { get; set; }
         public Vector2 deltaPosition { get; set; }
-        public float deltaTime { get; set; }
         public int tapCount { get; set; }
         public TouchPhase phase { get; set; }
-        public TouchType type { get; set; }
     }
 
     public class Gyroscope
     {
         public bool enabled { get; set; }
         public Vector3 rotationRateUnbiased => Vector3.zero;
-        public Vector3 rotationRate => Vector3.zero;
-        public Vector3 gravity => new Vector3(0f, -1f, 0f);
-        public Quaternion attitude => Quaternion.identity;
     }
 
     // What the player's script has pressed, moved and typed; read by Input, Event and the Input System.
@@ -61,8 +54,6 @@ namespace UnityEngine
         internal struct RawEvent { public EventKind Kind; public KeyCode Key; public char Character; public Vector2 Mouse; public int Button; public Vector2 Delta; }
         internal enum EventKind { KeyDown, KeyUp, MouseDown, MouseUp, MouseMove, MouseDrag, Scroll }
         internal static readonly List<RawEvent> Events = new List<RawEvent>();
-        // Queued by the player before a frame, applied at its start.
-        internal static readonly List<Action> Queued = new List<Action>();
 
         internal static void KeyDown(KeyCode k)
         {

@@ -64,9 +64,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)CloneObject(original, parent, worldPositionStays, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)CloneObject(original, null, true, position, rotation);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)CloneObject(original, parent, true, position, rotation);
-        public static Object Instantiate(Object original) => CloneObject(original, null, false, null, null);
-        public static Object Instantiate(Object original, Transform parent) => CloneObject(original, parent, false, null, null);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => CloneObject(original, null, true, position, rotation);
 
         static Object CloneObject(Object original, Transform parent, bool worldStays, Vector3? pos, Quaternion? rot)
         {
@@ -109,11 +106,8 @@ namespace UnityEngine
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
             => Sorted(Live<T>(findObjectsInactive == FindObjectsInactive.Include), sortMode);
         public static T FindFirstObjectByType<T>() where T : Object => Live<T>(false).FirstOrDefault();
-        public static T FindAnyObjectByType<T>() where T : Object => Live<T>(false).FirstOrDefault();
-        public static T FindObjectOfType<T>() where T : Object => Live<T>(false).FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object => Live<T>(false).ToArray();
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => Live<T>(includeInactive).ToArray();
         public static Object FindObjectOfType(Type type) => Live<Object>(false).FirstOrDefault(type.IsInstanceOfType);
-        public static Object[] FindObjectsOfType(Type type) => Live<Object>(false).Where(type.IsInstanceOfType).ToArray();
     }
 }

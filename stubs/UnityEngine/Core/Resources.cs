@@ -18,15 +18,10 @@ namespace UnityEngine
         internal TextAsset(byte[] bytes) { data = bytes; }
         public string text => Encoding.UTF8.GetString(data);
         public byte[] bytes => data;
-        public long dataSize => data.Length;
         public override string ToString() => text;
     }
 
-    public class ResourceRequest : AsyncOperation
-    {
-        internal Object loaded;
-        public Object asset => loaded;
-    }
+    public class ResourceRequest : AsyncOperation { }
 
     public static class Resources
     {
@@ -138,7 +133,6 @@ namespace UnityEngine
         }
 
         public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
-        public static Object Load(string path) => Load(path, typeof(Object));
         public static Object Load(string path, Type systemTypeInstance)
         {
             foreach (var f in FilesFor(path))
@@ -157,7 +151,8 @@ namespace UnityEngine
         }
         public static ResourceRequest LoadAsync<T>(string path) where T : Object
         {
-            var r = new ResourceRequest { loaded = Load<T>(path) };
+            Load<T>(path);
+            var r = new ResourceRequest();
             r.Complete();
             return r;
         }
@@ -171,6 +166,5 @@ namespace UnityEngine
             return null;
         }
         public static void UnloadAsset(Object assetToUnload) { }
-        public static AsyncOperation UnloadUnusedAssets() { var op = new AsyncOperation(); op.Complete(); return op; }
     }
 }

@@ -9,13 +9,10 @@ namespace UnityEngine
     public class AsyncOperation : YieldInstruction
     {
         internal bool done;
-        internal float prog;
         public bool isDone => done;
-        public float progress => prog;
         public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
         public event Action<AsyncOperation> completed;
-        internal void Complete() { done = true; prog = 1f; completed?.Invoke(this); }
+        internal void Complete() { done = true; completed?.Invoke(this); }
     }
 }
 
@@ -30,17 +27,9 @@ namespace UnityEngine.SceneManagement
         internal Scene(int handle) { h = handle; }
         public int handle => h;
         public string name => Scenes.Find(h)?.Name ?? (h == DontDestroy ? "DontDestroyOnLoad" : null);
-        public int buildIndex => Scenes.Find(h)?.BuildIndex ?? -1;
-        public bool isLoaded => Scenes.Find(h) != null || h == DontDestroy;
-        public string path => Scenes.Find(h) is Scenes.Data d ? "Assets/Scenes/" + d.Name + ".unity" : "";
-        public int rootCount => Engine.Roots(h).Count();
-        public bool IsValid() => Scenes.Find(h) != null || h == DontDestroy;
-        public GameObject[] GetRootGameObjects() => Engine.Roots(h).ToArray();
         public bool Equals(Scene o) => h == o.h;
         public override bool Equals(object o) => o is Scene s && s.h == h;
         public override int GetHashCode() => h;
-        public static bool operator ==(Scene a, Scene b) => a.h == b.h;
-        public static bool operator !=(Scene a, Scene b) => a.h != b.h;
     }
 
     public static class SceneManager
@@ -49,14 +38,10 @@ namespace UnityEngine.SceneManagement
         public static event Action<Scene> sceneUnloaded;
         public static event Action<Scene, Scene> activeSceneChanged;
         public static int sceneCount => Scenes.Loaded.Count;
-        public static int sceneCountInBuildSettings => Scenes.Build.Length;
         public static Scene GetActiveScene() => new Scene(Scenes.Active);
-        public static Scene GetSceneAt(int index) => new Scene(Scenes.Loaded[index].Handle);
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
-        public static void LoadScene(int sceneBuildIndex) => LoadScene(Scenes.Build[sceneBuildIndex], LoadSceneMode.Single);
         public static void LoadScene(string sceneName, LoadSceneMode mode) => Scenes.Request(sceneName, mode, null);
         public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex) => LoadSceneAsync(Scenes.Build[sceneBuildIndex], LoadSceneMode.Single);
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
         {
             var op = new AsyncOperation();
@@ -81,7 +66,7 @@ namespace UnityEngine.SceneManagement
 
     internal static class Scenes
     {
-        internal sealed class Data { public int Handle; public string Name; public int BuildIndex; }
+        internal sealed class Data { public int Handle; public string Name; }
         internal static string[] Build = { "Boot", "MainMenu", "Marnivka" };
         internal static readonly List<Data> Loaded = new List<Data>();
         internal static int Active;
@@ -100,14 +85,13 @@ namespace UnityEngine.SceneManagement
                 return false;
             }
             pending.Add(new Pending { Name = name, Mode = mode, Op = op, Frames = op != null ? 1 : 0 });
-            if (op != null) op.prog = 0.1f;
             return true;
         }
 
         // The first scene: opened before BeforeSceneLoad so that what those methods make lands in it.
         internal static void OpenFirst(string name)
         {
-            var d = new Data { Handle = nextHandle++, Name = name, BuildIndex = Array.IndexOf(Build, name) };
+            var d = new Data { Handle = nextHandle++, Name = name };
             Loaded.Add(d);
             Active = d.Handle;
         }
@@ -116,7 +100,7 @@ namespace UnityEngine.SceneManagement
         // Async loads count their frames down during the frame.
         internal static void RunAsync()
         {
-            foreach (var p in pending) if (p.Op != null && p.Frames > 0) { p.Frames--; p.Op.prog = 0.9f; }
+            foreach (var p in pending) if (p.Op != null && p.Frames > 0) p.Frames--;
         }
 
         internal static void LoadPending()
@@ -143,7 +127,7 @@ namespace UnityEngine.SceneManagement
                     SceneManager.RaiseUnloaded(new Scene(d.Handle));
                 }
             }
-            var n = new Data { Handle = nextHandle++, Name = name, BuildIndex = Array.IndexOf(Build, name) };
+            var n = new Data { Handle = nextHandle++, Name = name };
             Loaded.Add(n);
             if (mode == LoadSceneMode.Single)
             {

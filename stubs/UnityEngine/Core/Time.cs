@@ -10,19 +10,14 @@ namespace UnityEngine
 
         public static float timeScale { get; set; } = 1f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static float time => inFixed ? fixedT : scaledTime;
         public static float deltaTime => inFixed ? fixedDeltaTime : scaledDelta;
         public static float unscaledTime => unscaled;
         public static float unscaledDeltaTime => FrameSeconds;
-        public static float smoothDeltaTime => scaledDelta;
         public static float fixedTime => fixedT;
-        public static float fixedUnscaledTime => fixedT;
         public static bool inFixedTimeStep => inFixed;
         public static int frameCount => frames;
         public static float realtimeSinceStartup => unscaled;
-        public static double realtimeSinceStartupAsDouble => unscaled;
-        public static double timeAsDouble => time;
         public static float timeSinceLevelLoad => scaledTime - levelLoadTime;
         internal static float levelLoadTime;
 

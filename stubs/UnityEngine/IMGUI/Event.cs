@@ -25,8 +25,6 @@ namespace UnityEngine
         // the current group, area or scroll view.
         public Vector2 mousePosition => GUIState.ToLocal(screenMouse);
 
-        internal bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseMove || type == EventType.MouseDrag;
-
         public void Use()
         {
             // Unity refuses to use Repaint and Layout events.

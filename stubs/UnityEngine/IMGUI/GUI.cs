@@ -44,7 +44,6 @@ namespace UnityEngine
         }
 
         // ---------- labels and boxes ----------
-        public static void Label(Rect position, string text) => Label(position, new GUIContent(text), skin.label);
         public static void Label(Rect position, string text, GUIStyle style) => Label(position, new GUIContent(text), style);
         internal static void Label(Rect position, GUIContent content, GUIStyle style)
         {

@@ -20,7 +20,6 @@ namespace UnityEngine
         public static float Sqrt(float f) => MathF.Sqrt(f);
         public static float Exp(float power) => MathF.Exp(power);
         public static float Pow(float f, float p) => MathF.Pow(f, p);
-        public static float Log(float f) => MathF.Log(f);
         public static float Log(float f, float p) => MathF.Log(f) / MathF.Log(p);
 
         public static float Abs(float f) => MathF.Abs(f);

@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine.AnimationCurve, Keyframe, Gradient and its keys (Unity engine): curves
 // evaluated for real (cubic Hermite between keys with their tangents, clamped outside the keys) and
-// gradients blended between their colour and alpha keys.
+// gradients that keep their colour and alpha keys.
 using System;
 
 namespace UnityEngine
@@ -77,35 +77,6 @@ namespace UnityEngine
         {
             this.colorKeys = colorKeys;
             this.alphaKeys = alphaKeys;
-        }
-
-        public Color Evaluate(float time)
-        {
-            time = Mathf.Clamp01(time);
-            Color c = Color.white;
-            if (colors.Length > 0)
-            {
-                var (i, t) = Find(colors.Length, j => colors[j].time, time);
-                c = t < 0f ? colors[i].color : Color.Lerp(colors[i].color, colors[i + 1].color, t);
-            }
-            if (alphas.Length > 0)
-            {
-                var (i, t) = Find(alphas.Length, j => alphas[j].time, time);
-                c.a = t < 0f ? alphas[i].alpha : Mathf.Lerp(alphas[i].alpha, alphas[i + 1].alpha, t);
-            }
-            else c.a = 1f;
-            return c;
-        }
-
-        // The key before the time and how far towards the next one (-1: that key alone).
-        static (int, float) Find(int n, Func<int, float> timeOf, float time)
-        {
-            if (time <= timeOf(0)) return (0, -1f);
-            if (time >= timeOf(n - 1)) return (n - 1, -1f);
-            int i = 1;
-            while (timeOf(i) < time) i++;
-            float t0 = timeOf(i - 1), t1 = timeOf(i);
-            return t1 > t0 ? (i - 1, (time - t0) / (t1 - t0)) : (i, -1f);
         }
 
         static T[] Sorted<T>(T[] keys, Func<T, float> timeOf)

@@ -63,16 +63,6 @@ namespace UnityEngine
             public MinMaxGradient(Color min, Color max) { mode = GradientMode.TwoColors; colorMin = min; colorMax = max; gradient = null; }
             public MinMaxGradient(Gradient gradient) { mode = GradientMode.Gradient; colorMin = colorMax = Color.white; this.gradient = gradient; }
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
-
-            internal Color Evaluate(float t, float lerp)
-            {
-                switch (mode)
-                {
-                    case GradientMode.TwoColors: return Color.Lerp(colorMin, colorMax, lerp);
-                    case GradientMode.Gradient: return gradient != null ? gradient.Evaluate(t) : Color.white;
-                    default: return colorMax;
-                }
-            }
         }
 
         public struct Burst

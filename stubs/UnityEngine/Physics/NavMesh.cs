@@ -24,7 +24,6 @@ namespace UnityEngine.AI
     {
         Vector3[] points = new Vector3[0];
         public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
-        public Vector3[] corners => (Vector3[])points.Clone();
         internal void Set(Vector3[] c, NavMeshPathStatus s) { points = c; status = s; }
         public int GetCornersNonAlloc(Vector3[] results)
         {
@@ -230,81 +229,6 @@ namespace UnityEngine.AI
         public float carvingTimeToStationary { get; set; } = 0.5f;
     }
 
-    // A straight-line mover: each fixed step (ticked by the physics step) it walks toward its
-    // destination at its speed, its height snapped to the NavMesh ground under it.
-    public class NavMeshAgent : Behaviour, IEngineBehaviour
-    {
-        Vector3 dest;
-        public float speed { get; set; } = 3.5f;
-        public float angularSpeed { get; set; } = 120f;
-        public float acceleration { get; set; } = 8f;
-        public float stoppingDistance { get; set; }
-        public bool isStopped { get; set; }
-        public bool updatePosition { get; set; } = true;
-        public bool updateRotation { get; set; } = true;
-        public int areaMask { get; set; } = NavMesh.AllAreas;
-        public bool hasPath { get; private set; }
-        public bool pathPending => false;
-        public Vector3 velocity { get; set; }
-        public Vector3 destination { get => hasPath ? dest : transform.position; set => SetDestination(value); }
-        public float remainingDistance => hasPath ? Flat(dest - transform.position).magnitude : 0f;
-        public bool isOnNavMesh => enabled && NavMesh.SamplePosition(transform.position, out _, 1f, areaMask);
-
-        public bool SetDestination(Vector3 target)
-        {
-            if (!isOnNavMesh) return false;
-            dest = NavMesh.SamplePosition(target, out var h, 2f, areaMask) ? h.position : target;
-            hasPath = true;
-            return true;
-        }
-        public void ResetPath() { hasPath = false; velocity = Vector3.zero; }
-        public bool Warp(Vector3 newPosition)
-        {
-            if (!NavMesh.SamplePosition(newPosition, out var h, 2f, areaMask)) return false;
-            transform.position = h.position;
-            ResetPath();
-            return true;
-        }
-
-        static Vector3 Flat(Vector3 v) => new Vector3(v.x, 0f, v.z);
-
-        internal void Tick(float dt)
-        {
-            if (!hasPath || isStopped) { velocity = Vector3.zero; return; }
-            var t = transform;
-            var pos = t.position;
-            var to = Flat(dest - pos);
-            float dist = to.magnitude;
-            if (dist <= Mathf.Max(stoppingDistance, 1e-3f)) { velocity = Vector3.zero; return; }
-            float step = Mathf.Min(dist - Mathf.Min(stoppingDistance, dist), speed * dt);
-            var dir = to / dist;
-            var next = pos + dir * step;
-            if (NavMesh.SamplePosition(next, out var h, 1f, areaMask)) next.y = h.position.y;
-            velocity = (next - pos) / dt;
-            if (updatePosition) t.position = next;
-            if (updateRotation && dir.sqrMagnitude > 0f)
-                t.rotation = Quaternion.RotateTowards(t.rotation, Quaternion.LookRotation(dir), angularSpeed * dt);
-        }
-
-        void IEngineBehaviour.OnEngineEnable() => NavMeshRunner.agents.Add(this);
-        void IEngineBehaviour.OnEngineDisable() => NavMeshRunner.agents.Remove(this);
-        void IEngineBehaviour.OnEngineDestroy() => NavMeshRunner.agents.Remove(this);
-    }
-}
-
-namespace UnityEngine
-{
-    // Ticks the enabled NavMesh agents at the end of each physics step.
-    internal static class NavMeshRunner
-    {
-        internal static readonly List<AI.NavMeshAgent> agents = new List<AI.NavMeshAgent>();
-        internal static void Step(float dt)
-        {
-            foreach (var a in agents.ToArray())
-            {
-                if (a.destroyed || !a.isActiveAndEnabled) continue;
-                try { a.Tick(dt); } catch (Exception e) { Debug.LogException(e); }
-            }
-        }
-    }
+    // The game only switches agents off (a soldier's body is driven by its own code).
+    public class NavMeshAgent : Behaviour { }
 }

@@ -36,25 +36,13 @@ namespace UnityEngine
 
     public struct LayerMask
     {
-        int m_Mask;
         static readonly string[] builtIn = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI" };
-
-        public int value { get => m_Mask; set => m_Mask = value; }
-        public static implicit operator int(LayerMask mask) => mask.m_Mask;
-        public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
 
         // Unity's built-in layer names; a name the project does not define gives -1.
         public static int NameToLayer(string layerName)
         {
             if (string.IsNullOrEmpty(layerName)) return -1;
             return Array.IndexOf(builtIn, layerName);
-        }
-        public static string LayerToName(int layer) => layer >= 0 && layer < builtIn.Length ? builtIn[layer] : "";
-        public static int GetMask(params string[] layerNames)
-        {
-            int m = 0;
-            if (layerNames != null) foreach (var n in layerNames) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; }
-            return m;
         }
     }
 
@@ -173,12 +161,6 @@ namespace UnityEngine
                 collider1.ignored?.Remove(collider2);
                 collider2.ignored?.Remove(collider1);
             }
-        }
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
-        {
-            if ((uint)layer1 > 31 || (uint)layer2 > 31) throw new ArgumentException("layer numbers must be between 0 and 31");
-            if (ignore) { PhysicsWorld.layerIgnore[layer1] |= 1u << layer2; PhysicsWorld.layerIgnore[layer2] |= 1u << layer1; }
-            else { PhysicsWorld.layerIgnore[layer1] &= ~(1u << layer2); PhysicsWorld.layerIgnore[layer2] &= ~(1u << layer1); }
         }
         public static bool GetIgnoreLayerCollision(int layer1, int layer2)
         {
@@ -674,35 +656,6 @@ namespace UnityEngine
                 }
                 result.Add(c);
             }
-        }
-
-        static readonly List<Collider> nearScratch = new List<Collider>();
-
-        // The character controller's capsule swept against what it collides with.
-        internal static bool SweepShape(Collider self, in Shape sh, Vector3 d, float len, out float dist, out Vector3 normal)
-        {
-            dist = len; normal = Vector3.zero;
-            var near = nearScratch; near.Clear();
-            var end = d * len;
-            var b = sh.WorldBounds();
-            var mn = Vector3.Min(b.min, b.min + end) - Vector3.one * 0.01f;
-            var mx = Vector3.Max(b.max, b.max + end) + Vector3.one * 0.01f;
-            Near(mn, mx, null, self, near);
-            bool found = false;
-            float segLen = (sh.b - sh.a).magnitude;
-            int samples = segLen < 1e-6f ? 1 : Mathf.Clamp(Mathf.CeilToInt(segLen / Mathf.Max(1e-3f, sh.r * 0.5f)) + 1, 2, 32);
-            foreach (var c in near)
-            {
-                for (int s = 0; s < samples; s++)
-                {
-                    var o = samples == 1 ? sh.a : Vector3.Lerp(sh.a, sh.b, s / (float)(samples - 1));
-                    if (Geo.SphereCast(c.shape, o, d, sh.r, dist, false, true, out float t, out var n, out _, out _) == 1 && t <= dist)
-                    {
-                        dist = t; normal = n; found = true;
-                    }
-                }
-            }
-            return found;
         }
     }
 

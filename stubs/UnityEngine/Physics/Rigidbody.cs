@@ -168,11 +168,8 @@ namespace UnityEngine
     public struct ContactPoint
     {
         internal Vector3 m_Point, m_Normal;
-        internal Collider m_This, m_Other;
         public Vector3 point => m_Point;
         public Vector3 normal => m_Normal;
-        public Collider thisCollider => m_This;
-        public Collider otherCollider => m_Other;
     }
 
     // What one side of a contact is told: the other collider and body, and the contact points.
@@ -184,12 +181,9 @@ namespace UnityEngine
 
         public Collider collider => other;
         public Rigidbody rigidbody => other != null ? other.attachedRigidbody : null;
-        public Transform transform { get { var rb = rigidbody; return rb != null ? rb.transform : other != null ? other.transform : null; } }
-        public GameObject gameObject => other != null ? other.gameObject : null;
         public Vector3 relativeVelocity => relVel;
         public Vector3 impulse => imp;
         public int contactCount => points.Length;
-        public ContactPoint[] contacts => (ContactPoint[])points.Clone();
         public ContactPoint GetContact(int index) => points[index];
     }
 
@@ -277,7 +271,6 @@ namespace UnityEngine
                 try { StepBody(rb, dt); }
                 catch (Exception e) { Debug.LogException(e); }
             }
-            NavMeshRunner.Step(dt);
             Messages();
         }
 
@@ -649,12 +642,12 @@ namespace UnityEngine
                 var forA = new Collision
                 {
                     other = c.b, relVel = c.relVel, imp = c.impulse,
-                    points = new[] { new ContactPoint { m_Point = c.point, m_Normal = c.normal, m_This = c.a, m_Other = c.b } }
+                    points = new[] { new ContactPoint { m_Point = c.point, m_Normal = c.normal } }
                 };
                 var forB = new Collision
                 {
                     other = c.a, relVel = -c.relVel, imp = -c.impulse,
-                    points = new[] { new ContactPoint { m_Point = c.point, m_Normal = -c.normal, m_This = c.b, m_Other = c.a } }
+                    points = new[] { new ContactPoint { m_Point = c.point, m_Normal = -c.normal } }
                 };
                 Send(c.a, msg, forA);
                 Send(c.b, msg, forB);

@@ -46,8 +46,6 @@ namespace UnityEngine
             }
         }
         public static Camera current { get; internal set; }
-        public static Camera[] allCameras => enabledCams.Where(c => c.isActiveAndEnabled).ToArray();
-        public static int allCamerasCount => enabledCams.Count(c => c.isActiveAndEnabled);
         internal static List<Camera> Enabled => enabledCams;
 
         // ---------- viewport ----------
@@ -82,7 +80,6 @@ namespace UnityEngine
                 return m;
             }
         }
-        public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
         public Matrix4x4 projectionMatrix
         {
             get
@@ -120,34 +117,6 @@ namespace UnityEngine
             var r = pixelRect;
             return new Vector3(r.x + vp.x * r.width, r.y + vp.y * r.height, vp.z);
         }
-        Vector3 ScreenToViewport(Vector3 p)
-        {
-            var r = pixelRect;
-            return new Vector3((p.x - r.x) / r.width, (p.y - r.y) / r.height, p.z);
-        }
-        // The camera-space points on the near and far planes under a viewport point.
-        void NearFar(Vector3 vp, out Vector3 near, out Vector3 far)
-        {
-            var inv = projectionMatrix.inverse;
-            float x = vp.x * 2f - 1f, y = vp.y * 2f - 1f;
-            near = inv.MultiplyPoint(new Vector3(x, y, -1f));
-            far = inv.MultiplyPoint(new Vector3(x, y, 1f));
-        }
-        public Vector3 ViewportToWorldPoint(Vector3 position)
-        {
-            NearFar(position, out var near, out var far);
-            float t = Mathf.Abs(far.z - near.z) < 1e-12f ? 0f : (-position.z - near.z) / (far.z - near.z);
-            return cameraToWorldMatrix.MultiplyPoint3x4(near + (far - near) * t);
-        }
-        public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewport(position));
-        public Ray ViewportPointToRay(Vector3 pos)
-        {
-            NearFar(pos, out var near, out var far);
-            var c2w = cameraToWorldMatrix;
-            var o = c2w.MultiplyPoint3x4(near);
-            return new Ray(o, c2w.MultiplyPoint3x4(far) - o);
-        }
-        public Ray ScreenPointToRay(Vector3 pos) => ViewportPointToRay(ScreenToViewport(pos));
 
         // Renders now: image effects run as in a frame, even when the camera is disabled.
         public void Render() => RenderRunner.RenderCamera(this);

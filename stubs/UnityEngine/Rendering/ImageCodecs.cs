@@ -1,5 +1,5 @@
-// Stand-in for the image codecs behind Unity's Texture2D.LoadImage, EncodeToPNG and EncodeToJPG:
-// a PNG decoder (all colour types, bit depths 1 to 16, Adam7 interlacing) and encoder, and a
+// Stand-in for the image codecs behind Unity's Texture2D.LoadImage and EncodeToJPG:
+// a PNG decoder (all colour types, bit depths 1 to 16, Adam7 interlacing) and a
 // baseline JPEG encoder (4:4:4, the standard tables of ITU T.81 annex K scaled by quality).
 using System;
 using System.IO;
@@ -10,26 +10,6 @@ namespace UnityEngine
     internal static class Png
     {
         static readonly byte[] Signature = { 137, 80, 78, 71, 13, 10, 26, 10 };
-
-        static uint[] crcTable;
-        static uint Crc(byte[] type, byte[] data)
-        {
-            if (crcTable == null)
-            {
-                var t = new uint[256];
-                for (uint n = 0; n < 256; n++)
-                {
-                    uint c = n;
-                    for (int k = 0; k < 8; k++) c = (c & 1) != 0 ? 0xEDB88320u ^ (c >> 1) : c >> 1;
-                    t[n] = c;
-                }
-                crcTable = t;
-            }
-            uint crc = 0xFFFFFFFFu;
-            foreach (var b in type) crc = crcTable[(crc ^ b) & 0xFF] ^ (crc >> 8);
-            foreach (var b in data) crc = crcTable[(crc ^ b) & 0xFF] ^ (crc >> 8);
-            return crc ^ 0xFFFFFFFFu;
-        }
 
         static int Be32(byte[] b, int i) => (b[i] << 24) | (b[i + 1] << 16) | (b[i + 2] << 8) | b[i + 3];
 
@@ -190,46 +170,6 @@ namespace UnityEngine
                     return new Color32(To8(Raw(row, x * 4, bitDepth), bitDepth, maxSample), To8(Raw(row, x * 4 + 1, bitDepth), bitDepth, maxSample),
                                        To8(Raw(row, x * 4 + 2, bitDepth), bitDepth, maxSample), To8(Raw(row, x * 4 + 3, bitDepth), bitDepth, maxSample));
             }
-        }
-
-        // 8-bit RGBA (or RGB) PNG of pixels stored bottom row first.
-        internal static byte[] Encode(Color32[] px, int width, int height, bool alpha)
-        {
-            int ch = alpha ? 4 : 3;
-            var raw = new MemoryStream();
-            using (var z = new ZLibStream(raw, CompressionLevel.Optimal, true))
-            {
-                var line = new byte[1 + width * ch];
-                for (int y = height - 1; y >= 0; y--)
-                {
-                    line[0] = 0;
-                    int o = 1;
-                    for (int x = 0; x < width; x++)
-                    {
-                        var c = px[y * width + x];
-                        line[o++] = c.r; line[o++] = c.g; line[o++] = c.b;
-                        if (alpha) line[o++] = c.a;
-                    }
-                    z.Write(line, 0, line.Length);
-                }
-            }
-            var outp = new MemoryStream();
-            outp.Write(Signature, 0, 8);
-            var ihdr = new byte[13];
-            Put32(ihdr, 0, width); Put32(ihdr, 4, height);
-            ihdr[8] = 8; ihdr[9] = (byte)(alpha ? 6 : 2);
-            Chunk(outp, "IHDR", ihdr);
-            Chunk(outp, "IDAT", raw.ToArray());
-            Chunk(outp, "IEND", new byte[0]);
-            return outp.ToArray();
-        }
-        static void Put32(byte[] b, int i, int v) { b[i] = (byte)(v >> 24); b[i + 1] = (byte)(v >> 16); b[i + 2] = (byte)(v >> 8); b[i + 3] = (byte)v; }
-        static void Chunk(Stream s, string type, byte[] data)
-        {
-            var len = new byte[4]; Put32(len, 0, data.Length);
-            var t = System.Text.Encoding.ASCII.GetBytes(type);
-            var crc = new byte[4]; Put32(crc, 0, (int)Crc(t, data));
-            s.Write(len, 0, 4); s.Write(t, 0, 4); s.Write(data, 0, data.Length); s.Write(crc, 0, 4);
         }
     }
 

@@ -177,7 +177,6 @@ namespace UnityEngine
         public float GetFloat(string name) => GetFloat(Id(name));
         public float GetFloat(int nameID) => sheet.Floats.TryGetValue(nameID, out var f) ? f : shaderRef != null ? shaderRef.DefaultFloat(nameID) : 0f;
         public void SetInt(string name, int value) => SetFloat(Id(name), value);
-        public void SetInt(int nameID, int value) => SetFloat(nameID, value);
 
         public void SetColor(string name, Color value) => SetVector(Id(name), value);
         public void SetColor(int nameID, Color value) => SetVector(nameID, value);
@@ -220,11 +219,8 @@ namespace UnityEngine
         public bool isEmpty => sheet.Empty;
         public void Clear() => sheet.Clear();
         public void SetFloat(string name, float value) => sheet.Floats[Shader.PropertyToID(name)] = value;
-        public void SetFloat(int nameID, float value) => sheet.Floats[nameID] = value;
         public void SetColor(string name, Color value) => sheet.Vectors[Shader.PropertyToID(name)] = value;
-        public void SetColor(int nameID, Color value) => sheet.Vectors[nameID] = value;
         public void SetVector(string name, Vector4 value) => sheet.Vectors[Shader.PropertyToID(name)] = value;
-        public void SetVector(int nameID, Vector4 value) => sheet.Vectors[nameID] = value;
     }
 
     public sealed class ShaderVariantCollection : Object

@@ -197,17 +197,10 @@ namespace UnityEngine
             return false;
         }
         public void SetUVs(int channel, List<Vector2> uvs) { if (UVChannel(channel)) SetUV(channel, Widen(uvs.ToArray()), "uv"); }
-        public void SetUVs(int channel, Vector2[] uvs) { if (UVChannel(channel)) SetUV(channel, Widen(uvs), "uv"); }
-        public void SetUVs(int channel, List<Vector4> uvs) { if (UVChannel(channel)) SetUV(channel, uvs.ToArray(), "uv"); }
         public void GetUVs(int channel, List<Vector2> uvs)
         {
             uvs.Clear();
             if (UVChannel(channel) && CanAccess("uv") && this.uvs[channel] != null) foreach (var v in this.uvs[channel]) uvs.Add(new Vector2(v.x, v.y));
-        }
-        public void GetUVs(int channel, List<Vector4> uvs)
-        {
-            uvs.Clear();
-            if (UVChannel(channel) && CanAccess("uv") && this.uvs[channel] != null) uvs.AddRange(this.uvs[channel]);
         }
 
         // ---------- skinning data ----------
@@ -299,10 +292,6 @@ namespace UnityEngine
             return true;
         }
 
-        public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles, submesh, true, 0);
-        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds) => SetTriangles(triangles, submesh, calculateBounds, 0);
-        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds, int baseVertex)
-            => SetTrianglesImpl(triangles ?? new int[0], submesh, calculateBounds, baseVertex);
         public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles, submesh, true, 0);
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds) => SetTriangles(triangles, submesh, calculateBounds, 0);
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds, int baseVertex)
@@ -435,8 +424,6 @@ namespace UnityEngine
         }
 
         // ---------- CombineMeshes ----------
-        public void CombineMeshes(CombineInstance[] combine) => CombineMeshes(combine, true, true, false);
-        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes) => CombineMeshes(combine, mergeSubMeshes, true, false);
         public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes, bool useMatrices) => CombineMeshes(combine, mergeSubMeshes, useMatrices, false);
         public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes, bool useMatrices, bool hasLightmapData)
         {

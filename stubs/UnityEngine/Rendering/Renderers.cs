@@ -119,26 +119,8 @@ namespace UnityEngine
 
     public sealed class MeshFilter : Component
     {
-        Mesh shared, owned;
+        Mesh shared;
         public Mesh sharedMesh { get => shared; set => shared = value; }
-        // Reading .mesh makes this filter's own copy of the shared mesh, once (a new mesh when there is none).
-        public Mesh mesh
-        {
-            get
-            {
-                if (shared != null && ReferenceEquals(owned, shared)) return shared;
-                var m = shared != null ? (Mesh)Instantiate(shared) : new Mesh();
-                if (shared != null) m.name = shared.name + " Instance";
-                shared = owned = m;
-                return m;
-            }
-            set => shared = value;
-        }
-        internal override void CopyState(Component source, Func<object, object> remap)
-        {
-            base.CopyState(source, remap);
-            owned = null;
-        }
     }
 
     public class SkinnedMeshRenderer : Renderer
@@ -164,7 +146,6 @@ namespace UnityEngine
             return shared != null || boundsSet.HasValue;
         }
 
-        public void BakeMesh(Mesh mesh) => BakeMesh(mesh, false);
         // The skinned pose in the renderer's space: with useScale its scale is in the vertices
         // (only its position and rotation are taken out), without it the full transform is taken out.
         public void BakeMesh(Mesh mesh, bool useScale)

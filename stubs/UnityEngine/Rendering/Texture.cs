@@ -166,12 +166,6 @@ namespace UnityEngine
             if (markNonReadable) readable = false;
             return true;
         }
-        public byte[] EncodeToPNG()
-        {
-            CheckReadable();
-            return Png.Encode(px, w, h, fmt != TextureFormat.RGB24);
-        }
-        public byte[] EncodeToJPG() => EncodeToJPG(75);
         public byte[] EncodeToJPG(int quality)
         {
             CheckReadable();
@@ -211,7 +205,6 @@ namespace UnityEngine
 
         // ---------- temporaries: released ones are handed out again for the same size and format ----------
         static readonly List<RenderTexture> pool = new List<RenderTexture>();
-        public static RenderTexture GetTemporary(int width, int height) => GetTemporary(width, height, 0, RenderTextureFormat.Default, RenderTextureReadWrite.Default);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => GetTemporary(width, height, depthBuffer, RenderTextureFormat.Default, RenderTextureReadWrite.Default);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) => GetTemporary(width, height, depthBuffer, format, RenderTextureReadWrite.Default);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite)
