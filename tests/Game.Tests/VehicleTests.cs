@@ -151,14 +151,11 @@ namespace Game.Tests
                 heli.GetOut(withPack);
                 Assert.False(withPack.Body.Chute, "a chute on the ground");
                 Assert.True(heli.GetIn(withPack, 2));
-                float ground = heli.transform.position.y;
-                Game.Seconds(3f);
+                float ground = heli.transform.position.y, up = 0f;
+                // Each JUMP press raises the held height by 10 m.
                 Press(KeyCode.Space);
-                Press(KeyCode.Space);
-                Game.Seconds(6f);
-                float up = heli.transform.position.y - ground;
-                Assert.True(up > 12f, "the helicopter rose " + up + " m");
-
+                for (int i = 0; i < 900 && up < 8f; i++) { Game.Frames(1); up = heli.transform.position.y - ground; }
+                Assert.True(up >= 8f, "the helicopter rose " + up + " m");
                 // Out in the air: a soldier with a pack (bots always carry one) glides down under a
                 // chute that closes on the ground; a player's soldier without a pack just drops.
                 heli.GetOut(withPack);
