@@ -65,11 +65,12 @@ public static class WEMods
     static bool IsMine(WEBrain b) => b && WEBattle.Instance && WEBattle.Instance.Possessed == b;
 
     /// <summary>The attachment letters on <paramref name="weaponId"/> in <paramref name="b"/>'s hands:
-    /// what he declared, else the player's own for the soldier he plays, else none.</summary>
+    /// the player's own for the soldier he plays, else what he declared, else none.</summary>
     static string Letters(WEBrain b, string weaponId)
     {
         if (!b || string.IsNullOrEmpty(weaponId)) return "";
-        if (worn.TryGetValue(b, out string list))
+        // The host's own player is recorded too (with nothing declared): his own choice wins.
+        if (!IsMine(b) && worn.TryGetValue(b, out string list))
         {
             foreach (string raw in list.Split(','))
             {
@@ -131,7 +132,7 @@ public static class WEMods
     public static string LookCode(WEBrain b, int team)
     {
         if (!b) return "";
-        if (worn.TryGetValue(b, out string list))
+        if (!IsMine(b) && worn.TryGetValue(b, out string list))
         {
             var sb = new StringBuilder();
             foreach (string raw in list.Split(','))
