@@ -2,6 +2,7 @@ using System.Linq;
 using Billing;
 using DordaLin;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace Game.Tests
@@ -14,7 +15,7 @@ namespace Game.Tests
         static void Click(string text)
         {
             var hits = ScreenRecord.Last.Where(e => e.Text.Contains(text)).ToList();
-            Assert.True(hits.Count > 0, "nothing on screen reads " + text);
+            Assert.True(hits.Count > 0, "nothing on screen reads " + text + ": " + string.Join(" | ", ScreenRecord.Last.Select(e => e.Text)));
             var e0 = hits.FirstOrDefault(e => e.Clickable);
             if (e0.Text == null) e0 = hits[0];
             InputState.MoveMouse(new Vector2(e0.Rect.center.x, Screen.height - e0.Rect.center.y)); Game.Frames(1);
@@ -22,11 +23,19 @@ namespace Game.Tests
             InputState.KeyUp(KeyCode.Mouse0); Game.Frames(1);
         }
 
+        // The main menu as a return from a battle opens it: its first page.
+        static void MainMenu()
+        {
+            Game.Menu();
+            WELang.Lang = 0;    // the menu in English, whatever an earlier test chose
+            SceneManager.LoadScene("MainMenu");
+            Game.Frames(5);
+        }
+
         [Fact]
         public void TheGameStartsOnTheMainMenuWithItsEntries()
         {
-            Game.Menu();
-            Game.Frames(2);
+            MainMenu();
             Assert.Equal("MainMenu", Game.Scene);
             Assert.Contains(Object.FindObjectsOfType<WEScene>(), s => s.Scene == WEScene.Kind.Menu);
             Assert.Equal(WEGameState.State.Menu, WEGameState.Current);
@@ -40,8 +49,7 @@ namespace Game.Tests
         [Fact]
         public void TheOfflinePageStartsABattleThatEscapePausesAndResumes()
         {
-            Game.Menu();
-            Game.Frames(2);
+            MainMenu();
             Click("OFFLINE");
             Game.Frames(5);
             Click("MARNIVKA");

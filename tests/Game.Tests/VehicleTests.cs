@@ -107,11 +107,12 @@ namespace Game.Tests
             {
                 WEBrain me = Me(bt);
                 Vector3 fwd = me.Body.Body.Chest.transform.forward; fwd.y = 0; fwd.Normalize();
-                WECar car = WECar.Spawn("Hilux", me.Here + fwd * 4f + Vector3.up, Quaternion.LookRotation(fwd), me.Team, false);
-                Game.Frames(30);
+                WECar car = WECar.Spawn("Hilux", me.Here + fwd * 4f, Quaternion.LookRotation(fwd), me.Team, false);
+                // Set down on its wheels first.
+                for (int i = 0; i < 120 && (car.WheelsDown < 4 || car.Body.velocity.magnitude > 0.2f); i++) Game.Frames(1);
                 Press(KeyCode.E);
                 Game.Frames(2);
-                Assert.Equal(car, WECar.CarOf(me));
+                Assert.True(car == WECar.CarOf(me), "not in: alive " + me.Alive + " poss " + (bt.Possessed == me) + " d " + Vector3.Distance(me.Here, car.transform.position) + " state " + WEGameState.Current + " car " + car.transform.position + " me " + me.Here + " in " + WECar.CarOf(me) + " cars " + WECar.Cars.Count + " mode " + bt.Mode + " dead " + WERealism.DeadScreen + " wheels " + car.WheelsDown);
                 Assert.Equal(0, car.SeatOf(me));
 
                 Vector3 from = car.transform.position;
