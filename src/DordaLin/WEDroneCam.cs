@@ -39,7 +39,7 @@ namespace DordaLin
 
             drone = d; pilot = d.Pilot; endUntil = -1f;
             d.ShowHull(false);
-            d.Ended += x => End(x.EndReason);
+            d.Ended += x => { if (x == drone) End(x.EndReason); };   // a drone parked since ends off screen
             d.Pitch = 0;
         }
 

@@ -21,10 +21,10 @@ namespace Game.Tests
             return me;
         }
 
-        // A drone taken off the field without falling on anyone.
+        // A drone ended (its pilot takes his rifle back) and taken off the field before it falls on anyone.
         static void Gone(WEDrone d)
         {
-            if (d) Object.Destroy(d.gameObject);
+            if (d) { d.Fall("test"); Object.Destroy(d.gameObject); }
             Game.Frames(1);
         }
 
@@ -93,7 +93,9 @@ namespace Game.Tests
             Assert.True(WEMap.TabletOn && WEDroneCam.Viewing == d, "no feed on the tablet");
             Press(KeyCode.Semicolon);
             Assert.True(WEDrones.Parked(d) && !WEMap.TabletOn);
+            // A parked drone that comes down does not take the player's screen.
             Gone(d);
+            Assert.False(WEDroneCam.Busy, "the end of a parked drone took the lens");
         }
 
         [Fact]

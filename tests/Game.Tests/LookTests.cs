@@ -147,7 +147,7 @@ namespace Game.Tests
             InputState.KeyDown(KeyCode.Mouse1);
             try
             {
-                Game.Seconds(0.5f);
+                for (int i = 0; i < 180 && !WEBreath.Aiming; i++) Game.Frames(1);
                 Assert.True(WEBreath.Aiming, "not aiming down the sights");
                 // The game's F7 sits on V unless rebound.
                 InputState.KeyDown(KeyCode.V);

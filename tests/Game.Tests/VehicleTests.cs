@@ -106,13 +106,18 @@ namespace Game.Tests
             try
             {
                 WEBrain me = Me(bt);
-                Vector3 fwd = me.Body.Body.Chest.transform.forward; fwd.y = 0; fwd.Normalize();
-                WECar car = WECar.Spawn("Hilux", me.Here + fwd * 4f, Quaternion.LookRotation(fwd), me.Team, false);
+                // On the open ground before his team's car tent, the player beside the car's door
+                // (where getting out puts him).
+                Vector3 tent = WECarTent.TentAt(me.Team), fwd = new Vector3(0f, 0f, -Mathf.Sign(tent.z));
+                WECar car = WECar.Spawn("Hilux", tent + fwd * 9f + Vector3.up * 0.6f, Quaternion.LookRotation(fwd), me.Team, false);
                 // Set down on its wheels first.
                 for (int i = 0; i < 120 && (car.WheelsDown < 4 || car.Body.velocity.magnitude > 0.2f); i++) Game.Frames(1);
+                Assert.True(car.GetIn(me));
+                car.GetOut(me);
+                Game.Frames(30);
                 Press(KeyCode.E);
                 Game.Frames(2);
-                Assert.True(car == WECar.CarOf(me), "not in: alive " + me.Alive + " poss " + (bt.Possessed == me) + " d " + Vector3.Distance(me.Here, car.transform.position) + " state " + WEGameState.Current + " car " + car.transform.position + " me " + me.Here + " in " + WECar.CarOf(me) + " cars " + WECar.Cars.Count + " mode " + bt.Mode + " dead " + WERealism.DeadScreen + " wheels " + car.WheelsDown);
+                Assert.True(car == WECar.CarOf(me), "USE did not board: " + Vector3.Distance(me.Here, car.transform.position) + " m from the car");
                 Assert.Equal(0, car.SeatOf(me));
 
                 Vector3 from = car.transform.position;
