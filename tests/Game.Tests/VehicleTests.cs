@@ -144,9 +144,10 @@ namespace Game.Tests
             try
             {
                 WEBrain me = Me(bt);
-                Vector3 fwd = me.Body.Body.Chest.transform.forward; fwd.y = 0; fwd.Normalize();
-                WECar heli = WECar.Spawn("Mi8", me.Here + fwd * 5f + Vector3.up, Quaternion.LookRotation(fwd), me.Team, false);
-                Game.Frames(30);
+                // On the open ground before his team's car tent, where the tent puts vehicles.
+                Vector3 tent = WECarTent.TentAt(me.Team), fwd = new Vector3(0f, 0f, -Mathf.Sign(tent.z));
+                WECar heli = WECar.Spawn("Mi8", tent + fwd * 14f + Vector3.up * 0.6f, Quaternion.LookRotation(Vector3.right), me.Team, false);
+                for (int i = 0; i < 120 && (heli.WheelsDown < 1 || heli.Body.velocity.magnitude > 0.2f); i++) Game.Frames(1);
                 Assert.True(heli.GetIn(me, WEVehicle.Driver));
                 WEBrain withPack = bt.Spawn(me.Team, me.Here), player = bt.Spawn(me.Team, me.Here);
                 Game.Frames(1);
@@ -157,6 +158,7 @@ namespace Game.Tests
                 heli.GetOut(withPack);
                 Assert.False(withPack.Body.Chute, "a chute on the ground");
                 Assert.True(heli.GetIn(withPack, 2));
+                Game.Frames(2);
                 float ground = heli.transform.position.y, up = 0f;
                 // Each JUMP press raises the held height by 10 m.
                 Press(KeyCode.Space);
