@@ -40,6 +40,7 @@ namespace Game.Tests
             Game.Restart(typeof(WELang), "lang", -1);
             Assert.Equal(5, WELang.Lang);
             Assert.Equal("pt", PlayerPrefs.GetString("we.lang"));
+            WELang.Lang = 0;
         }
     }
 }
