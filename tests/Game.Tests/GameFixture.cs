@@ -53,6 +53,18 @@ namespace Game.Tests
 
         public static string Scene => SceneManager.GetActiveScene().name;
 
+        // The text view of the screen, as the player's `screen` shows it.
+        public static bool OnScreen(string text) => System.Linq.Enumerable.Any(ScreenRecord.Last, e => e.Text.Contains(text));
+
+        // As the player's `click "text"`: the pointer on the first clickable control reading so, pressed and released.
+        public static void Click(string text)
+        {
+            var e = System.Linq.Enumerable.First(ScreenRecord.Last, x => x.Clickable && x.Text.Contains(text));
+            InputState.MoveMouse(new Vector2(e.Rect.center.x, Screen.height - e.Rect.center.y)); Frames(1);
+            InputState.KeyDown(KeyCode.Mouse0); Frames(1);
+            InputState.KeyUp(KeyCode.Mouse0); Frames(1);
+        }
+
         // Back to the main menu, leaving any battle.
         public static void Menu()
         {

@@ -1,0 +1,304 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using DordaLin;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+    public class ModeTests
+    {
+        static IEnumerable<WEBrain> Bots(int team) => WEBrain.All.Where(b => b && b.Alive && b.Team == team && !WENet.IsPlayerSoldier(b)).ToList();
+
+        static WEBasePoint HomeOf(int team) => WEFrontGame.Instance.Points.Single(p => p.HomeBase && p.HomeTeam == team);
+
+        [Fact]
+        public void ACaptureRoundIsWonByTakingTheEnemyBaseAndHoldingEveryPointTwoMinutes()
+        {
+            var battle = Game.Battle();
+            var g = WEFrontGame.Instance;
+            Assert.True(WEFrontGame.Active && g.Started && g.Winner < 0);
+            Assert.Equal("CAPTURE", WEFrontline.ModeName);
+            Assert.Equal(new[] { 0, 1 }, g.Points.Where(p => p.HomeBase).Select(p => p.Owner).OrderBy(o => o));
+            Assert.Equal(5, g.Points.Count(p => !p.HomeBase && p.Owner == -1));
+            try
+            {
+                // Team 1 fields nobody more; two men of team 0 walk onto its base.
+                WENet.OffBots[1] = 0;
+                foreach (var b in Bots(1)) WEHealth.KillNow(b.Body, null);
+                var home = HomeOf(1);
+                var events = new List<(WEBasePoint p, int from, int to)>();
+                g.PointEvent += (p, from, to) => events.Add((p, from, to));
+                for (int i = 0; i < 2; i++) battle.SpawnBot(0, home.transform.position + new Vector3(i * 2f, 0f, 0f));
+                Game.Seconds(0.5f);
+                Assert.False(g.CanSpawnAt(home, 1), "team 1 still lands on a base the enemy stands on");
+                for (int i = 0; i < 1200 && home.Owner != 0; i++) Engine.Frame();
+                Assert.Equal(0, home.Owner);
+                Assert.Equal(new[] { (home, 1, -1), (home, -1, 0) }, events.Where(e => e.p == home));
+                Assert.Null(g.FrontSpawn(1));
+
+                // Every point held: the round is won two minutes later, not before.
+                foreach (var p in g.Points.Where(p => p.Owner != 0)) { p.Control = 1f; p.SetOwner(0); }
+                float from = Time.time;
+                Time.timeScale = 30f; Time.fixedDeltaTime = 0.5f;     // two minutes of the round at speed
+                while (g.Winner < 0 && Time.time - from < 130f) Engine.Frame();
+                Time.timeScale = 1f; Time.fixedDeltaTime = 0.02f;
+                Assert.Equal(0, g.Winner);
+                Assert.InRange(Time.time - from, WEFrontGame.CaptureHold, WEFrontGame.CaptureHold + 2f);
+                Assert.Equal("holds every point", g.EndReason);
+                Game.Frames(2);
+                Assert.True(WEEndScreen.Open);
+                Assert.True(Game.OnScreen(WELang.T("WINS THE BATTLE")) && Game.OnScreen(WELang.T("holds every point")), "no end screen");
+            }
+            finally
+            {
+                Time.timeScale = 1f; Time.fixedDeltaTime = 0.02f;
+                Game.Menu();
+            }
+        }
+
+        [Fact]
+        public void AFrontlineRoundCostsATicketADeathAndEndsWhenTheEnemyHasNone()
+        {
+            Game.Menu();
+            Game.Battle(capture: false);
+            var g = WEFrontGame.Instance;
+            try
+            {
+                Assert.False(WEFrontline.Points);
+                Assert.Equal("FRONTLINE", WEFrontline.ModeName);
+                // No flags between the bases: only the two homes.
+                Assert.Equal(2, g.Points.Count);
+                Assert.All(g.Points, p => Assert.True(p.HomeBase));
+                for (int i = 0; i < 600 && Bots(1).Count() < 2; i++) Engine.Frame();
+                var enemy = Bots(1).ToList();
+                int before = g.Tickets[1];
+                WEHealth.KillNow(enemy[0].Body, null);
+                Game.Seconds(0.5f);
+                Assert.Equal(before - 1, g.Tickets[1]);
+                Assert.Equal(-1, g.Winner);
+
+                g.Tickets[1] = 1;
+                WEHealth.KillNow(enemy[1].Body, null);
+                Game.Seconds(0.5f);
+                Assert.Equal(0, g.Tickets[1]);
+                Assert.Equal(0, g.Winner);
+                Assert.Equal("the enemy is out of tickets", g.EndReason);
+                Assert.True(WEEndScreen.Open);
+            }
+            finally { Game.Menu(); }
+        }
+
+        [Fact]
+        public void AFallenBotIsReplacedAtHisSidesBase()
+        {
+            Game.Battle();
+            var g = WEFrontGame.Instance;
+            var before = Bots(1).ToList();
+            int tickets = g.Tickets[1];
+            WEHealth.KillNow(before[0].Body, null);
+            Game.Seconds(0.5f);
+            Assert.Equal(tickets - 1, g.Tickets[1]);
+            WEBrain fresh = null;
+            for (int i = 0; i < 300 && fresh == null; i++) { Engine.Frame(); fresh = Bots(1).FirstOrDefault(b => !before.Contains(b)); }
+            Assert.NotNull(fresh);
+            Assert.True(WESafeZone.InBase(fresh.Here, 1), "the replacement did not land at his base: " + fresh.Here);
+        }
+
+        [Fact]
+        public void TheBaseCrateGivesASoldierWhatHeIsShortOf()
+        {
+            Game.Battle();
+            var me = WENet.MySoldier;
+            Assert.True(WEBaseCrate.Near(0, WEBaseCrate.At[0], 2.4f));
+            Assert.False(WEBaseCrate.Near(1, WEBaseCrate.At[0], 2.4f));
+            Assert.False(WEBaseCrate.Near(0, WEBaseCrate.At[0] + new Vector3(2.5f, 0f, 0f), 2.4f));
+            Assert.Equal(WETrenchField.HeightAt(WEBaseCrate.At[0]), WEBaseCrate.At[0].y, 2);
+
+            me.SpareRounds = me.SpareFull - 31;
+            me.Grenades = me.GrenadesIssued - 1;
+            me.Bandages = 3;
+            Assert.Equal("2 magazines, 1 grenade, 2 bandages", WEBaseCrate.Short(me));
+            Assert.Equal(me.SpareFull - 31, me.SpareRounds);
+            Assert.Equal("2 magazines, 1 grenade, 2 bandages", WEBaseCrate.Resupply(me));
+            Assert.Equal((me.SpareFull, me.GrenadesIssued, 5), (me.SpareRounds, me.Grenades, me.Bandages));
+            Assert.Equal("", WEBaseCrate.Resupply(me));
+        }
+
+        [Fact]
+        public void NobodyIsHurtInsideHisOwnMainBase()
+        {
+            var battle = Game.Battle();
+            var shooter = Bots(1).First(b => WESafeZone.InOwnBase(b));
+            var safe = Bots(0).First(b => WESafeZone.InOwnBase(b));
+            float health = safe.Body.Health;
+            battle.Host.Strike(shooter.Body, safe.Body.Body.Chest, safe.Here, Vector3.back, Vector3.forward, 2f, true);
+            Assert.Null(safe.Body.LastAttacker);
+            Assert.Equal(health, safe.Body.Health);
+
+            // Out in the field he can be hit, but not by a shot from inside the shooter's own base.
+            var field = battle.SpawnBot(0, new Vector3(60f, 0f, -20f));
+            Assert.False(WESafeZone.InOwnBase(field));
+            Assert.True(WESafeZone.InOwnBase(shooter));
+            battle.Host.Strike(shooter.Body, field.Body.Body.Chest, field.Here, Vector3.back, Vector3.forward, 2f, true);
+            Assert.Null(field.Body.LastAttacker);
+            var outside = battle.SpawnBot(1, new Vector3(60f, 0f, 20f));
+            battle.Host.Strike(outside.Body, field.Body.Body.Chest, field.Here, Vector3.back, Vector3.forward, 2f, true);
+            Assert.Equal(outside.Body, field.Body.LastAttacker);
+        }
+
+        [Fact]
+        public void SquadsAreFormedLedAndSentWithTheLobbyAndTheLeadersRallyIsWhereTheyDeploy()
+        {
+            Game.Battle();
+            using var a = new Lan().Join("Andriy", "dev-a");
+            using var b = new Lan().Join("Borys", "dev-b");
+            using var c = new Lan().Join("Vasyl", "dev-c");     // Andriy and Vasyl end up on side 1, Borys on side 0
+            try
+            {
+                a.Send(70, w => { w.Write((byte)1); w.Write("X"); w.Write((byte)2); });     // a one-letter name is refused
+                a.Send(70, w => { w.Write((byte)1); w.Write("Wolves"); w.Write((byte)2); });
+                var lobby = a.LobbyWhere(l => l.Squads.Count > 0);
+                Assert.Equal(new[] { (1, 1, 2, "Wolves", a.Id) }, lobby.Squads);
+                c.Send(70, w => { w.Write((byte)2); w.Write((byte)1); });
+                lobby = a.LobbyWhere(l => l.Players.Contains((c.Id, "Vasyl", 1, 1)));
+                Assert.Contains((c.Id, "Vasyl", 1, 1), lobby.Players);
+                Assert.Contains((a.Id, "Andriy", 1, 1), lobby.Players);
+
+                // The leader goes: the squad passes to the man left in it.
+                a.Send(70, w => w.Write((byte)3));
+                lobby = c.LobbyWhere(l => l.Squads.Any(s => s.leader == c.Id));
+                Assert.Equal(new[] { (1, 1, 2, "Wolves", c.Id) }, lobby.Squads);
+                Assert.Contains((a.Id, "Andriy", 1, 0), lobby.Players);
+
+                // In the field, the leader plants the squad's rally where he stands; his men deploy there.
+                c.Send(9);
+                var pc = WENet.Players.Single(p => p.Id == c.Id);
+                for (int i = 0; i < 600 && !(pc.Soldier && pc.Soldier.Alive); i++) Engine.Frame();
+                Vector3 at = pc.Soldier.Here;
+                c.Send(71, w => { w.Write((byte)1); w.Write(at.x); w.Write(at.y); w.Write(at.z); });
+                for (int i = 0; i < 120 && WESquadField.Rallies.Count == 0; i++) Engine.Frame();
+                var rally = Assert.Single(WESquadField.Rallies);
+                Assert.Equal((1, 1), (rally.Team, rally.Squad));
+                var spot = WESquadField.SpawnAt(pc);
+                Assert.True(spot.HasValue && (spot.Value - at).magnitude < 2.5f);
+                var pa = WENet.Players.Single(p => p.Id == a.Id);
+                Assert.Null(WESquadField.SpawnAt(pa));     // not in the squad any more
+            }
+            finally { Lan.Gone(a, b, c); }
+        }
+
+        [Fact]
+        public void WithOneLifeAFallenPlayerIsOutUntilTheNextBattle()
+        {
+            Game.Battle();
+            WEOneLife.On = true;
+            try
+            {
+                using var c = new Lan().Join("Mykola", "dev-one");
+                c.Send(9);
+                var p = WENet.Players.Single(x => x.Id == c.Id);
+                for (int i = 0; i < 600 && !(p.Soldier && p.Soldier.Alive); i++) Engine.Frame();
+                Assert.True(p.Soldier && p.Soldier.Alive);
+                Assert.False(WEOneLife.Blocked("dev-one", "", out _));
+
+                WEHealth.KillNow(p.Soldier.Body, null);
+                Game.Frames(5);
+                Assert.False(p.Joined);
+                Assert.True(WEOneLife.Blocked("dev-one", "", out string why));
+                Assert.StartsWith("ONE LIFE", why);
+                Assert.False(WEOneLife.Blocked("dev-two", "", out _));
+                // No new soldier for him; once his death has played out he is sent away.
+                Assert.StartsWith("ONE LIFE - you died", c.Said("ONE LIFE", 10f));
+                Assert.True(c.WaitClosed());
+                Assert.False(p.Soldier && p.Soldier.Alive);
+
+                Game.Menu();
+                Game.Battle();
+                Assert.False(WEOneLife.Blocked("dev-one", "", out _), "a new battle did not give a new life");
+            }
+            finally { WEOneLife.On = false; }
+        }
+
+        [Fact]
+        public void SupportCallsDropACrateForTheSideShellTheSpotAndThenWait()
+        {
+            var battle = Game.Battle();
+            var notices = new List<string>();
+            battle.Notice += n => notices.Add(n);
+            Vector3 at = new Vector3(-60f, 0f, -30f);
+            WENet.SupportRequest(1, at);
+            Assert.True(WEBaseCrate.Near(0, at, 2f), "no crate; notices: " + string.Join(" | ", notices) + " possessed " + battle.Possessed);
+            Assert.False(WEBaseCrate.Near(1, at, 2f));
+            WENet.SupportRequest(1, at);
+            Assert.Contains(notices, n => n.StartsWith("Not ready yet: 120 s"));
+
+            var target = battle.SpawnBot(1, new Vector3(60f, 0f, 30f));
+            WENet.SupportRequest(0, target.Here);
+            for (int i = 0; i < 60 * 20 && target.Alive && target.Body.Health >= 100f; i++) Engine.Frame();
+            Assert.True(!target.Alive || target.Body.Health < 100f, "the mortar did not hit the called spot");
+        }
+
+        [Fact]
+        public void AnOffensiveOrderSendsTheSidesBotsAndEveryPlayerHearsIt()
+        {
+            var battle = Game.Battle();
+            using var c = new Lan().Join("Petro", "dev-petro");
+            try
+            {
+                Vector3 at = new Vector3(0f, 0f, 20f);
+                WENet.OrderRequest((byte)WEOffensive.Order.Attack, at);
+                Assert.Equal(WEOffensive.Order.Attack, WEOffensive.Orders[0]);
+                Assert.Equal(WEFrontGame.Posture.Offensive, WEFrontGame.Instance.Stance[0]);
+                Assert.All(Bots(0), b => Assert.True(b.Attack && b.HasObjective && b.Objective == at));
+                Assert.DoesNotContain(Bots(1), b => b.HasObjective && b.Objective == at);
+                var order = c.Wait(136);
+                Assert.Equal((0, 1), (order.ReadByte(), order.ReadByte()));
+                Assert.Equal("Tester : Attack order given", c.Said("Tester"));
+            }
+            finally { Lan.Gone(c); }
+        }
+
+        [Fact]
+        public void TheGameMasterEndsTheRoundAndNobodyElseDoes()
+        {
+            Game.Battle();
+            using var c = new Lan().Join("Admin", "dev-admin");
+            try
+            {
+                var p = WENet.Players.Single(x => x.Id == c.Id);
+                c.Send(62, w => { w.Write((byte)1); w.Write((byte)1); });
+                Game.Frames(30);
+                Assert.Equal(-1, WEFrontGame.Instance.Winner);
+                p.Admin = true;                           // as the site names him
+                c.Send(62, w => { w.Write((byte)1); w.Write((byte)1); });
+                for (int i = 0; i < 60 && WEFrontGame.Instance.Winner < 0; i++) Engine.Frame();
+                Assert.Equal(1, WEFrontGame.Instance.Winner);
+                Assert.Equal("the game master ended the round", WEFrontGame.Instance.EndReason);
+            }
+            finally { Lan.Gone(c); Game.Menu(); }
+        }
+
+        [Fact]
+        public void TheDeathScreenNamesTheKillerAndThePlayerRedeploysWhereHePicks()
+        {
+            Game.Battle();
+            var me = WENet.MySoldier;
+            var enemy = Bots(1).First();
+            WEHealth.KillNow(me.Body, enemy.Body);
+            Game.Frames(3);
+            Assert.True(WERealism.DeadScreen);
+            Assert.True(Game.OnScreen(WELang.T("KILLED IN ACTION")));
+            Assert.True(Game.OnScreen(WELang.T("Killed by") + " " + enemy.name + "  (BOT)"), "the killer is not named");
+            Game.Click(WELang.T("MAIN BASE"));
+            float dead = Time.time;
+            for (int i = 0; i < 60 * 10 && !(WENet.MySoldier && WENet.MySoldier.Alive); i++) Engine.Frame();
+            Assert.True(WENet.MySoldier && WENet.MySoldier.Alive && WENet.MySoldier != me, "no new soldier");
+            Assert.True(Time.time - dead < WENet.AutoRespawn, "the pick did not shorten the wait");
+            Assert.True(WESafeZone.InBase(WENet.MySoldier.Here, 0));
+            Game.Frames(3);
+            Assert.False(WERealism.DeadScreen);
+        }
+    }
+}
