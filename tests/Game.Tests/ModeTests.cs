@@ -11,15 +11,24 @@ namespace Game.Tests
     {
         static IEnumerable<WEBrain> Bots(int team) => WEBrain.All.Where(b => b && b.Alive && b.Team == team && !WENet.IsPlayerSoldier(b)).ToList();
 
+        // The player's own soldier, alive and in his hands (after a respawn if he had fallen).
+        static WEBrain Me()
+        {
+            for (int i = 0; i < 60 * 20 && !(WENet.MySoldier && WENet.MySoldier.Alive && WEBattle.Instance.Possessed == WENet.MySoldier); i++) Engine.Frame();
+            Assert.True(WENet.MySoldier && WENet.MySoldier.Alive, "the player has no soldier");
+            return WENet.MySoldier;
+        }
+
         static WEBasePoint HomeOf(int team) => WEFrontGame.Instance.Points.Single(p => p.HomeBase && p.HomeTeam == team);
 
         [Fact]
         public void ACaptureRoundIsWonByTakingTheEnemyBaseAndHoldingEveryPointTwoMinutes()
         {
+            Game.Menu();
             var battle = Game.Battle();
             var g = WEFrontGame.Instance;
             Assert.True(WEFrontGame.Active && g.Started && g.Winner < 0);
-            Assert.Equal("CAPTURE", WEFrontline.ModeName);
+            Assert.Equal(WELang.T("CAPTURE"), WEFrontline.ModeName);
             Assert.Equal(new[] { 0, 1 }, g.Points.Where(p => p.HomeBase).Select(p => p.Owner).OrderBy(o => o));
             Assert.Equal(5, g.Points.Count(p => !p.HomeBase && p.Owner == -1));
             try
@@ -38,8 +47,11 @@ namespace Game.Tests
                 Assert.Equal(new[] { (home, 1, -1), (home, -1, 0) }, events.Where(e => e.p == home));
                 Assert.Null(g.FrontSpawn(1));
 
-                // Every point held: the round is won two minutes later, not before.
+                // Every point held: the round is won two minutes later, not before. Nobody fights
+                // meanwhile, which keeps the two minutes short to run.
                 foreach (var p in g.Points.Where(p => p.Owner != 0)) { p.Control = 1f; p.SetOwner(0); }
+                WENet.OffBots[0] = 0;
+                foreach (var b in WEBrain.All.Where(b => b && b.Alive).ToList()) WEHealth.KillNow(b.Body, null);
                 float from = Time.time;
                 Time.timeScale = 30f; Time.fixedDeltaTime = 0.5f;     // two minutes of the round at speed
                 while (g.Winner < 0 && Time.time - from < 130f) Engine.Frame();
@@ -67,7 +79,7 @@ namespace Game.Tests
             try
             {
                 Assert.False(WEFrontline.Points);
-                Assert.Equal("FRONTLINE", WEFrontline.ModeName);
+                Assert.Equal(WELang.T("FRONTLINE"), WEFrontline.ModeName);
                 // No flags between the bases: only the two homes.
                 Assert.Equal(2, g.Points.Count);
                 Assert.All(g.Points, p => Assert.True(p.HomeBase));
@@ -91,26 +103,25 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void AFallenBotIsReplacedAtHisSidesBase()
+        public void FallenBotsCostTicketsAndAreReplacedAtTheirSidesBase()
         {
             Game.Battle();
             var g = WEFrontGame.Instance;
             var before = Bots(1).ToList();
             int tickets = g.Tickets[1];
-            WEHealth.KillNow(before[0].Body, null);
+            foreach (var b in before) WEHealth.KillNow(b.Body, null);
             Game.Seconds(0.5f);
-            Assert.Equal(tickets - 1, g.Tickets[1]);
-            WEBrain fresh = null;
-            for (int i = 0; i < 300 && fresh == null; i++) { Engine.Frame(); fresh = Bots(1).FirstOrDefault(b => !before.Contains(b)); }
-            Assert.NotNull(fresh);
-            Assert.True(WESafeZone.InBase(fresh.Here, 1), "the replacement did not land at his base: " + fresh.Here);
+            Assert.Equal(tickets - before.Count, g.Tickets[1]);
+            for (int i = 0; i < 600 && Bots(1).Count() < WENet.BotsFor(1); i++) Engine.Frame();
+            Assert.Equal(WENet.BotsFor(1), Bots(1).Count());
+            Assert.All(Bots(1), b => Assert.True(WESafeZone.InBase(b.Here, 1), "a replacement did not land at his base: " + b.Here));
         }
 
         [Fact]
         public void TheBaseCrateGivesASoldierWhatHeIsShortOf()
         {
             Game.Battle();
-            var me = WENet.MySoldier;
+            var me = Me();
             Assert.True(WEBaseCrate.Near(0, WEBaseCrate.At[0], 2.4f));
             Assert.False(WEBaseCrate.Near(1, WEBaseCrate.At[0], 2.4f));
             Assert.False(WEBaseCrate.Near(0, WEBaseCrate.At[0] + new Vector3(2.5f, 0f, 0f), 2.4f));
@@ -127,25 +138,62 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ALanPlayerReequipsOnlyAtACrateOfHisSide()
+        {
+            Game.Battle();
+            using var c = new Lan().Join("Yurii", "dev-yurii");
+            try
+            {
+                c.Send(9);
+                var p = WENet.Players.Single(x => x.Id == c.Id);
+                for (int i = 0; i < 600 && !(p.Soldier && p.Soldier.Alive); i++) Engine.Frame();
+                var b = p.Soldier;
+                Action<string, string> loadout = (primary, pistol) => c.Send(41, w =>
+                {
+                    w.Write(primary); w.Write(pistol); w.Write((byte)0); w.Write((byte)0); w.Write((byte)0); w.Write((byte)0);
+                });
+                // Away from any crate of his side: nothing changes.
+                Assert.False(WEBaseCrate.Near(b.Team, b.Here, 6f));
+                loadout("m4a1", "deagle");
+                Game.Frames(30);
+                Assert.NotEqual("m4a1", b.Primary.Def.Id);
+                // He calls a supply crate onto himself (the tablet, request 52), then changes there;
+                // a pistol asked for as his rifle is not given.
+                Vector3 at = b.Here;
+                c.Send(52, w => { w.Write((byte)1); w.Write(at.x); w.Write(at.y); w.Write(at.z); });
+                c.Wait(141);
+                Assert.True(WEBaseCrate.Near(b.Team, b.Here, 6f));
+                loadout("m4a1", "deagle");
+                c.Wait(113);
+                Assert.Equal(("m4a1", "deagle"), (p.Primary, p.Pistol));
+                Assert.Equal(("m4a1", "deagle"), (b.Primary.Def.Id, b.Sidearm.Def.Id));
+                loadout("colt1911", "akm");
+                c.Wait(113);
+                Assert.Equal(("m4a1", "deagle"), (p.Primary, p.Pistol));
+            }
+            finally { Lan.Gone(c); }
+        }
+
+        [Fact]
         public void NobodyIsHurtInsideHisOwnMainBase()
         {
             var battle = Game.Battle();
-            var shooter = Bots(1).First(b => WESafeZone.InOwnBase(b));
+            var enemy = battle.SpawnBot(1, new Vector3(60f, 0f, 20f));       // out in the field
             var safe = Bots(0).First(b => WESafeZone.InOwnBase(b));
             float health = safe.Body.Health;
-            battle.Host.Strike(shooter.Body, safe.Body.Body.Chest, safe.Here, Vector3.back, Vector3.forward, 2f, true);
+            battle.Host.Strike(enemy.Body, safe.Body.Body.Chest, safe.Here, Vector3.back, Vector3.forward, 2f, true);
             Assert.Null(safe.Body.LastAttacker);
             Assert.Equal(health, safe.Body.Health);
 
-            // Out in the field he can be hit, but not by a shot from inside the shooter's own base.
+            // Out in the field a man can be hit, but not by a shot from inside the shooter's own base.
             var field = battle.SpawnBot(0, new Vector3(60f, 0f, -20f));
-            Assert.False(WESafeZone.InOwnBase(field));
-            Assert.True(WESafeZone.InOwnBase(shooter));
-            battle.Host.Strike(shooter.Body, field.Body.Body.Chest, field.Here, Vector3.back, Vector3.forward, 2f, true);
+            Assert.False(WESafeZone.InOwnBase(field) || WESafeZone.InOwnBase(enemy));
+            var inBase = Bots(1).First(b => WESafeZone.InOwnBase(b));
+            battle.Host.Strike(inBase.Body, field.Body.Body.Chest, field.Here, Vector3.back, Vector3.forward, 2f, true);
             Assert.Null(field.Body.LastAttacker);
-            var outside = battle.SpawnBot(1, new Vector3(60f, 0f, 20f));
-            battle.Host.Strike(outside.Body, field.Body.Body.Chest, field.Here, Vector3.back, Vector3.forward, 2f, true);
-            Assert.Equal(outside.Body, field.Body.LastAttacker);
+            battle.Host.Strike(enemy.Body, field.Body.Body.Chest, field.Here, Vector3.back, Vector3.forward, 2f, true);
+            Assert.Equal(enemy.Body, field.Body.LastAttacker);
+            Assert.True(field.Body.Health < health);
         }
 
         [Fact]
@@ -225,25 +273,37 @@ namespace Game.Tests
         public void SupportCallsDropACrateForTheSideShellTheSpotAndThenWait()
         {
             var battle = Game.Battle();
-            var notices = new List<string>();
-            battle.Notice += n => notices.Add(n);
-            Vector3 at = new Vector3(-60f, 0f, -30f);
-            WENet.SupportRequest(1, at);
-            Assert.True(WEBaseCrate.Near(0, at, 2f), "no crate; notices: " + string.Join(" | ", notices) + " possessed " + battle.Possessed);
-            Assert.False(WEBaseCrate.Near(1, at, 2f));
-            WENet.SupportRequest(1, at);
-            Assert.Contains(notices, n => n.StartsWith("Not ready yet: 120 s"));
+            Me();
+            using var c = new Lan().Join("Ivan", "dev-ivan");      // another player hears of the calls
+            try
+            {
+                var notices = new List<string>();
+                battle.Notice += n => notices.Add(n);
+                Vector3 at = new Vector3(-60f, 0f, -30f);
+                WENet.SupportRequest(1, at);
+                Assert.True(WEBaseCrate.Near(0, at, 2f), "no crate; notices: " + string.Join(" | ", notices));
+                Assert.False(WEBaseCrate.Near(1, at, 2f));
+                var drop = c.Wait(141);
+                float x = drop.ReadSingle(), y = drop.ReadSingle(), z = drop.ReadSingle();
+                Assert.Equal((at.x, WETrenchField.HeightAt(at), at.z, 0), (x, y, z, (int)drop.ReadByte()));
+                WENet.SupportRequest(1, at);
+                Assert.Contains(notices, n => n.StartsWith("Not ready yet: 120 s"));
 
-            var target = battle.SpawnBot(1, new Vector3(60f, 0f, 30f));
-            WENet.SupportRequest(0, target.Here);
-            for (int i = 0; i < 60 * 20 && target.Alive && target.Body.Health >= 100f; i++) Engine.Frame();
-            Assert.True(!target.Alive || target.Body.Health < 100f, "the mortar did not hit the called spot");
+                // A mortar salvo: every player is warned of each round on its way to the spot.
+                Vector3 target = new Vector3(60f, 0f, 30f);
+                WENet.SupportRequest(0, target);
+                var shell = c.Wait(135, 5f);
+                Vector3 lands = new Vector3(shell.ReadSingle(), shell.ReadSingle(), shell.ReadSingle());
+                Assert.InRange(new Vector2(lands.x - target.x, lands.z - target.z).magnitude, 0f, 14f);
+            }
+            finally { Lan.Gone(c); }
         }
 
         [Fact]
         public void AnOffensiveOrderSendsTheSidesBotsAndEveryPlayerHearsIt()
         {
             var battle = Game.Battle();
+            Me();
             using var c = new Lan().Join("Petro", "dev-petro");
             try
             {
@@ -284,7 +344,7 @@ namespace Game.Tests
         public void TheDeathScreenNamesTheKillerAndThePlayerRedeploysWhereHePicks()
         {
             Game.Battle();
-            var me = WENet.MySoldier;
+            var me = Me();
             var enemy = Bots(1).First();
             WEHealth.KillNow(me.Body, enemy.Body);
             Game.Frames(3);

@@ -339,9 +339,11 @@ namespace Game.Tests
             c.Udp(c.WithToken(1));
             c.Wait(108);
             var stamp = new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 };
+            var forged = c.WithToken(3, 9, 9, 9, 9, 9, 9, 9, 9);
+            forged[1] ^= 0x55;
+            c.Udp(forged);
             c.Udp(c.WithToken(3, stamp));
-            var pong = c.UdpWait(4);
-            Assert.Equal(new byte[] { 4 }.Concat(stamp), pong);
+            Assert.Equal(new byte[] { 4 }.Concat(stamp), c.UdpWait(4));
 
             c.Send(9);     // ready: into the battle
             var b103 = c.Wait(103);
@@ -397,23 +399,6 @@ namespace Game.Tests
             Assert.False(closed.Online);
             // The host forgot the query's link.
             Assert.Single(WENet.Players);
-        }
-
-        [Fact]
-        public void ACheatKickBarsThePlayersDeviceAndSendsHimAway()
-        {
-            Game.Battle();
-            using var c = new Lan().Join("Taras", "dev-taras");
-            var p = WENet.Players.Single(x => x.Id == c.Id);
-            WEAdmin.CheatKick(p, "speed hack", 5);
-            Assert.Equal("KICKED: speed hack\nYou can come back in 5 min.", c.Said("KICKED"));
-            Assert.True(c.WaitClosed());
-            Assert.DoesNotContain(p, WENet.Players);
-            Assert.True(WEAdmin.Banned("10.0.0.9", "dev-taras", out string why, ""));
-            Assert.Equal("KICKED: speed hack\nYou can come back in 5 min.", why);
-            Assert.False(WEAdmin.Banned("10.0.0.9", "dev-other", out why, ""));
-            Assert.Equal("", why);
-            Lan.Gone(c);
         }
 
         [Fact]
@@ -512,6 +497,38 @@ namespace Game.Tests
                 for (int i = 0; i < 3 && Game.OnScreen("BACK"); i++) Game.Click("BACK");
                 Game.FreshData();
             }
+        }
+
+        [Fact]
+        public void HitsClaimedWithoutAShotGetThePlayerKickedByTheAntiCheat()
+        {
+            Game.Battle();
+            using var c = new Lan().Join("Sniper", "dev-sniper");
+            c.Send(9);
+            var p = WENet.Players.Single(x => x.Id == c.Id);
+            for (int i = 0; i < 600 && !(p.Soldier && p.Soldier.Alive); i++) Engine.Frame();
+            // A bot of the other side, as the spawn messages (104) name him.
+            c.Wait(104);
+            c.TryWait(0, 0.2f);      // the rest of them
+            var bot = c.Seen.Where(m => m.type == 104).Select(m =>
+            {
+                var r = new BinaryReader(new MemoryStream(m.body));
+                ushort sid = r.ReadUInt16(); int team = r.ReadByte(); r.ReadByte(); r.ReadString(); r.ReadString();
+                return (id: sid, team, name: r.ReadString(), player: r.ReadInt32());
+            }).First(x => x.team == 0 && x.player < 0);
+            var victim = WEBrain.All.First(b => b && b.name == bot.name);
+            float health = victim.Body.Health;
+            // Seven claims of a hit (request 56) with no round fired.
+            for (int k = 0; k < 7; k++) c.Send(56, w => { w.Write(bot.id); w.Write((byte)0); w.Write((short)0); w.Write((short)0); w.Write((short)0); });
+            Assert.Equal("KICKED: Anti-cheat: touche sans tir\nYou can come back in 30 min.", c.Said("KICKED"));
+            Assert.True(c.WaitClosed());
+            Assert.DoesNotContain(p, WENet.Players);
+            // Barred for that device (and what the hello of a dedicated server then tells him), not another.
+            Assert.True(WEAdmin.Banned("10.0.0.9", "dev-sniper", out string why, ""));
+            Assert.Equal("KICKED: Anti-cheat: touche sans tir\nYou can come back in 30 min.", why);
+            Assert.False(WEAdmin.Banned("10.0.0.9", "dev-other", out why, ""));
+            Assert.Equal(health, victim.Body.Health);
+            Lan.Gone(c);
         }
     }
 
