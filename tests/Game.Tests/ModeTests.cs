@@ -321,21 +321,36 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void TheGameMasterEndsTheRoundAndNobodyElseDoes()
+        public void TheGameMasterEndsTheRoundForEveryoneAndTheWarGoesOnWithTheNextOne()
         {
             Game.Battle();
             using var c = new Lan().Join("Admin", "dev-admin");
             try
             {
                 var p = WENet.Players.Single(x => x.Id == c.Id);
+                var round = WEFrontGame.Instance;
                 c.Send(62, w => { w.Write((byte)1); w.Write((byte)1); });
                 Game.Frames(30);
-                Assert.Equal(-1, WEFrontGame.Instance.Winner);
+                Assert.Equal(-1, round.Winner);
                 p.Admin = true;                           // as the site names him
                 c.Send(62, w => { w.Write((byte)1); w.Write((byte)1); });
-                for (int i = 0; i < 60 && WEFrontGame.Instance.Winner < 0; i++) Engine.Frame();
-                Assert.Equal(1, WEFrontGame.Instance.Winner);
-                Assert.Equal("the game master ended the round", WEFrontGame.Instance.EndReason);
+                var end = c.Wait(161);
+                Assert.Equal((1, "the game master ended the round", "Marnivka", WENet.EndScreenSeconds),
+                    ((int)end.ReadByte(), end.ReadString(), end.ReadString(), (int)end.ReadByte()));
+                Assert.Equal(1, round.Winner);
+                Assert.True(WEEndScreen.Open);
+
+                // The end screen counts down, then the war's next round starts on everyone's screen.
+                WENet.OffBots[0] = WENet.OffBots[1] = 0;     // nobody fights meanwhile
+                foreach (var b in WEBrain.All.Where(b => b && b.Alive).ToList()) WEHealth.KillNow(b.Body, null);
+                Game.Seconds(WENet.EndScreenSeconds - 1f);
+                Assert.True(WEEndScreen.Open);
+                Assert.Equal("Marnivka", c.Wait(103, 3f).ReadString());
+                for (int i = 0; i < 600 && !(WEFrontGame.Instance && WEFrontGame.Instance != round); i++) Engine.Frame();
+                Assert.False(WEEndScreen.Open);
+                Assert.True(WEFrontGame.Instance && WEFrontGame.Instance != round, "no new round");
+                Assert.Equal(-1, WEFrontGame.Instance.Winner);
+                Assert.Equal(WEFrontGame.Instance.TicketsAtStart, WEFrontGame.Instance.Tickets[1]);
             }
             finally { Lan.Gone(c); Game.Menu(); }
         }
