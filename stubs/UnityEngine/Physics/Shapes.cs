@@ -292,13 +292,18 @@ namespace UnityEngine
         internal static bool RayAabb(float ox, float oy, float oz, float ix, float iy, float iz,
             float minx, float miny, float minz, float maxx, float maxy, float maxz, float tmax)
         {
-            float t1 = (minx - ox) * ix, t2 = (maxx - ox) * ix;
-            float tmn = Math.Min(t1, t2), tmx = Math.Max(t1, t2);
-            t1 = (miny - oy) * iy; t2 = (maxy - oy) * iy;
-            tmn = Math.Max(tmn, Math.Min(t1, t2)); tmx = Math.Min(tmx, Math.Max(t1, t2));
-            t1 = (minz - oz) * iz; t2 = (maxz - oz) * iz;
-            tmn = Math.Max(tmn, Math.Min(t1, t2)); tmx = Math.Min(tmx, Math.Max(t1, t2));
+            float tmn = float.NegativeInfinity, tmx = float.PositiveInfinity;
+            if (!Slab(ox, ix, minx, maxx, ref tmn, ref tmx) || !Slab(oy, iy, miny, maxy, ref tmn, ref tmx)
+                || !Slab(oz, iz, minz, maxz, ref tmn, ref tmx)) return false;
             return tmx >= Math.Max(tmn, 0f) && tmn <= tmax;
+        }
+        // One axis of the box: a ray parallel to it is inside the slab or misses (no 0 * infinity).
+        static bool Slab(float o, float inv, float mn, float mx, ref float tmn, ref float tmx)
+        {
+            if (float.IsInfinity(inv)) return o >= mn && o <= mx;
+            float t1 = (mn - o) * inv, t2 = (mx - o) * inv;
+            tmn = Math.Max(tmn, Math.Min(t1, t2)); tmx = Math.Min(tmx, Math.Max(t1, t2));
+            return true;
         }
         internal static float SafeInv(float d) => d == 0f ? float.PositiveInfinity : 1f / d;
 
