@@ -72,6 +72,7 @@ namespace DordaLin
         /// </summary>
         float dyingSince = -1f;
         float restPressedAt = -10f;
+        float inputStep = -1f;
         float usePressedAt = -10f;
         public System.Action<string> Notice;
         /// <summary>
@@ -845,6 +846,10 @@ namespace DordaLin
             // E uses whatever the aim ray is on.
             if (WETouch.GetKeyDown(KeyCode.E)) usePressedAt = Time.time;
             if (WETouch.GetKeyDown(KeyCode.Alpha4)) WEHealth.BandagePressed();
+            // The brain reads the command in the physics step: a press no step has seen yet is
+            // kept for the next one.
+            WEInput unseen = Time.fixedTime == inputStep ? b.Input : default;
+            inputStep = Time.fixedTime;
             b.Input = new WEInput
             {
                 Move = WEBodycam.Move(forward * WETouch.GetAxisRaw("Vertical") + right * WETouch.GetAxisRaw("Horizontal"), runOn),
@@ -857,12 +862,12 @@ namespace DordaLin
                 Aim = aimOn && !WEHealth.Busy,
                 Fire = !WEHealth.Busy && !surrenderOn && WETouch.GetMouseButton(0) && WECursor.lockState == CursorLockMode.Locked,
                 FirstPerson = FirstPerson,
-                Reload = WETouch.GetKeyDown(KeyCode.R),
-                PickUp = WETouch.GetKeyDown(KeyCode.E),
-                Throw = WETouch.GetKeyDown(KeyCode.G),
-                Jump = WETouch.GetKeyDown(KeyCode.Space),
+                Reload = WETouch.GetKeyDown(KeyCode.R) || unseen.Reload,
+                PickUp = WETouch.GetKeyDown(KeyCode.E) || unseen.PickUp,
+                Throw = WETouch.GetKeyDown(KeyCode.G) || unseen.Throw,
+                Jump = WETouch.GetKeyDown(KeyCode.Space) || unseen.Jump,
                 Weapon = WETouch.GetKeyDown(KeyCode.Alpha1) ? 1 : WETouch.GetKeyDown(KeyCode.Alpha2) ? 2 :
-                         WETouch.GetKeyDown(KeyCode.Alpha3) ? 3 : 0,
+                         WETouch.GetKeyDown(KeyCode.Alpha3) ? 3 : unseen.Weapon,
                 UseAt = usePressedAt
             };
             // Health filtering runs before the game master's filter, so the game master has the

@@ -7,6 +7,9 @@ namespace Game.Tests
 {
     public class BattleTests
     {
+        // A quiet corner of Marnivka, on the navmesh and far from the bases and capture points.
+        static readonly Vector3 Range = new Vector3(100f, 0f, -60f);
+
         [Fact]
         public void AnOfflineBattleStartsWithBotsOnBothSides()
         {
@@ -14,7 +17,285 @@ namespace Game.Tests
             var soldiers = WEBrain.All.Where(b => b && b.Alive).ToList();
             Assert.Contains(soldiers, b => b.Team == 0);
             Assert.Contains(soldiers, b => b.Team == 1);
-            Assert.All(soldiers, b => Assert.NotNull(b.GetComponent<WESoldierBody>()));
+            Assert.All(soldiers, b =>
+            {
+                // Brain, body and skeleton on the one root, a catalogue rifle as his primary.
+                Assert.NotNull(b.GetComponent<WESoldierBody>());
+                Assert.Same(b.GetComponent<WESkeleton>(), b.Body.Body);
+                Assert.NotNull(b.Primary);
+                Assert.NotNull(WEWeaponList.Get(b.Primary.Def.Id));
+                Assert.Same(b.Body, b.Primary.Owner);
+            });
+            // Untouched bots carry it in their hands, but for an operator flying his drone.
+            Assert.All(soldiers.Where(b => !b.PlayerControlled && !b.Body.LastAttacker && b.Current != WEBrain.Mode.Pilot), b => Assert.True(b.Body.Armed, b.name + " is unarmed"));
+            Assert.False(WESoldierTemplate.Template.activeSelf);
         }
+
+        [Fact]
+        public void BotsThatMeetAnEnemyFightAndKillHim()
+        {
+            var battle = Game.Battle();
+            var ours = battle.SpawnBot(0, Range);
+            var theirs = battle.SpawnBot(1, Range + new Vector3(0f, 0f, 6f));
+            try
+            {
+                int hits = WEBullets.Instance.Hits;
+                bool fought = false;
+                for (int i = 0; i < 600 && ours.Alive && theirs.Alive; i++)
+                {
+                    Game.Frames(1);
+                    fought |= ours.Current == WEBrain.Mode.Fight && theirs.Current == WEBrain.Mode.Fight;
+                }
+                Game.Frames(2);
+                Assert.True(fought, "they never engaged each other");
+                WEBrain winner = ours.Alive ? ours : theirs, loser = ours.Alive ? theirs : ours;
+                Assert.False(loser.Alive, "nobody fell in 10 s");
+                Assert.True(winner.LastShotTime > 0f);
+                Assert.True(WEBullets.Instance.Hits > hits);
+                // The dead man is in the kill feed, credited to the other side.
+                Assert.Contains(battle.Kills, k => k.Victim == loser.name && k.KillerTeam == winner.Team);
+            }
+            finally { Dismiss(battle, ours); Dismiss(battle, theirs); }
+        }
+
+        [Fact]
+        public void ThePlayersKeysMoveAimFireAndSurrenderHisSoldier()
+        {
+            var battle = Game.Battle();
+            var me = Player(battle);
+            var gun = me.Body.Rifle;
+            try
+            {
+                Vector3 start = me.Here;
+                Hold(KeyCode.W, KeyCode.LeftShift);
+                Game.Seconds(1f);
+                Assert.Equal(me.Body.RunSpeed, me.Body.Orders.Speed);
+                Assert.Equal(WECarry.Sprint, me.Body.Orders.Carry);
+                Assert.True(Flat(me.Here - start) > 1f, "he did not run");
+                Release(KeyCode.W, KeyCode.LeftShift);
+
+                Hold(KeyCode.LeftControl);
+                Game.Seconds(0.5f);
+                Assert.True(me.Body.CrouchAmount > 0.5f, "he did not crouch");
+                Release(KeyCode.LeftControl);
+
+                // Sights up on a point ahead, then the trigger.
+                WEBattle.TestLook = true;
+                WEBattle.TestLookAt = me.Here + Vector3.ProjectOnPlane(me.Body.Body.Chest.transform.forward, Vector3.up).normalized * 30f;
+                Hold(KeyCode.Mouse1);
+                Game.Seconds(0.5f);
+                int rounds = gun.Loaded;
+                Hold(KeyCode.Mouse0);
+                Game.Seconds(0.3f);
+                Release(KeyCode.Mouse0, KeyCode.Mouse1);
+                Assert.True(gun.Loaded < rounds, "no round left the gun");
+                Assert.True(Time.time - me.LastShotTime < 0.1f);
+
+                Press(KeyCode.H);
+                Game.Seconds(0.2f);
+                Assert.True(me.Body.Orders.HandsUp);
+                Assert.True(gun.Stowed);
+                Press(KeyCode.H);
+                Game.Seconds(0.2f);
+                Assert.False(me.Body.Orders.HandsUp);
+                Assert.True(gun.Held);
+            }
+            finally
+            {
+                WEBattle.TestLook = false;
+                Release(KeyCode.W, KeyCode.LeftShift, KeyCode.LeftControl, KeyCode.Mouse0, KeyCode.Mouse1);
+                if (WEBattle.Surrendering) Press(KeyCode.H);
+            }
+        }
+
+        [Fact]
+        public void AKeyPressReachesTheSoldierHoweverTheFramesFall()
+        {
+            var battle = Game.Battle();
+            var me = Player(battle);
+            // A frame in six runs no physics step: a press on any frame must still be served.
+            // Each round is 41 frames, so the six presses fall on the six frames of the cycle.
+            for (int phase = 0; phase < 6; phase++)
+            {
+                Press(phase % 2 == 0 ? KeyCode.Alpha2 : KeyCode.Alpha1);
+                Game.Frames(39);
+                Assert.True(phase % 2 == 0 ? me.OnSidearm : me.Body.Rifle == me.Primary, "slot press lost at phase " + phase);
+            }
+        }
+
+        [Fact]
+        public void WoundsBleedPutAManDownAndKillHim()
+        {
+            var battle = Game.Battle();
+            var b = battle.SpawnBot(0, Range + Vector3.right * 6f);
+            try
+            {
+                var sk = b.Body.Body;
+                WEHealth.Hit(null, sk.Chest, sk.Chest.transform.position, Vector3.back, Vector3.forward, 2f, false, false);
+                var s = WEHealth.Peek(b);
+                Assert.Equal(1, s.Hits);
+                Assert.Equal(0.6f * 2f, s.Bleed[1], 3);
+                Assert.Equal(1 << 1, WEHealth.BleedMaskOf(b));
+                Assert.Equal(100f - 28f * 2f, b.Body.Health, 3);
+                Assert.False(s.Down);
+
+                // Blood runs out each physics step.
+                float blood = s.Blood;
+                Game.Seconds(1f);
+                Assert.InRange(blood - s.Blood, 1.0f, 1.4f);
+
+                // Under 45 % of his blood he goes down; at 15 % he dies.
+                s.Blood = WEHealth.DownBlood + 0.01f;
+                Game.Seconds(0.1f);
+                Assert.True(WEHealth.IsDown(b));
+                Assert.True(b.Body.Downed);
+                Assert.True(b.Alive);
+                s.Blood = WEHealth.DeadBlood + 0.01f;
+                Game.Seconds(0.1f);
+                Assert.False(b.Alive);
+            }
+            finally { Dismiss(battle, b); }
+
+            // A head graze stuns; a real head hit kills outright.
+            var c = battle.SpawnBot(0, Range + Vector3.right * 9f);
+            try
+            {
+                var head = c.Body.Body.Head;
+                WEHealth.Hit(null, head, head.transform.position, Vector3.back, Vector3.forward, 0.4f, false, false);
+                Assert.True(c.Alive);
+                WEHealth.Hit(null, head, head.transform.position, Vector3.back, Vector3.forward, 0.5f, false, false);
+                Assert.False(c.Alive);
+            }
+            finally { Dismiss(battle, c); }
+        }
+
+        [Fact]
+        public void ThePlayerBandagesHimselfFromTheFirstAidKeysAndResupplies()
+        {
+            var battle = Game.Battle();
+            var me = Player(battle);
+            var sk = me.Body.Body;
+            int bandages = me.Bandages;
+            try
+            {
+                WEHealth.Hit(null, sk.Chest, sk.Chest.transform.position, Vector3.back, Vector3.forward, 0.5f, false, false);
+                Assert.True(WEHealth.Peek(me).Bleed[1] > 0f);
+                // 4 opens the first-aid menu, 5 takes its first line: "Bandage yourself".
+                Press(KeyCode.Alpha4);
+                Assert.True(WEHealth.MenuOpen);
+                Press(KeyCode.Alpha5);
+                Game.Frames(2);
+                Assert.True(WEHealth.IsTreating(me));
+
+                // His hands are busy: he kneels and neither walks nor fires.
+                Hold(KeyCode.W, KeyCode.Mouse0);
+                Game.Seconds(0.5f);
+                Assert.True(me.Input.Crouch);
+                Assert.Equal(Vector3.zero, me.Input.Move);
+                Assert.False(me.Input.Fire);
+                Release(KeyCode.W, KeyCode.Mouse0);
+
+                // A bandage takes 4 s, a third more on oneself.
+                Game.Seconds(4f * 1.35f - 0.5f);
+                Assert.False(WEHealth.IsTreating(me));
+                Assert.Equal(0f, WEHealth.Peek(me).Bleed[1]);
+                Assert.Equal(bandages - 1, me.Bandages);
+
+                // E at a supply crate makes up what he used.
+                var crate = WEBaseCrate.Make("Test crate", me.Here);
+                WEBaseCrate.Dropped(me.Team, crate);
+                Press(KeyCode.E);
+                Game.Frames(3);
+                Assert.Equal(bandages, me.Bandages);
+                Object.Destroy(crate.gameObject);
+            }
+            finally
+            {
+                Release(KeyCode.W, KeyCode.Mouse0);
+                if (WEHealth.MenuOpen) Press(KeyCode.Escape);
+            }
+        }
+
+        [Fact]
+        public void AManDownIsDraggedAndTreatedBackOnHisFeet()
+        {
+            var battle = Game.Battle();
+            var patient = battle.SpawnBot(0, Range + Vector3.left * 6f);
+            var medic = battle.SpawnBot(0, Range + Vector3.left * 7.5f);
+            var far = battle.SpawnBot(0, Range + Vector3.left * 12f);
+            try
+            {
+                // Their brains are off and the helpers stand still: the first aid is the test's.
+                patient.enabled = medic.enabled = far.enabled = false;
+                medic.Body.Freeze();
+                far.Body.Freeze();
+                Game.Frames(2);
+                var arm = patient.Body.Body.UpperArms[0];
+                WEHealth.Hit(null, arm, arm.transform.position, Vector3.back, Vector3.forward, 2f, false, false);
+                var s = WEHealth.Peek(patient);
+                s.Blood = 40f;
+                Game.Frames(2);
+                Assert.True(patient.NeedsRescue);
+
+                // Only a man within reach takes hold of him.
+                Assert.False(WEHealth.BotDrag(far, patient));
+                Assert.True(WEHealth.BotDrag(medic, patient));
+                Assert.True(WEHealth.Dragging(medic));
+                Assert.Same(medic, patient.DraggedBy);
+                WEHealth.BotRelease(medic);
+
+                // The bleeding limb first, with a tourniquet: then he can stand.
+                Assert.True(WEHealth.BotTreat(medic, patient));
+                Assert.Equal("Tourniquet", WEHealth.ItemOf(medic));
+                Game.Seconds(2.6f);
+                Assert.Equal(0, WEHealth.BleedMaskOf(patient));
+                Assert.False(WEHealth.IsDown(patient));
+                Assert.True(patient.Revived);
+                Assert.Equal(1, medic.Tourniquets);
+
+                // Down again from blood loss alone: a fluid bag runs blood back in, and he is
+                // helped up only once it is back.
+                s.Blood = 25f;
+                Game.Frames(2);
+                Assert.True(WEHealth.IsDown(patient));
+                Assert.True(WEHealth.BotTreat(medic, patient));
+                Assert.Equal("Fluid bag", WEHealth.ItemOf(medic));
+                Game.Seconds(3.1f);
+                Assert.Equal(1, medic.FluidBags);
+                float blood = s.Blood;
+                Game.Seconds(1f);
+                Assert.True(s.Blood > blood + 1f, "no blood given back");
+                Assert.False(medic.MedLift(patient));
+                s.Blood = 40f;
+                Assert.True(medic.MedLift(patient));
+                Assert.False(WEHealth.IsDown(patient));
+            }
+            finally { Dismiss(battle, patient); Dismiss(battle, medic); Dismiss(battle, far); }
+        }
+
+        // ------------------------------------------------------------------ helpers
+
+        // The soldier the player drives: the battle's own, or a living one of his side taken over.
+        internal static WEBrain Player(WEBattle battle)
+        {
+            if (!battle.Possessed || !battle.Possessed.Alive)
+                battle.Possess(WEBrain.All.First(b => b && b.Alive && b.Team == 0 && !WEHealth.IsDown(b)));
+            Game.Frames(2);
+            return battle.Possessed;
+        }
+
+        // A bot of the test's own taken out of the battle again.
+        internal static void Dismiss(WEBattle battle, WEBrain b)
+        {
+            if (!b) return;
+            WEBrain.All.Remove(b);
+            battle.Host.Unregister(b.Body);
+            Object.Destroy(b.gameObject);
+        }
+
+        internal static void Press(KeyCode key) { InputState.KeyDown(key); Game.Frames(1); InputState.KeyUp(key); Game.Frames(1); }
+        internal static void Hold(params KeyCode[] keys) { foreach (var k in keys) InputState.KeyDown(k); }
+        internal static void Release(params KeyCode[] keys) { foreach (var k in keys) InputState.KeyUp(k); }
+        static float Flat(Vector3 v) => Vector3.ProjectOnPlane(v, Vector3.up).magnitude;
     }
 }
