@@ -65,10 +65,12 @@ public static class WEMods
     static bool IsMine(WEBrain b) => b && WEBattle.Instance && WEBattle.Instance.Possessed == b;
 
     /// <summary>The attachment letters on <paramref name="weaponId"/> in <paramref name="b"/>'s hands:
-    /// what he declared, else the player's own for the soldier he plays, else none.</summary>
+    /// the player's own for the soldier he plays (whatever the network recorded for it), else
+    /// what he declared, else none.</summary>
     static string Letters(WEBrain b, string weaponId)
     {
         if (!b || string.IsNullOrEmpty(weaponId)) return "";
+        if (IsMine(b)) return Own(weaponId);
         if (worn.TryGetValue(b, out string list))
         {
             foreach (string raw in list.Split(','))
@@ -79,9 +81,8 @@ public static class WEMods
                 if (colon < 0) { if (e == weaponId) return "s"; }
                 else if (e.Substring(0, colon) == weaponId) return e.Substring(colon + 1);
             }
-            return "";
         }
-        return IsMine(b) ? Own(weaponId) : "";
+        return "";
     }
 
     /// <summary>Does <paramref name="b"/> fire <paramref name="weaponId"/> through a silencer?</summary>

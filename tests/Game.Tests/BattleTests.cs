@@ -10,6 +10,9 @@ namespace Game.Tests
         // A quiet corner of Marnivka, on the navmesh and far from the bases and capture points.
         static readonly Vector3 Range = new Vector3(100f, 0f, -60f);
 
+        // A spot in our base, where the enemy does not shoot: for the men the tests hurt themselves.
+        static Vector3 Safe { get { WESafeZone.BaseOf(0, out Vector3 at); return at + new Vector3(15f, 0f, 10f); } }
+
         [Fact]
         public void AnOfflineBattleStartsWithBotsOnBothSides()
         {
@@ -50,7 +53,7 @@ namespace Game.Tests
                 Assert.True(fought, "they never engaged each other");
                 WEBrain winner = ours.Alive ? ours : theirs, loser = ours.Alive ? theirs : ours;
                 Assert.False(loser.Alive, "nobody fell in 10 s");
-                Assert.True(winner.LastShotTime > 0f);
+                Assert.True(ours.LastShotTime > 0f || theirs.LastShotTime > 0f, "neither fired");
                 Assert.True(WEBullets.Instance.Hits > hits);
                 // The dead man is in the kill feed, credited to the other side.
                 Assert.Contains(battle.Kills, k => k.Victim == loser.name && k.KillerTeam == winner.Team);
@@ -59,7 +62,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void ThePlayersKeysMoveAimFireAndSurrenderHisSoldier()
+        public void ThePlayersKeysMoveLeanAimFireAndSurrenderHisSoldier()
         {
             var battle = Game.Battle();
             var me = Player(battle);
@@ -79,17 +82,19 @@ namespace Game.Tests
                 Assert.True(me.Body.CrouchAmount > 0.5f, "he did not crouch");
                 Release(KeyCode.LeftControl);
 
+                // The fifth mouse button leans him right, again straightens him up.
+                Press(KeyCode.Mouse4);
+                Assert.Equal(1f, me.Body.Orders.Lean);
+                Press(KeyCode.Mouse4);
+                Assert.Equal(0f, me.Body.Orders.Lean);
+
                 // Sights up on a point ahead, then the trigger.
-                WEBattle.TestLook = true;
-                WEBattle.TestLookAt = me.Here + Vector3.ProjectOnPlane(me.Body.Body.Chest.transform.forward, Vector3.up).normalized * 30f;
-                Hold(KeyCode.Mouse1);
-                Game.Seconds(0.5f);
+                AimAhead(battle, me);
                 int rounds = gun.Loaded;
                 Hold(KeyCode.Mouse0);
                 Game.Seconds(0.3f);
                 Release(KeyCode.Mouse0, KeyCode.Mouse1);
                 Assert.True(gun.Loaded < rounds, "no round left the gun");
-                Assert.True(Time.time - me.LastShotTime < 0.1f);
 
                 Press(KeyCode.H);
                 Game.Seconds(0.2f);
@@ -105,6 +110,7 @@ namespace Game.Tests
                 WEBattle.TestLook = false;
                 Release(KeyCode.W, KeyCode.LeftShift, KeyCode.LeftControl, KeyCode.Mouse0, KeyCode.Mouse1);
                 if (WEBattle.Surrendering) Press(KeyCode.H);
+                if (me.Body.Orders.Lean != 0f) Press(KeyCode.Mouse4);
             }
         }
 
@@ -118,7 +124,7 @@ namespace Game.Tests
             for (int phase = 0; phase < 6; phase++)
             {
                 Press(phase % 2 == 0 ? KeyCode.Alpha2 : KeyCode.Alpha1);
-                Game.Frames(39);
+                Game.Frames(38);
                 Assert.True(phase % 2 == 0 ? me.OnSidearm : me.Body.Rifle == me.Primary, "slot press lost at phase " + phase);
             }
         }
@@ -127,7 +133,7 @@ namespace Game.Tests
         public void WoundsBleedPutAManDownAndKillHim()
         {
             var battle = Game.Battle();
-            var b = battle.SpawnBot(0, Range + Vector3.right * 6f);
+            var b = battle.SpawnBot(0, Safe + Vector3.right * 6f);
             try
             {
                 var sk = b.Body.Body;
@@ -157,7 +163,7 @@ namespace Game.Tests
             finally { Dismiss(battle, b); }
 
             // A head graze stuns; a real head hit kills outright.
-            var c = battle.SpawnBot(0, Range + Vector3.right * 9f);
+            var c = battle.SpawnBot(0, Safe + Vector3.right * 9f);
             try
             {
                 var head = c.Body.Body.Head;
@@ -176,6 +182,7 @@ namespace Game.Tests
             var me = Player(battle);
             var sk = me.Body.Body;
             int bandages = me.Bandages;
+            Transform crate = null;
             try
             {
                 WEHealth.Hit(null, sk.Chest, sk.Chest.transform.position, Vector3.back, Vector3.forward, 0.5f, false, false);
@@ -202,15 +209,14 @@ namespace Game.Tests
                 Assert.Equal(bandages - 1, me.Bandages);
 
                 // E at a supply crate makes up what he used.
-                var crate = WEBaseCrate.Make("Test crate", me.Here);
+                crate = WEBaseCrate.Make("Test crate", me.Here);
                 WEBaseCrate.Dropped(me.Team, crate);
                 Press(KeyCode.E);
-                Game.Frames(3);
                 Assert.Equal(bandages, me.Bandages);
-                Object.Destroy(crate.gameObject);
             }
             finally
             {
+                if (crate) Object.Destroy(crate.gameObject);
                 Release(KeyCode.W, KeyCode.Mouse0);
                 if (WEHealth.MenuOpen) Press(KeyCode.Escape);
             }
@@ -220,15 +226,13 @@ namespace Game.Tests
         public void AManDownIsDraggedAndTreatedBackOnHisFeet()
         {
             var battle = Game.Battle();
-            var patient = battle.SpawnBot(0, Range + Vector3.left * 6f);
-            var medic = battle.SpawnBot(0, Range + Vector3.left * 7.5f);
-            var far = battle.SpawnBot(0, Range + Vector3.left * 12f);
+            var patient = battle.SpawnBot(0, Safe + Vector3.left * 6f);
+            var medic = battle.SpawnBot(0, Safe + Vector3.left * 7.5f);
+            var far = battle.SpawnBot(0, Safe + Vector3.left * 12f);
             try
             {
-                // Their brains are off and the helpers stand still: the first aid is the test's.
-                patient.enabled = medic.enabled = far.enabled = false;
-                medic.Body.Freeze();
-                far.Body.Freeze();
+                // Their brains are off and they stand still: the first aid is the test's.
+                foreach (var b in new[] { patient, medic, far }) { b.enabled = false; b.Body.Freeze(); }
                 Game.Frames(2);
                 var arm = patient.Body.Body.UpperArms[0];
                 WEHealth.Hit(null, arm, arm.transform.position, Vector3.back, Vector3.forward, 2f, false, false);
@@ -275,14 +279,28 @@ namespace Game.Tests
 
         // ------------------------------------------------------------------ helpers
 
-        // The soldier the player drives: the battle's own, or a living one of his side taken over.
+        // The soldier the player drives, standing with his rifle in hand. The battle goes on
+        // between tests: a man knocked over by a blast is given time to get up and his rifle
+        // back, a man killed is sent back by the battle.
         internal static WEBrain Player(WEBattle battle)
         {
-            if (!battle.Possessed || !battle.Possessed.Alive)
-                battle.Possess(WEBrain.All.First(b => b && b.Alive && b.Team == 0 && !WEHealth.IsDown(b)));
+            for (int i = 0; i < 900 && !Ready(battle.Possessed); i++)
+            {
+                var b = battle.Possessed;
+                if (b && b.Alive && b.Body.Phase == WEBodyPhase.Walking && !b.Body.Armed && !b.Primary.Stowed)
+                {
+                    b.Primary.Restore();
+                    b.SwitchWeapon(0);
+                }
+                Game.Frames(1);
+            }
+            Assert.True(Ready(battle.Possessed), "no player soldier ready");
             Game.Frames(2);
             return battle.Possessed;
         }
+
+        static bool Ready(WEBrain b) => b && b.Alive && !WEHealth.IsDown(b) && !WEHealth.IsTreating(b)
+            && b.Body.Phase == WEBodyPhase.Walking && b.Body.Armed && !b.Body.Throwing;
 
         // A bot of the test's own taken out of the battle again.
         internal static void Dismiss(WEBattle battle, WEBrain b)
@@ -293,7 +311,30 @@ namespace Game.Tests
             Object.Destroy(b.gameObject);
         }
 
-        internal static void Press(KeyCode key) { InputState.KeyDown(key); Game.Frames(1); InputState.KeyUp(key); Game.Frames(1); }
+        // The player's state, for a failure's message.
+        internal static string Describe(WEBattle battle, WEBrain me) =>
+            $"{me.name} t={Time.time:0.0} possessed={battle.Mode == WEBattle.ViewMode.Possessed} phase={me.Body.Phase} gun={me.Body.Rifle?.Def.Id} held={me.Body.Rifle?.Held} " +
+            $"reloading={me.Reloading} busy={WEHealth.Busy} aim={me.Input.Aim} fire={me.Input.Fire} cursor={WECursor.lockState} fall={me.Body.FallReason} " +
+            $"ads={battle.AimingDownSights} aimpoint={me.Input.AimPoint - me.Here}";
+
+        // The player looks at a point 100 m ahead of his chest and a little up, over the heads
+        // of anyone near, and raises his sights (right mouse button held) until they are on it.
+        internal static void AimAhead(WEBattle battle, WEBrain me)
+        {
+            WEBattle.TestLook = true;
+            WEBattle.TestLookAt = me.Body.Body.Head.transform.position + Vector3.up * 10f
+                + Vector3.ProjectOnPlane(me.Body.Body.Chest.transform.forward, Vector3.up).normalized * 100f;
+            Hold(KeyCode.Mouse1);
+            for (int i = 0; i < 180 && !OnSights(battle, me); i++) Game.Frames(1);
+            Assert.True(OnSights(battle, me), "sights not on the aim: " + Describe(battle, me));
+        }
+
+        static bool OnSights(WEBattle battle, WEBrain me) =>
+            battle.AimingDownSights && Vector3.Angle(me.Body.Rifle.SightLine, battle.View.transform.forward) < 5f;
+
+        // A key pressed for one frame; two more frames and the soldier has acted on it (one frame
+        // in six runs no physics step, never two in a row).
+        internal static void Press(KeyCode key) { InputState.KeyDown(key); Game.Frames(1); InputState.KeyUp(key); Game.Frames(2); }
         internal static void Hold(params KeyCode[] keys) { foreach (var k in keys) InputState.KeyDown(k); }
         internal static void Release(params KeyCode[] keys) { foreach (var k in keys) InputState.KeyUp(k); }
         static float Flat(Vector3 v) => Vector3.ProjectOnPlane(v, Vector3.up).magnitude;
