@@ -16,7 +16,7 @@ namespace Game.Tests
         [Fact]
         public void AnOfflineBattleStartsWithBotsOnBothSides()
         {
-            var battle = Game.Battle("Marnivka", bots: 3);
+            var battle = Game.Battle("Marnivka", bots: 3, fresh: true);
             var soldiers = WEBrain.All.Where(b => b && b.Alive).ToList();
             Assert.Contains(soldiers, b => b.Team == 0);
             Assert.Contains(soldiers, b => b.Team == 1);
@@ -279,23 +279,13 @@ namespace Game.Tests
 
         // ------------------------------------------------------------------ helpers
 
-        // The soldier the player drives, standing with his rifle in hand. The battle goes on
-        // between tests: a man knocked over by a blast is given time to get up and his rifle
-        // back, a man killed is sent back by the battle.
+        // A new soldier for the player, standing with his rifle in hand and done drawing it.
         internal static WEBrain Player(WEBattle battle)
         {
-            for (int i = 0; i < 900 && !Ready(battle.Possessed); i++)
-            {
-                var b = battle.Possessed;
-                if (b && b.Alive && b.Body.Phase == WEBodyPhase.Walking && !b.Body.Armed && !b.Primary.Stowed)
-                {
-                    b.Primary.Restore();
-                    b.SwitchWeapon(0);
-                }
-                Game.Frames(1);
-            }
+            Game.FreshSoldier(battle);
+            for (int i = 0; i < 300 && !Ready(battle.Possessed); i++) Game.Frames(1);
             Assert.True(Ready(battle.Possessed), "no player soldier ready");
-            Game.Frames(2);
+            Game.Seconds(0.6f);
             return battle.Possessed;
         }
 

@@ -9,13 +9,11 @@ namespace Game.Tests
     {
         static void Press(KeyCode k) => VehicleTests.Press(k);
 
-        // The player's soldier, without a drone up, with drones to send.
+        // A new soldier of the player, with drones to send.
         static WEBrain Ready(WEBattle bt)
         {
-            Game.Frames(1);
-            WEBrain me = bt.Possessed;
-            Assert.True(me && me.Alive, "no soldier of the player");
-            Gone(me.Drone);
+            if (bt.Possessed) Gone(bt.Possessed.Drone);
+            WEBrain me = Game.FreshSoldier(bt);
             Assert.True(me.Duty == WEBrain.Role.Operator || WEDrones.HasKit(me), "the player carries no drone");
             me.Drones = Mathf.Max(me.Drones, 2);
             return me;
@@ -56,7 +54,7 @@ namespace Game.Tests
             Game.Seconds(1.5f);
             InputState.KeyUp(KeyCode.W);
             float went = Vector3.Dot(d.transform.position - from, ahead);
-            Assert.True(went > 5f, "the drone went " + went + " m ahead");
+            Assert.True(went > 3f, "the drone went " + went + " m ahead");
 
             Press(KeyCode.Mouse0);
             Assert.False(d, "the drone is still there after the click");

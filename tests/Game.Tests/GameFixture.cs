@@ -73,14 +73,28 @@ namespace Game.Tests
             if (Scene != "MainMenu") { SceneManager.LoadScene("MainMenu"); Frames(5); }
         }
 
+        // A new soldier for the player, sent from the main base as after a death: the stand-in
+        // does not hold a ragdoll's joints (README), so a body worn by earlier tests is not kept.
+        public static WEBrain FreshSoldier(WEBattle battle)
+        {
+            WEBrain old = battle.Possessed;
+            if (old && old.Alive) WEHealth.KillNow(old.Body, null);
+            Frames(3);
+            if (OnScreen(WELang.T("MAIN BASE"))) Click(WELang.T("MAIN BASE"));
+            WEBrain me() => WENet.MySoldier;
+            for (int i = 0; i < 60 * 20 && !(me() && me().Alive && me() != old && battle.Possessed == me() && me().Body.Armed); i++) Engine.Frame();
+            Assert.True(me() && me() != old && battle.Possessed == me(), "no new soldier for the player");
+            return me();
+        }
+
         public static int Team(int team) => System.Linq.Enumerable.Count(WEBrain.All, b => b && b.Alive && b.Team == team);
 
         // An offline battle on a map, as START THE BATTLE on the Offline page starts it; a running
-        // one on the same map is kept.
-        public static WEBattle Battle(string map = "Marnivka", int bots = 3, bool capture = true)
+        // one on the same map is kept while its round goes on, unless a fresh one is asked for.
+        public static WEBattle Battle(string map = "Marnivka", int bots = 3, bool capture = true, bool fresh = false)
         {
             Boot();
-            if (WEBattle.Instance && WEMatch.Map == map && WENet.Active) return WEBattle.Instance;
+            if (!fresh && WEBattle.Instance && WEMatch.Map == map && WENet.Active && !WEGameState.Blocking) return WEBattle.Instance;
             Menu();
             Assert.True(WENet.HostOffline("Tester", map, capture, 0, bots, bots), "HostOffline");
             for (int i = 0; i < 600 && !(WEBattle.Instance && WETrenchField.Active); i++) Engine.Frame();

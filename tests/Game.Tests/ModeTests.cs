@@ -9,7 +9,7 @@ namespace Game.Tests
 {
     public class ModeTests
     {
-        static IEnumerable<WEBrain> Bots(int team) => WEBrain.All.Where(b => b && b.Alive && b.Team == team && !WENet.IsPlayerSoldier(b)).ToList();
+        static IEnumerable<WEBrain> Bots(int team) => WEBrain.All.Where(b => b && b.Alive && b.Team == team && !b.PlayerControlled && !WENet.IsPlayerSoldier(b)).ToList();
 
         // The player's own soldier, alive and in his hands (after a respawn if he had fallen).
         static WEBrain Me()
@@ -287,7 +287,7 @@ namespace Game.Tests
                 float x = drop.ReadSingle(), y = drop.ReadSingle(), z = drop.ReadSingle();
                 Assert.Equal((at.x, WETrenchField.HeightAt(at), at.z, 0), (x, y, z, (int)drop.ReadByte()));
                 WENet.SupportRequest(1, at);
-                Assert.Contains(notices, n => n.StartsWith("Not ready yet: 120 s"));
+                Assert.Contains(notices, n => n == "Not ready yet: 120 s" || n == "Not ready yet: 121 s");   // 120 s to wait, rounded up
 
                 // A mortar salvo: every player is warned of each round on its way to the spot.
                 Vector3 target = new Vector3(60f, 0f, 30f);
