@@ -24,6 +24,7 @@ namespace Game.Tests
         public void ThePlayersSoldierWearsHisChosenLookAndTheArmoryShowsTheOneTriedOn()
         {
             var bt = Game.Battle();
+            BattleTests.Player(bt);
             Game.FreshData();
             try
             {
@@ -120,8 +121,8 @@ namespace Game.Tests
         public void NightVisionGogglesSitOnTheHelmetWithoutStoppingBulletsAndF11LowersThem()
         {
             var bt = Game.Battle();
+            WEBrain me = BattleTests.Player(bt);
             DesktopStart(typeof(WENvg));
-            WEBrain me = bt.Possessed;
             Transform head = me.Body.Body.Head.transform;
             try
             {
@@ -142,6 +143,7 @@ namespace Game.Tests
         public void HoldingBreathWhileAimingSteadiesTheAimUntilLetGo()
         {
             var bt = Game.Battle();
+            BattleTests.Player(bt);
             DesktopStart(typeof(WEBreath));
             Game.Frames(1);
             InputState.KeyDown(KeyCode.Mouse1);
@@ -168,9 +170,10 @@ namespace Game.Tests
         public void TheReadyAndRaiseKeysSetThePlayersCarryAndOthersComeFromTheNetwork()
         {
             var bt = Game.Battle();
+            WEBrain me = BattleTests.Player(bt);
             DesktopStart(typeof(WEWeaponPose));
             Game.Frames(1);
-            WEBrain me = bt.Possessed, other = WEBrain.All.First(b => b && b.Alive && b != me);
+            WEBrain other = WEBrain.All.First(b => b && b.Alive && b != me);
             Press(WEWeaponPose.ReadyKey);
             Assert.Equal(1, WEWeaponPose.ModeOf(me));
             Press(WEWeaponPose.RaiseKey);

@@ -147,9 +147,9 @@ namespace Game.Tests
         public void KillsInABattlePayAndCountForTodaysQuestsEachPaidOnce()
         {
             var bt = Game.Battle();
+            WEBrain me = BattleTests.Player(bt);
             Game.FreshData();
             Game.Frames(2);
-            WEBrain me = bt.Possessed;
             try
             {
                 // The player's kills are paid as the battle counts them.

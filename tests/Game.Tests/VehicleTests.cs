@@ -21,12 +21,7 @@ namespace Game.Tests
             WECar.Cars.Clear();
         }
 
-        static WEBrain Me(WEBattle bt)
-        {
-            Game.Frames(1);
-            Assert.True(bt.Possessed && bt.Possessed.Alive, "no soldier of the player");
-            return bt.Possessed;
-        }
+        static WEBrain Me(WEBattle bt) => BattleTests.Player(bt);
 
         [Fact]
         public void TheTentSeatsASoldierInHisTeamsKindsUpToTheTeamLimit()

@@ -127,7 +127,7 @@ namespace Game.Tests
                     int left = gun.Loaded;
                     float duration = gun.Def.ReloadFor(left);
                     BattleTests.Press(KeyCode.R);
-                    Assert.True(me.Reloading);
+                    Assert.True(me.Reloading, $"{slot}: {left} of {gun.Def.Magazine}, {me.SpareRounds} spare; " + BattleTests.Describe(battle, me));
                     Game.Seconds(duration - 0.1f);
                     Assert.Equal(left, gun.Loaded);
                     Game.Seconds(0.15f);
