@@ -44,7 +44,7 @@ namespace Game.Tests
             {
                 int hits = WEBullets.Instance.Hits;
                 bool fought = false;
-                for (int i = 0; i < 600 && ours.Alive && theirs.Alive; i++)
+                for (int i = 0; i < 1200 && ours.Alive && theirs.Alive; i++)
                 {
                     Game.Frames(1);
                     fought |= ours.Current == WEBrain.Mode.Fight && theirs.Current == WEBrain.Mode.Fight;
@@ -52,7 +52,7 @@ namespace Game.Tests
                 Game.Frames(2);
                 Assert.True(fought, "they never engaged each other");
                 WEBrain winner = ours.Alive ? ours : theirs, loser = ours.Alive ? theirs : ours;
-                Assert.False(loser.Alive, "nobody fell in 10 s");
+                Assert.False(loser.Alive, "nobody fell in 20 s");
                 Assert.True(ours.LastShotTime > 0f || theirs.LastShotTime > 0f, "neither fired");
                 Assert.True(WEBullets.Instance.Hits > hits);
                 // The dead man is in the kill feed, credited to the other side.

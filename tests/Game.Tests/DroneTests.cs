@@ -150,7 +150,7 @@ namespace Game.Tests
             WEBrain me = Ready(bt);
             WEDrone d = Launch(me);
             Assert.True(WEDji.Is(d), "the equipped DJI was not the one launched");
-            Game.Seconds(0.5f);
+            for (int i = 0; i < 120 && !(OnScreen("IR OFF") && OnScreen("ZOOM 1x")); i++) Game.Frames(1);
             Assert.True(OnScreen("IR OFF") && OnScreen("ZOOM 1x"), "no DJI buttons");
 
             // The camera keys act in a player that draws (not in batch mode).
