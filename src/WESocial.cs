@@ -135,22 +135,7 @@ public class WESocial : MonoBehaviour
         GUILayout.EndVertical();
     }
 
-    void Blocker(bool on)
-    {
-        if (on && !blocker)
-        {
-            blocker = new GameObject("Friends input blocker");
-            DontDestroyOnLoad(blocker);
-            Canvas c = blocker.AddComponent<Canvas>();
-            c.renderMode = RenderMode.ScreenSpaceOverlay; c.sortingOrder = 900;
-            blocker.AddComponent<UnityEngine.UI.GraphicRaycaster>();
-            UnityEngine.UI.Image img = new GameObject("Shade").AddComponent<UnityEngine.UI.Image>();
-            img.transform.SetParent(blocker.transform, false);
-            img.color = new Color(0, 0, 0, 0.01f);
-            RectTransform rt = img.rectTransform; rt.anchorMin = Vector2.zero; rt.anchorMax = Vector2.one; rt.offsetMin = rt.offsetMax = Vector2.zero;
-        }
-        if (blocker) blocker.SetActive(on);
-    }
+    void Blocker(bool on) => WEUi.InputBlocker(ref blocker, "Friends input blocker", on);
 
     void OnGUI()
     {

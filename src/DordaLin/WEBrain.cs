@@ -399,6 +399,7 @@ namespace DordaLin
             LeaveCover();
             bounding = false;
             burstLeft = 0;
+            // Raising hands goes through the same input flag as a player's.
             Input.Surrender = true;
             WEGun g = target.Rifle;
             if (g && g.Held && !g.Stowed) { g.Stow(); }
@@ -3090,17 +3091,7 @@ namespace DordaLin
                 + (nearest < 12f ? 0.1f : 0f) + (!target.Armed ? 0.2f : 0f);
             if (Range(0f, 1f) >= chance * (1f - bravery)) { return; }
 
-            surrendered = true;
-            surrenderedAt = Time.time;
-            calmSince = -1f;
-            LeaveCover();
-            bounding = false;
-            burstLeft = 0;
-            // Raising hands goes through the same input flag as a player's.
-            Input.Surrender = true;
-            WEGun g = target.Rifle;
-            if (g && g.Held && !g.Stowed) { g.Stow(); }
-            nSurrender++;
+            Surrender();
             Debug.Log("[WE] reddition : " + name + " (camp " + Team.ToString() + ") lève les mains : " + enemies.ToString()
                 + " ennemi(s), le plus proche à " + Mathf.RoundToInt(nearest).ToString() + " m, blessé " + wounded.ToString());
         }

@@ -14,6 +14,25 @@ namespace DordaLin
 
         static Sprite up, left;
 
+        // While a page drawn with IMGUI is open, a full-screen layer over the menus catches their
+        // clicks: built once into blocker, then switched on and off.
+        public static void InputBlocker(ref GameObject blocker, string name, bool on)
+        {
+            if (on && !blocker)
+            {
+                blocker = new GameObject(name);
+                Object.DontDestroyOnLoad(blocker);
+                Canvas c = blocker.AddComponent<Canvas>();
+                c.renderMode = RenderMode.ScreenSpaceOverlay; c.sortingOrder = 900;
+                blocker.AddComponent<GraphicRaycaster>();
+                Image img = new GameObject("Shade").AddComponent<Image>();
+                img.transform.SetParent(blocker.transform, false);
+                img.color = new Color(0, 0, 0, 0.01f);
+                RectTransform rt = img.rectTransform; rt.anchorMin = Vector2.zero; rt.anchorMax = Vector2.one; rt.offsetMin = rt.offsetMax = Vector2.zero;
+            }
+            if (blocker) blocker.SetActive(on);
+        }
+
         // Soft gradients from opaque to clear, built once and kept.
         public static Sprite GradientUp
         {
