@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using DordaLin;
 using UnityEngine;
@@ -84,6 +85,9 @@ namespace Game.Tests
             WEBrain me() => WENet.MySoldier;
             for (int i = 0; i < 60 * 20 && !(me() && me().Alive && me() != old && battle.Possessed == me() && me().Body.Armed); i++) Engine.Frame();
             Assert.True(me() && me() != old && battle.Possessed == me(), "no new soldier for the player");
+            // The enemy's drones aloft come down: one makes for the nearest man, even in his base.
+            foreach (WEDrone d in WEDrone.All.ToArray())
+                if (d && d.Team != me().Team && !d.PlayerFlown) { d.Fall("test"); UnityEngine.Object.Destroy(d.gameObject); }
             return me();
         }
 

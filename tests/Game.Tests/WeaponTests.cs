@@ -94,14 +94,17 @@ namespace Game.Tests
         public void TheTriggerFiresAtTheWeaponsRateAndAReloadTakesTheDefinitionsTime()
         {
             var battle = Game.Battle();
-            var me = BattleTests.Player(battle);
-            // No kick on the body: the rate is the weapon's, not how well the man holds it.
-            float kick = me.Kick;
-            me.Kick = 0f;
+            WEBrain me = null;
+            float kick = 1f;
             try
             {
                 foreach (var slot in new[] { KeyCode.Alpha1, KeyCode.Alpha2 })
                 {
+                    // A soldier standing for each weapon, with no kick on the body: the rate is
+                    // the weapon's, not how well the man holds it.
+                    me = BattleTests.Player(battle);
+                    kick = me.Kick;
+                    me.Kick = 0f;
                     BattleTests.Press(slot);
                     Game.Seconds(0.6f);
                     var gun = me.Body.Rifle;
@@ -136,7 +139,7 @@ namespace Game.Tests
             }
             finally
             {
-                me.Kick = kick;
+                if (me) me.Kick = kick;
                 WEBattle.TestLook = false;
                 BattleTests.Release(KeyCode.Mouse0, KeyCode.Mouse1);
                 BattleTests.Press(KeyCode.Alpha1);
