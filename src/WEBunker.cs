@@ -110,7 +110,7 @@ public static class WEBunker
         if (!RoutePending) return;
         RoutePending = false;
         bool ok = false;
-        try { ok = !WELoader.Busy && HostHome(); }
+        try { ok = HostHome(); }
         catch (System.Exception e) { Debug.LogWarning("[WE] bunker : " + e.Message); }
         if (!ok && HiddenMenu) HiddenMenu.SetActive(true);
         HiddenMenu = null;

@@ -21,6 +21,8 @@ public class WESettings : MonoBehaviour
 
     public static bool Open { get { return open; } }
 
+    private static GameObject blocker;
+
     private static readonly string[] TabsPhone = { "SOUND", "CONTROLS", "GRAPHICS", "INTERFACE", "GAME", "WEAPON" };
     private static readonly string[] TabsPc = { "SOUND", "CONTROLS", "GRAPHICS", "INTERFACE", "HUD", "GAME", "WEAPON" };
     // On the phone the HUD is adjusted in battle (gear inside the game), so that tab
@@ -37,6 +39,7 @@ public class WESettings : MonoBehaviour
             inst = g.AddComponent<WESettings>();
         }
         open = true;
+        DordaLin.WEUi.InputBlocker(ref blocker, "Settings input blocker", true);
         inst.scroll = Vector2.zero;
         // A failing UI sound never keeps the screen from opening.
         try { DordaLin.WEUiSound.Open(); } catch { }
@@ -48,6 +51,7 @@ public class WESettings : MonoBehaviour
         // there is no second save or sound.
         if (!open) return;
         open = false;
+        DordaLin.WEUi.InputBlocker(ref blocker, "Settings input blocker", false);
         WEKinView.PreviewReady = false;   // the readiness test stance ends with the screen
         // Saved before any scene load below. A failure to save does not stop the screen from
         // closing.

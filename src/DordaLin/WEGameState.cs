@@ -1,5 +1,6 @@
 using UnityEngine;
 using UnityEngine.EventSystems;
+using UnityEngine.UI;
 namespace DordaLin {
     public sealed class WEGameState : MonoBehaviour {
         public enum State { Menu, Playing, Paused }
@@ -7,7 +8,7 @@ namespace DordaLin {
         public static bool Blocking => Current != State.Playing || WEEndScreen.Open;
         public static string Version => WEScenes.VersionLine;     // read by the menu
         WEBattle director;
-        Canvas menuCanvas;
+        Canvas menuCanvas, pauseCanvas;
 
         /// <summary>
         /// No WEBattle on this object means this is the menu scene.
@@ -29,6 +30,9 @@ namespace DordaLin {
                 // a bunker wants to go straight into the battle: hide the menu without tearing it
                 // down, so resume brings it back exactly as it was
                 if (WEBunker.RoutePending) { menuCanvas.gameObject.SetActive(false); WEBunker.HiddenMenu = menuCanvas.gameObject; }
+            } else {
+                pauseCanvas = WEUi.Canvas(transform, "Pause menu", 60);
+                BuildPause((RectTransform)pauseCanvas.transform);
             }
             Current = MenuScene ? State.Menu : State.Playing;
             Show();
@@ -77,8 +81,31 @@ namespace DordaLin {
             WEScenes.ToMenu();
         }
 
+        /// <summary>The pause menu of a battle: resume, the settings, FPS BOOST as on the settings
+        /// page, and the way out to the menu.</summary>
+        void BuildPause(RectTransform root) {
+            WEUi.Fill(WEUi.Box(root, "Shade", new Color(0f, 0f, 0f, 0.6f)).rectTransform);
+            var centre = new Vector2(0.5f, 0.5f);
+            WEUi.Place(WEUi.Label(root, "PAUSE", 56, WEUiSkin.Text, TextAnchor.MiddleCenter, true).rectTransform, centre, new Vector2(0, 250), new Vector2(800, 70));
+            WEUi.Place(WEUi.Label(root, WENet.Active ? "The war goes on while you are in this menu." : "The battle is stopped.", 22, WEUiSkin.Muted, TextAnchor.MiddleCenter).rectTransform,
+                centre, new Vector2(0, 190), new Vector2(800, 30));
+            Text boost = null;
+            System.Action[] acts = { Resume, ShowSettings,
+                () => { WEPerfMode.Boost = !WEPerfMode.Boost; WEPerfMode.Reapply(); WEPrefs.Apply(false); boost.text = BoostText; },
+                ToMenu };
+            string[] names = { "RESUME", "SETTINGS", "FPS BOOST", "LEAVE THE BATTLE" };
+            for (int i = 0; i < names.Length; i++) {
+                var b = WEUi.MakeButton(root, names[i], null, i == 3 ? WEUi.Bad : WEUiSkin.Accent, acts[i], 26, false);
+                WEUi.Place((RectTransform)b.Button.transform, centre, new Vector2(0, 100 - 80 * i), new Vector2(460, 64));
+                if (i == 2) { boost = b.Label; boost.text = BoostText; }
+            }
+        }
+
+        static string BoostText => WELang.T("FPS BOOST") + " : " + WELang.T(WEPerfMode.Boost ? "ON" : "OFF");
+
         void Show() {
             if (menuCanvas) menuCanvas.gameObject.SetActive(Current == State.Menu);
+            if (pauseCanvas) pauseCanvas.gameObject.SetActive(Current == State.Paused);
             // The cursor is freed whenever not playing. Locking it again is left to Resume.
             if (Current != State.Playing) { WECursor.lockState = CursorLockMode.None; WECursor.visible = true; }
         }

@@ -66,6 +66,62 @@ namespace Game.Tests
             Assert.Equal(CursorLockMode.None, WECursor.lockState);
             VehicleTests.Press(KeyCode.Escape);
             Assert.Equal(WEGameState.State.Playing, WEGameState.Current);
+
+            // The pause menu: RESUME plays on, LEAVE THE BATTLE reaches the menu, and a new battle starts from there.
+            VehicleTests.Press(KeyCode.Escape);
+            Click("RESUME");
+            Assert.Equal(WEGameState.State.Playing, WEGameState.Current);
+            Assert.False(OnScreen("LEAVE THE BATTLE"));
+            VehicleTests.Press(KeyCode.Escape);
+            Click("LEAVE THE BATTLE");
+            Game.Frames(120);
+            Assert.Equal("MainMenu", Game.Scene);
+            Assert.False(WENet.Active);
+            Click("OFFLINE");
+            Game.Frames(5);
+            Click("START THE BATTLE");
+            for (int i = 0; i < 600 && !(WEBattle.Instance && WETrenchField.Active); i++) Game.Frames(1);
+            Assert.True(WEBattle.Instance, "no battle after leaving one");
+        }
+
+        [Fact]
+        public void SettingsKeepTheirClicksFromTheMenuUnderThem()
+        {
+            MainMenu();
+            var offline = ScreenRecord.Last.First(e => e.Clickable && e.Text.Contains("OFFLINE"));
+            Click("SETTINGS");
+            Assert.True(WESettings.Open);
+            InputState.MoveMouse(new Vector2(offline.Rect.center.x, Screen.height - offline.Rect.center.y)); Game.Frames(1);
+            InputState.KeyDown(KeyCode.Mouse0); Game.Frames(1);
+            InputState.KeyUp(KeyCode.Mouse0); Game.Frames(1);
+            WESettings.Hide();
+            Game.Frames(2);
+            Assert.False(OnScreen("START THE BATTLE"), "the click went through Settings to the menu");
+            Assert.True(OnScreen("PLAY ONLINE"));
+        }
+
+        [Fact]
+        public void OutsideBatchModeTheGameStartsInTheBunkerAndTheMenuRowBringsHimBack()
+        {
+            Game.Menu();
+            Application.BatchMode = false;
+            try
+            {
+                SceneManager.LoadScene("Boot");
+                for (int i = 0; i < 1200 && !(WEBunker.On && WENet.MySoldier); i++) Game.Frames(1);
+                Assert.True(WEBunker.On, "the game did not start in the bunker");
+                Assert.False(WEBunker.RoutePending);
+
+                Game.Menu();
+                Click("BUNKER");
+                for (int i = 0; i < 1200 && !WEBunker.On; i++) Game.Frames(1);
+                Assert.True(WEBunker.On, "the menu's Bunker row did not bring him home");
+            }
+            finally
+            {
+                Application.BatchMode = true;
+                Game.Menu();
+            }
         }
 
         [Fact]
