@@ -215,8 +215,8 @@ public class WECarCam : MonoBehaviour
     {
         int seat;
         WECar gcar = MyCar(out seat);
-        // The gunner seat is the only seat given the gun.
-        bool g = gcar && gcar.Armed && seat == WECar.GunnerSeat && !gcar.Wrecked;
+        // Seat 1 is the only seat given the gun.
+        bool g = gcar && gcar.Armed && seat == 1 && !gcar.Wrecked;
         Gunner = g;
         if (!g)
         {

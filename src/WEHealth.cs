@@ -436,13 +436,6 @@ public static class WEHealth
         return Begin(carer, patient, item, part);
     }
 
-    /// <summary>Progress of the treatment in a carer's hands, 0 when he has none.</summary>
-    public static float ProgressOf(WEBrain carer) => carer && cares.TryGetValue(carer, out Care c) ? c.Progress : 0f;
-    /// <summary>Name of the item in a carer's hands, "" when none.</summary>
-    public static string ItemOf(WEBrain carer) => carer && cares.TryGetValue(carer, out Care c) ? ItemNames[c.Item] : "";
-    public static WEBrain DraggedOf(WEBrain b) => b && drags.TryGetValue(b, out WEBrain p) ? p : null;
-    public static WEBrain DraggerOf(WEBrain b) { State s = Peek(b); return s != null && s.DraggedBy && drags.ContainsKey(s.DraggedBy) ? s.DraggedBy : null; }
-
     /// <summary>Blood given back to a man, percent; the amount taken.</summary>
     public static float AddBlood(WEBrain b, float amount)
     {
@@ -451,17 +444,6 @@ public static class WEHealth
         float took = Mathf.Min(amount, 100f - s.Blood);
         s.Blood += took;
         return took;
-    }
-
-    /// <summary>A down man with no wound open and the strength to stand is helped to his feet.</summary>
-    public static bool Lift(WEBrain helper, WEBrain patient)
-    {
-        State s = Peek(patient);
-        if (!Host || s == null || !s.Down || !helper || !helper.Alive || IsDown(helper) || !patient.Alive) return false;
-        if ((helper.Here - patient.Here).magnitude > Reach || s.Mask != 0 || s.Blood < DownBlood - 10f || patient.Body.Health < DownHealth) return false;
-        BotRelease(helper);
-        GetUp(patient, s);
-        return true;
     }
 
     /// <summary>A bot treats a patient with what he judges best; false when he cannot.</summary>
@@ -861,7 +843,6 @@ public static class WEHealth
     static void WriteVec(BinaryWriter w, Vector3 v) { w.Write(v.x); w.Write(v.y); w.Write(v.z); }
     static Vector3 ReadVec(BinaryReader r) => new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
     static void WriteHurt(BinaryWriter w, State s) { for (int i = 0; i < Parts; i++) w.Write((byte)Mathf.RoundToInt(s.Hurt[i] * 255f)); }
-    static void ReadHurt(BinaryReader r, State s) { for (int i = 0; i < Parts; i++) s.Hurt[i] = r.ReadByte() / 255f; }
     static void SetMask(State s, int mask) { for (int i = 0; i < Parts; i++) s.Bleed[i] = (mask & (1 << i)) != 0 ? Mathf.Max(s.Bleed[i], 0.1f) : 0f; }
 
     static int Flags(WEBrain b, State s) =>

@@ -258,7 +258,7 @@ public static class WEVfx
 
     /// <summary>Squib complet au point d'impact : particules + bruit, et une
     /// poussée sur un corps rigide touché. <paramref name="sound"/> à false
-    /// quand l'appelant joue déjà son WEAudio.Impact (tir d'arme personnalisé).</summary>
+    /// quand l'appelant joue déjà son WEGunSound.Impact (tir d'arme personnalisé).</summary>
     public static bool Impact(RaycastHit hit, Vector3 dir, bool sound)
     {
         if (!Ready || !hit.collider) return false;

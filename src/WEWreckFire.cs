@@ -45,7 +45,7 @@ public class WEWreckFire : MonoBehaviour {
         }
         // With no usable renderer, or a body over 30 units wide or long, a fixed 2.2 x 2.2 x 5 box
         // raised 1.1 is used instead.
-        if (!any || lb.size.x > 30f || lb.size.z > 30f) lb = new Bounds(
+        if (!any || lb.size.x > FireFull || lb.size.z > FireFull) lb = new Bounds(
                 new Vector3(0, 1.1f, 0), new Vector3(2.2f, 2.2f, 5f));
         Vector3 head = c.transform.TransformPoint(new Vector3(lb.center.x, lb.max.y, lb.center.z));
         Vector3 foot = c.transform.TransformPoint(new Vector3(lb.center.x, lb.min.y, lb.center.z));

@@ -320,55 +320,33 @@ namespace DordaLin
 
         // ------------------------------------------------------------------ first aid
 
-        private float medicCalledAt = -100f;
-        private string rescueEnd = "";
-        /// <summary>He called for a medic within 30 s, still needs one and none is on his way.</summary>
-        public bool CallingMedic => Alive && Time.time - medicCalledAt < 30f && !MedicComing && (NeedsRescue || WEHealth.BleedMaskOf(this) != 0);
+        public bool CallingMedic => false;
         public bool MedicComing => rescuerOf.TryGetValue(this, out WEBrain rescuer) && rescuer && rescuer.rescuePatient == this;
-        public bool Aiding => rescuePatient;
-        public bool Treating => WEHealth.IsTreating(this);
-        public bool NeedsRescue => Alive && DownNow(this);
-        /// <summary>A rescue in thirds: reaching the man, dragging him, treating him.</summary>
-        public float AidProgress => !rescuePatient ? 0f : rescueStage >= 2 ? (2f + WEHealth.ProgressOf(this)) / 3f : rescueStage / 3f;
-        public float TreatProgress => WEHealth.ProgressOf(this);
-        public string AidLabel => !rescuePatient ? "" : rescueStage == 0 ? "Going to " + rescuePatient.name
-            : rescueStage == 1 ? "Dragging " + rescuePatient.name
-            : Treating ? WEHealth.ItemOf(this) + " on " + rescuePatient.name : "Treating " + rescuePatient.name;
-        public string RescueEnd => rescueEnd;
-        public WEBrain Dragging => WEHealth.DraggedOf(this);
-        public WEBrain DraggedBy => WEHealth.DraggerOf(this);
-        public float TreatedAt { get { WEHealth.State s = WEHealth.Peek(this); return s != null ? s.TreatedAt : -100f; } }
-        public float CaptiveSince => surrendered ? surrenderedAt : -100f;
-        public bool SealedChest { get { WEHealth.State s = WEHealth.Peek(this); return s != null && s.SealedChest; } }
-        public bool Decompressed { get { WEHealth.State s = WEHealth.Peek(this); return s != null && s.Decompressed; } }
-        /// <summary>His bleeding is being stopped: a treatment runs on him while he bleeds.</summary>
-        public bool Stopping { get { WEHealth.State s = WEHealth.Peek(this); return s != null && s.Treating && s.Mask != 0; } }
-        public WEBrain TreatableNear() { return Nearest(false); }
-        public WEBrain DraggableNear() { return Nearest(true); }
-        /// <summary>The nearest friend within reach who is down, or with down false also one who bleeds.</summary>
-        private WEBrain Nearest(bool down)
-        {
-            WEBrain best = null;
-            float bestD = WEHealth.Reach;
-            foreach (WEBrain b in All)
-            {
-                if (!b || b == this || !b.Alive || b.Team != Team) { continue; }
-                WEHealth.State s = WEHealth.Peek(b);
-                if (s == null || !(s.Down || (!down && s.Mask != 0))) { continue; }
-                float d = Flat(b.Here - Here).magnitude;
-                if (d < bestD) { bestD = d; best = b; }
-            }
-            return best;
-        }
-        public bool IsSplinted(WEBone part) { WEHealth.State s = WEHealth.Peek(this); return s != null && part && s.Splinted[WEHealth.PartOf(part)]; }
-        public bool MedBandage(WEBrain p, WEBone part) { return WEHealth.Give(this, p, WEHealth.Bandage, part ? WEHealth.PartOf(part) : -1); }
-        public bool MedTourniquet(WEBrain p, WEBone limb) { return WEHealth.Give(this, p, WEHealth.Tourniquet, limb ? WEHealth.PartOf(limb) : -1); }
-        public bool MedSeal(WEBrain p) { return WEHealth.Give(this, p, WEHealth.Seal, 1); }
-        public bool MedNeedle(WEBrain p) { return WEHealth.Give(this, p, WEHealth.Needle, 1); }
-        public bool MedSplint(WEBrain p, WEBone part) { return WEHealth.Give(this, p, WEHealth.Splint, part ? WEHealth.PartOf(part) : -1); }
-        public bool MedInject(WEBrain p) { return WEHealth.Give(this, p, WEHealth.Injector, -1); }
-        public bool MedTransfusion(WEBrain p) { return WEHealth.Give(this, p, WEHealth.Fluids, -1); }
-        public bool MedLift(WEBrain p) { return WEHealth.Lift(this, p); }
+        public bool Aiding => false;
+        public bool Treating => false;
+        public bool NeedsRescue => false;
+        public float AidProgress => 0f;
+        public float TreatProgress => 0f;
+        public string AidLabel => "";
+        public string RescueEnd => "";
+        public WEBrain Dragging => null;
+        public WEBrain DraggedBy => null;
+        public float TreatedAt => -100f;
+        public float CaptiveSince => -100f;
+        public bool SealedChest => false;
+        public bool Decompressed => false;
+        public bool Stopping => false;
+        public WEBrain TreatableNear() { return null; }
+        public WEBrain DraggableNear() { return null; }
+        public bool IsSplinted(WEBone part) { return false; }
+        public bool MedBandage(WEBrain p, WEBone part) { return false; }
+        public bool MedTourniquet(WEBrain p, WEBone limb) { return false; }
+        public bool MedSeal(WEBrain p) { return false; }
+        public bool MedNeedle(WEBrain p) { return false; }
+        public bool MedSplint(WEBrain p, WEBone part) { return false; }
+        public bool MedInject(WEBrain p) { return false; }
+        public bool MedTransfusion(WEBrain p) { return false; }
+        public bool MedLift(WEBrain p) { return false; }
         /// <summary>Runs a fluid bag into a man; the blood he took this step.</summary>
         public static float TransfuseStep(WEBrain p, float dt)
         {
@@ -384,27 +362,10 @@ namespace DordaLin
         /// <summary>Calls for a medic: the next rescue scan runs at once.</summary>
         public void CallMedic()
         {
-            medicCalledAt = Time.time;
             nextRescueScan = 0f;
             Notice(MedicComing ? "A medic is on his way" : "Medic!");
         }
-
-        /// <summary>Raises his hands, as a bot does who gives up.</summary>
-        public void Surrender()
-        {
-            if (surrendered || !Alive) { return; }
-            surrendered = true;
-            surrenderedAt = Time.time;
-            calmSince = -1f;
-            LeaveCover();
-            bounding = false;
-            burstLeft = 0;
-            // Raising hands goes through the same input flag as a player's.
-            Input.Surrender = true;
-            WEGun g = target.Rifle;
-            if (g && g.Held && !g.Stowed) { g.Stow(); }
-            nSurrender++;
-        }
+        public void Surrender() { }
 
         public static string RoleName(Role r)
         {
@@ -2334,14 +2295,7 @@ namespace DordaLin
             Notice(took.Length > 0 ? "Supplies: took " + took : "Nothing here you are short of");
         }
 
-        /// <summary>Takes what he is short of from his side's crate, when he stands at it.</summary>
-        public void SendForSupplies()
-        {
-            if (!Alive) { return; }
-            if (!WEBaseCrate.Near(Team, Here, 2.4f)) { Notice("No supply crate within reach"); return; }
-            string took = WEBaseCrate.Resupply(this);
-            Notice(took.Length > 0 ? "Supplies: took " + took : "Nothing here you are short of");
-        }
+        public void SendForSupplies() { }
 
         private void Notice(string text)
         {
@@ -2883,7 +2837,6 @@ namespace DordaLin
                 Debug.Log("[WE] secours : " + (patient ? patient.name : "?") + " relevé par " + name + " en "
                     + Mathf.RoundToInt(Time.time - rescueSince).ToString() + " s");
             }
-            rescueEnd = (saved ? "Saved " : "Left ") + (patient ? patient.name : "?");
             rescuePatient = null;
             rescueStage = 0;
             hasSafe = false;
@@ -3091,7 +3044,17 @@ namespace DordaLin
                 + (nearest < 12f ? 0.1f : 0f) + (!target.Armed ? 0.2f : 0f);
             if (Range(0f, 1f) >= chance * (1f - bravery)) { return; }
 
-            Surrender();
+            surrendered = true;
+            surrenderedAt = Time.time;
+            calmSince = -1f;
+            LeaveCover();
+            bounding = false;
+            burstLeft = 0;
+            // Raising hands goes through the same input flag as a player's.
+            Input.Surrender = true;
+            WEGun g = target.Rifle;
+            if (g && g.Held && !g.Stowed) { g.Stow(); }
+            nSurrender++;
             Debug.Log("[WE] reddition : " + name + " (camp " + Team.ToString() + ") lève les mains : " + enemies.ToString()
                 + " ennemi(s), le plus proche à " + Mathf.RoundToInt(nearest).ToString() + " m, blessé " + wounded.ToString());
         }

@@ -84,10 +84,10 @@ namespace DordaLin {
             var w = g.AddComponent<WEGrenade>();
             w.Thrower = thrower;
             w.lit = Time.time;
-            // A frag fuse is random between 4 and 4.8 s, replacing the field's 4.4. Smoke uses the
-            // cloud's own WESmoke.Fuse.
+            // A frag fuse is random between 4 and 4.8 s, replacing the field's 4.4. Smoke uses 1.6
+            // s.
             w.Fuse = Random.Range(4f, 4.8f);
-            if (smoke) { w.Smoke = true; w.Fuse = WESmoke.Fuse; }
+            if (smoke) { w.Smoke = true; w.Fuse = 1.6f; }
             return w;
         }
 

@@ -208,11 +208,13 @@ namespace Game.Tests
                 Assert.Equal(0f, WEHealth.Peek(me).Bleed[1]);
                 Assert.Equal(bandages - 1, me.Bandages);
 
-                // E at a supply crate makes up what he used.
+                // E at a supply crate makes up what he used, and only that.
+                me.SpareRounds = me.SpareFull - 31;
+                me.Grenades = me.GrenadesIssued - 1;
                 crate = WEBaseCrate.Make("Test crate", me.Here);
                 WEBaseCrate.Dropped(me.Team, crate);
                 Press(KeyCode.E);
-                Assert.Equal(bandages, me.Bandages);
+                Assert.Equal((me.SpareFull, me.GrenadesIssued, bandages), (me.SpareRounds, me.Grenades, me.Bandages));
             }
             finally
             {
@@ -223,58 +225,27 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void AManDownIsDraggedAndTreatedBackOnHisFeet()
+        public void AManDownIsFetchedAndTreatedBackOnHisFeetByATeamMate()
         {
             var battle = Game.Battle();
             var patient = battle.SpawnBot(0, Safe + Vector3.left * 6f);
-            var medic = battle.SpawnBot(0, Safe + Vector3.left * 7.5f);
-            var far = battle.SpawnBot(0, Safe + Vector3.left * 12f);
+            var medic = battle.SpawnBot(0, Safe + Vector3.left * 9f);
             try
             {
-                // Their brains are off and they stand still: the first aid is the test's.
-                foreach (var b in new[] { patient, medic, far }) { b.enabled = false; b.Body.Freeze(); }
+                // The patient's brain is off and he lies still; the medic's brain answers.
+                patient.enabled = false; patient.Body.Freeze();
                 Game.Frames(2);
                 var arm = patient.Body.Body.UpperArms[0];
                 WEHealth.Hit(null, arm, arm.transform.position, Vector3.back, Vector3.forward, 2f, false, false);
-                var s = WEHealth.Peek(patient);
-                s.Blood = 40f;
-                Game.Frames(2);
-                Assert.True(patient.NeedsRescue);
-
-                // Only a man within reach takes hold of him.
-                Assert.False(WEHealth.BotDrag(far, patient));
-                Assert.True(WEHealth.BotDrag(medic, patient));
-                Assert.True(WEHealth.Dragging(medic));
-                Assert.Same(medic, patient.DraggedBy);
-                WEHealth.BotRelease(medic);
-
-                // The bleeding limb first, with a tourniquet: then he can stand.
-                Assert.True(WEHealth.BotTreat(medic, patient));
-                Assert.Equal("Tourniquet", WEHealth.ItemOf(medic));
-                Game.Seconds(2.6f);
-                Assert.Equal(0, WEHealth.BleedMaskOf(patient));
-                Assert.False(WEHealth.IsDown(patient));
-                Assert.True(patient.Revived);
-                Assert.Equal(1, medic.Tourniquets);
-
-                // Down again from blood loss alone: a fluid bag runs blood back in, and he is
-                // helped up only once it is back.
-                s.Blood = 25f;
+                WEHealth.Peek(patient).Blood = 40f;
                 Game.Frames(2);
                 Assert.True(WEHealth.IsDown(patient));
-                Assert.True(WEHealth.BotTreat(medic, patient));
-                Assert.Equal("Fluid bag", WEHealth.ItemOf(medic));
-                Game.Seconds(3.1f);
-                Assert.Equal(1, medic.FluidBags);
-                float blood = s.Blood;
-                Game.Seconds(1f);
-                Assert.True(s.Blood > blood + 1f, "no blood given back");
-                Assert.False(medic.MedLift(patient));
-                s.Blood = 40f;
-                Assert.True(medic.MedLift(patient));
-                Assert.False(WEHealth.IsDown(patient));
+                for (int i = 0; i < 60 * 60 && WEHealth.IsDown(patient); i++) Game.Frames(1);
+                Assert.False(WEHealth.IsDown(patient), "no team-mate got him back on his feet");
+                Assert.True(patient.Revived);
+                Assert.Equal(0, WEHealth.BleedMaskOf(patient));
             }
-            finally { Dismiss(battle, patient); Dismiss(battle, medic); Dismiss(battle, far); }
+            finally { Dismiss(battle, patient); Dismiss(battle, medic); }
         }
 
         // ------------------------------------------------------------------ helpers

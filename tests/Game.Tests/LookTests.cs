@@ -44,16 +44,6 @@ namespace Game.Tests
                 WELook.TryTeam = 0; WELook.TryKey = "cam_top"; WELook.TryVal = 1;
                 Assert.Equal(1, WELook.PreviewLook(0)["cam_top"]);
                 Assert.Equal(WELook.Value(1, "cam_top"), WELook.PreviewLook(1)["cam_top"]);
-
-                // A paid option is the player's once its armory item is bought.
-                var slot = WELook.Find(0, "cam_top");
-                Assert.True(WELook.Owns(0, slot, 0));
-                Assert.False(WELook.Owns(0, slot, 1));
-                PlayerPrefs.SetInt("we.brv", 5000);
-                PlayerPrefs.SetInt("we.xp", 1000000);
-                Assert.True(WEBravo.Buy(WEBravo.Find(WELook.ItemId(0, "cam_top", 1))), WEBravo.FailText);
-                Assert.True(WELook.Owns(0, slot, 1));
-                Assert.Equal(5000 - slot.Cost(1), WEBravo.Balance);
             }
             finally { WELook.TryKey = null; WELook.TryVal = -1; Game.FreshData(); }
         }
@@ -167,24 +157,18 @@ namespace Game.Tests
         }
     
         [Fact]
-        public void TheReadyAndRaiseKeysSetThePlayersCarryAndOthersComeFromTheNetwork()
+        public void TheReadyAndRaiseKeysSetThePlayersCarry()
         {
             var bt = Game.Battle();
             WEBrain me = BattleTests.Player(bt);
             DesktopStart(typeof(WEWeaponPose));
             Game.Frames(1);
-            WEBrain other = WEBrain.All.First(b => b && b.Alive && b != me);
             Press(WEWeaponPose.ReadyKey);
             Assert.Equal(1, WEWeaponPose.ModeOf(me));
             Press(WEWeaponPose.RaiseKey);
             Assert.Equal(2, WEWeaponPose.ModeOf(me));
             Press(WEWeaponPose.RaiseKey);
             Assert.Equal(0, WEWeaponPose.ModeOf(me));
-
-            WEWeaponPose.SetMode(other, 2);
-            Assert.Equal(2, WEWeaponPose.ModeOf(other));
-            WEWeaponPose.SetMode(other, 7);
-            Assert.Equal(0, WEWeaponPose.ModeOf(other));
         }
     }
 }

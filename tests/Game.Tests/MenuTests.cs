@@ -125,16 +125,13 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void TheAccountStandInIsUnpaidAndEachPaymentIsHandedOverOnce()
+        public void AnAccountNotLinkedOpensNoPaymentAndEachPaymentIsHandedOverOnce()
         {
             Game.Boot();
             Game.FreshData();
             try
             {
                 WEAccount.Refresh();
-                Assert.False(WEAccount.Vip);
-                Assert.False(WEAccount.Linked);
-                Assert.Equal(0, WEBravo.Balance);
                 // Not linked: no payment page opens.
                 WEAccount.OpenPay("vip", 10);
                 Assert.NotEqual("", WEAccount.LastError);

@@ -118,26 +118,6 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void TheBaseCrateGivesASoldierWhatHeIsShortOf()
-        {
-            Game.Battle();
-            var me = Me();
-            Assert.True(WEBaseCrate.Near(0, WEBaseCrate.At[0], 2.4f));
-            Assert.False(WEBaseCrate.Near(1, WEBaseCrate.At[0], 2.4f));
-            Assert.False(WEBaseCrate.Near(0, WEBaseCrate.At[0] + new Vector3(2.5f, 0f, 0f), 2.4f));
-            Assert.Equal(WETrenchField.HeightAt(WEBaseCrate.At[0]), WEBaseCrate.At[0].y, 2);
-
-            me.SpareRounds = me.SpareFull - 31;
-            me.Grenades = me.GrenadesIssued - 1;
-            me.Bandages = 3;
-            Assert.Equal("2 magazines, 1 grenade, 2 bandages", WEBaseCrate.Short(me));
-            Assert.Equal(me.SpareFull - 31, me.SpareRounds);
-            Assert.Equal("2 magazines, 1 grenade, 2 bandages", WEBaseCrate.Resupply(me));
-            Assert.Equal((me.SpareFull, me.GrenadesIssued, 5), (me.SpareRounds, me.Grenades, me.Bandages));
-            Assert.Equal("", WEBaseCrate.Resupply(me));
-        }
-
-        [Fact]
         public void ALanPlayerReequipsOnlyAtACrateOfHisSide()
         {
             Game.Battle();

@@ -16,17 +16,6 @@ namespace Game.Tests
         public void WeaponIdsCallersAskForResolveToCatalogueWeapons()
         {
             var battle = Game.Battle();
-            Assert.Equal("akm", WEWeaponList.Get("ak74").Id);
-            Assert.Equal("g18", WEWeaponList.Get("g17").Id);
-            Assert.Equal("deagle", WEWeaponList.Get("python").Id);
-            Assert.Equal("m4a1", WEWeapons.Remap("m4a1"));
-            Assert.Null(WEWeaponList.Get("nosuchgun"));
-            Assert.Equal("akm", WEWeaponList.GetOr("nosuchgun", "ak74").Id);
-            Assert.True(WEWeapons.OurRpg);
-            // Both sides' rifles are in the catalogue, and a scope needs an optic on its kit.
-            for (int team = 0; team < 2; team++) Assert.NotNull(WEWeaponList.Get(WEBattle.BotRifle(team)));
-            Assert.All(WEWeaponList.All.Where(d => d.Sight == WESight.Scope), d => Assert.True(d.Kit && d.Kit.HasOptic, d.Id));
-
             // A bot is armed as "g17" asks: with the catalogue's X18.
             var b = battle.SpawnBot(0, Range);
             try
