@@ -204,8 +204,8 @@ public static class WEHealth
 
     // ------------------------------------------------------------------ tickets
 
-    /// <summary>Lives each side starts a ticket battle with: five per soldier of the larger side.</summary>
-    public static int StartTickets => 5 * Mathf.Max(4, Mathf.Max(WEMatch.Bots[0], WEMatch.Bots[1]));
+    /// <summary>Lives each side starts a ticket battle with: 100 tickets per side.</summary>
+    public static int StartTickets => 100;
 
     /// <summary>Lives a side has left: the ticket battle's count, else the start count less its dead.</summary>
     public static int TicketsOf(int team)

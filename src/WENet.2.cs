@@ -384,7 +384,7 @@ public partial class WENet : MonoBehaviour {
             if (tries > 0) yield return new WaitForSecondsRealtime(3f);
             if (!Players.Contains(p) || p.Conn == null) yield break;   // left / disconnected
             using (var req = UnityWebRequest.Get(
-                "https://game-site.example/api/game_admin?device="
+                WEConfig.Site("https://game-site.example/api/game_admin?device=")
                 + Uri.EscapeDataString(p.Device))) {
                 req.timeout = 8;
                 yield return req.SendWebRequest();
@@ -413,7 +413,7 @@ public partial class WENet : MonoBehaviour {
             if (tries > 0) yield return new WaitForSecondsRealtime(2f);
             if (string.IsNullOrEmpty(p.Device)) { why = "nolink"; answered = true; break; }
             using (var req = UnityWebRequest.Get(
-                "https://game-site.example/api/onelife_access?device=" + Uri.EscapeDataString(p.Device))) {
+                WEConfig.Site("https://game-site.example/api/onelife_access?device=") + Uri.EscapeDataString(p.Device))) {
                 req.timeout = 8;
                 yield return req.SendWebRequest();
                 if (!Players.Contains(p) || p.Conn == null) yield break;
@@ -443,7 +443,7 @@ public partial class WENet : MonoBehaviour {
     IEnumerator WhoIs(WEPlayer p) {
         if (!p.AdminAsked) { p.AdminAsked = true; StartCoroutine(AdminCheck(p)); }
         using (var req = UnityWebRequest.Get(
-            "https://game-site.example/api/social/who?tag=" + Uri.EscapeDataString(p.Device))) {
+            WEConfig.Site("https://game-site.example/api/social/who?tag=") + Uri.EscapeDataString(p.Device))) {
             req.timeout = 8;
             yield return req.SendWebRequest();
             if (req.result != UnityWebRequest.Result.Success || !Players.Contains(p)) yield break;

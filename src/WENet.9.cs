@@ -110,6 +110,8 @@ public partial class WENet : MonoBehaviour
         IsHost = true;
         WEStatusFile.Port = port;
         Persistent = Array.IndexOf(WEConfig.ServerPorts, port) >= 0;
+        // A private server (WE_PRIVATE=1, its team gate the site's "onelife_access") is the one-life server.
+        WEOneLife.On = PrivateTeams;
         FillSquads();
         Players.Clear();
         MyId = LeaderId = -1;

@@ -69,7 +69,7 @@ public class WESocial : MonoBehaviour
     static IEnumerator Fetch()
     {
         busy = true;
-        using (UnityWebRequest r = UnityWebRequest.Get(WhoUrl + System.Uri.EscapeDataString(WEAccount.Device)))
+        using (UnityWebRequest r = UnityWebRequest.Get(WEConfig.Site(WhoUrl) + System.Uri.EscapeDataString(WEAccount.Device)))
         {
             r.timeout = 8;
             yield return r.SendWebRequest();

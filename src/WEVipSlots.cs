@@ -27,7 +27,7 @@ public static class WEVipSlots
 
     static IEnumerator Fetch()
     {
-        using (UnityWebRequest r = UnityWebRequest.Get("https://vip.example/api/vip_tags"))
+        using (UnityWebRequest r = UnityWebRequest.Get(WEConfig.Site("https://vip.example/api/vip_tags")))
         {
             r.timeout = 10; yield return r.SendWebRequest();
             // Cleared before the result check, so a failed request does not block later fetches.

@@ -80,6 +80,7 @@ namespace Game.Tests
             {
                 Assert.False(WEFrontline.Points);
                 Assert.Equal(WELang.T("FRONTLINE"), WEFrontline.ModeName);
+                Assert.Equal(100, g.TicketsAtStart);      // "100 tickets per side", as the round's banner says
                 // No flags between the bases: only the two homes.
                 Assert.Equal(2, g.Points.Count);
                 Assert.All(g.Points, p => Assert.True(p.HomeBase));

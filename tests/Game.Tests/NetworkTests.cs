@@ -114,7 +114,7 @@ namespace Game.Tests
         // The next line the host says (message 109) that starts so, the notices before it skipped.
         public string Said(string start, float seconds = 5f)
         {
-            for (int i = 0; i < 20; i++)
+            for (int i = 0; i < 60; i++)
             {
                 string line = Wait(109, seconds).ReadString();
                 if (line.StartsWith(start)) return line;
@@ -213,7 +213,8 @@ namespace Game.Tests
 
         // Started in a folder of its own that stands for the install (the project's Assets
         // linked in), so what the server writes beside its install lands in Data.
-        public ServerProcess(int port)
+        // privateServer: WE_PRIVATE=1, the private (team) server; flags: more of its launch flags.
+        public ServerProcess(int port, bool privateServer = false, params string[] flags)
         {
             Game.Boot();      // finds the project
             string install = Path.Combine(Data, "install");
@@ -228,7 +229,8 @@ namespace Game.Tests
                 WorkingDirectory = install,
                 RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
             };
-            foreach (var a in new[] { dll, "--data", Path.Combine(Data, "data"), "-batchmode", "-weserver", port.ToString() }) psi.ArgumentList.Add(a);
+            foreach (var a in new[] { dll, "--data", Path.Combine(Data, "data"), "-batchmode", "-weserver", port.ToString() }.Concat(flags)) psi.ArgumentList.Add(a);
+            if (privateServer) psi.Environment["WE_PRIVATE"] = "1";
             p = System.Diagnostics.Process.Start(psi);
             p.OutputDataReceived += (s, e) => { lock (log) log.AppendLine(e.Data); };
             p.ErrorDataReceived += (s, e) => { lock (log) log.AppendLine(e.Data); };
