@@ -281,6 +281,7 @@ public static class WELang
         E("MULTIPLAYER", "MULTIJOUEUR", "MULTIJUGADOR", "МУЛЬТИПЛЕЕР");
         E("Ukraine against Russia: join a game, pick your side and your squad, and fight alongside the others.", "Ukraine contre Russie : rejoignez une partie, choisissez votre camp et votre escouade, et combattez avec les autres.", "Ucrania contra Rusia: únete a una partida, elige tu bando y tu escuadra y lucha junto a los demás.", "Украина против России: присоединяйтесь, выберите сторону и отряд и сражайтесь вместе.");
         E("Your nickname (required to play online)", "Votre pseudo (obligatoire pour jouer en ligne)", "Tu apodo (necesario para jugar en línea)", "Ваш ник (нужен для игры онлайн)");
+        E("Game master code (optional)", "Code de maître du jeu (facultatif)", "Código de máster del juego (opcional)", "Код ведущего игры (необязательно)");
         E("Ukraine vs Russia: the persistent war on the DordaLin server.", "Ukraine vs Russie : la guerre permanente sur le serveur DordaLin.", "Ucrania vs Rusia: la guerra persistente en el servidor de DordaLin.", "Украина против России: постоянная война на сервере DordaLin.");
         E("Solo against bots, or a game with friends on the same Wi-Fi: OFFLINE in the main menu.", "Seul contre des bots, ou avec des amis sur le même Wi-Fi : HORS LIGNE dans le menu principal.", "Solo contra bots, o con amigos en el mismo Wi-Fi: SIN CONEXIÓN en el menú principal.", "Один против ботов или с друзьями в одной Wi-Fi: ОФЛАЙН в главном меню.");
         E("OFFLINE", "HORS LIGNE", "SIN CONEXIÓN", "ОФЛАЙН");

@@ -70,6 +70,11 @@ public class WEMultiplayer : MonoBehaviour
     /// returns to None.
     /// </summary>
     bool sentSaved;
+    /// <summary>
+    /// The game master code typed on the landing page, sent once a session has joined.
+    /// </summary>
+    string masterCode = "";
+    bool sentCode;
     int newTape;
     string newSquad = "";
 
@@ -188,7 +193,9 @@ public class WEMultiplayer : MonoBehaviour
     {
         // With no session, the next lobby must send the saved soldier again and reset its
         // once-only flag.
-        if (WENet.State == WEState.Offline) sentSaved = false;
+        if (WENet.State == WEState.Offline) sentSaved = sentCode = false;
+        // Joined a server: it hears the game master code (request 47); only a dedicated server started with one takes it.
+        if (!sentCode && masterCode.Length > 0 && !WENet.IsHost && WENet.Me != null) { sentCode = true; string code = masterCode; WENet.Request(47, w => w.Write(code)); }
         // Hides the menu and its input shade as soon as the battle starts.
         if (WENet.InBattle && open) { open = false; ShowBlocker(false); }
         // Back to the home lobby after the match: the whole UI returns.
@@ -315,6 +322,9 @@ public class WEMultiplayer : MonoBehaviour
         GUILayout.Space(24f);
         if (HasOnline)
         {
+            GUILayout.Label(WELang.T("Game master code (optional)"), sLabel);
+            masterCode = GUILayout.PasswordField(masterCode ?? "", '*', 32, sField, GUILayout.Height(62f), GUILayout.MaxWidth(700f));
+            GUILayout.Space(16f);
             string bad; bool okn = ValidName(playerName, out bad);
             GUI.enabled = okn;
             if (GUILayout.Button(okn ? "PLAY ONLINE" : "PLAY ONLINE  (choose a nickname first)", sAccent, GUILayout.Height(96f), GUILayout.MaxWidth(900f)))

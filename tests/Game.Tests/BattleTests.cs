@@ -115,6 +115,32 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void F10OnFootRecordsTheHelmetCameraIntoAVideoFile()
+        {
+            var battle = Game.Battle();
+            Player(battle);
+            string said = "";
+            System.Action<string> hear = m => said = m;
+            battle.Notice += hear;
+            try
+            {
+                // Batch mode records nothing, and says so.
+                Press(KeyCode.F10);
+                Assert.Equal("Video recording is not available here", said);
+                Application.BatchMode = false;
+                Press(KeyCode.F10);
+                Assert.Equal("Recording the helmet camera (no HUD)", said);
+                Game.Seconds(1f);
+                Press(KeyCode.F10);
+                Assert.StartsWith("Video saved: ", said);
+                string file = said.Substring(13, said.LastIndexOf(" (") - 13);
+                Assert.True(new System.IO.FileInfo(file).Length > 100000, said);
+                System.IO.File.Delete(file);
+            }
+            finally { Application.BatchMode = true; battle.Notice -= hear; }
+        }
+
+        [Fact]
         public void AKeyPressReachesTheSoldierHoweverTheFramesFall()
         {
             var battle = Game.Battle();

@@ -213,7 +213,7 @@ namespace Game.Tests
 
         // Started in a folder of its own that stands for the install (the project's Assets
         // linked in), so what the server writes beside its install lands in Data.
-        public ServerProcess(int port)
+        public ServerProcess(int port, string adminCode = null)
         {
             Game.Boot();      // finds the project
             string install = Path.Combine(Data, "install");
@@ -229,6 +229,7 @@ namespace Game.Tests
                 RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
             };
             foreach (var a in new[] { dll, "--data", Path.Combine(Data, "data"), "-batchmode", "-weserver", port.ToString() }) psi.ArgumentList.Add(a);
+            if (adminCode != null) psi.Environment["WE_ADMIN_CODE"] = adminCode;
             p = System.Diagnostics.Process.Start(psi);
             p.OutputDataReceived += (s, e) => { lock (log) log.AppendLine(e.Data); };
             p.ErrorDataReceived += (s, e) => { lock (log) log.AppendLine(e.Data); };
@@ -494,6 +495,43 @@ namespace Game.Tests
             }
             finally
             {
+                for (int i = 0; i < 3 && Game.OnScreen("BACK"); i++) Game.Click("BACK");
+                Game.FreshData();
+            }
+        }
+
+        [Fact]
+        public void TheGameMasterCodeTypedOnTheLandingPageMakesTheJoinedPlayerAdmin()
+        {
+            using var server = new ServerProcess(7777, "gm-4711");
+            Assert.True(server.LogSays("serveur dédié sur le port 7777"), server.Log);
+            Game.Menu();
+            Game.FreshData();
+            // Clicks a field of the page (0 the nickname, 1 the code) and types into it.
+            void Type(int field, string text)
+            {
+                var f = ScreenRecord.Last.Where(e => e.Kind == "field").ElementAt(field);
+                InputState.MoveMouse(new Vector2(f.Rect.center.x, Screen.height - f.Rect.center.y));
+                InputState.KeyDown(KeyCode.Mouse0); Game.Frames(1); InputState.KeyUp(KeyCode.Mouse0); Game.Frames(1);
+                InputState.Type(text); Game.Frames(2);
+            }
+            try
+            {
+                WEMultiplayer.Open();
+                Game.Frames(3);
+                Type(0, "Bogdan");
+                Type(1, "gm-4711");
+                Assert.True(Game.OnScreen("*******"));
+                Game.Click("PLAY ONLINE");
+                for (int i = 0; i < 600 && !ScreenRecord.Last.Any(e => e.Clickable && e.Text == WELang.T("JOIN")); i++) { Engine.Frame(); server.Frames(1); Thread.Sleep(2); }
+                Game.Click(WELang.T("JOIN"));
+                for (int i = 0; i < 600 && !server.Log.Contains("admin en jeu (code) : Bogdan"); i++) { Engine.Frame(); server.Frames(1); Thread.Sleep(2); }
+                Assert.Contains("admin en jeu (code) : Bogdan", server.Log);
+            }
+            finally
+            {
+                WENet.Leave("");
+                Game.Frames(2);
                 for (int i = 0; i < 3 && Game.OnScreen("BACK"); i++) Game.Click("BACK");
                 Game.FreshData();
             }

@@ -42,6 +42,11 @@ namespace UnityEngine
             var c = new GUIContent(text ?? "");
             return GUI.DoTextField(Layout.ControlRect(c, style, options), text, maxLength, style, '\0');
         }
+        public static string PasswordField(string password, char maskChar, int maxLength, GUIStyle style, params GUILayoutOption[] options)
+        {
+            var c = new GUIContent(new string(maskChar, (password ?? "").Length));
+            return GUI.DoTextField(Layout.ControlRect(c, style, options), password, maxLength, style, maskChar);
+        }
 
         public static void Space(float pixels) => Layout.Space(pixels);
         public static void FlexibleSpace() => Layout.Space(-1f);
