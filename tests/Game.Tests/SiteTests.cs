@@ -49,7 +49,7 @@ namespace Game.Tests
         // A dedicated server on that port pointed at the site, run to its menu.
         static ServerProcess Server(int port, SiteProcess site, bool privateServer = false)
         {
-            var server = new ServerProcess(port, privateServer, "-wesite", site.Url);
+            var server = new ServerProcess(port, privateServer, null, "-wesite", site.Url);
             if (!server.InMenu()) { string log = server.Log; server.Dispose(); Assert.Fail(log); }
             return server;
         }
