@@ -112,7 +112,31 @@ namespace Game.Tests
                 Assert.True(WEBunker.On, "the game did not start in the bunker");
                 Assert.False(WEBunker.RoutePending);
 
-                Game.Menu();
+                // He walks to his bunker's terminal; [E] opens it, and its Offline row opens that menu page.
+                WEBrain me = WENet.MySoldier;
+                Vector3 terminal = Object.FindObjectsOfType<Transform>().Where(t => t.name == "WE bunker terminal")
+                    .Select(t => t.position).OrderBy(p => (p - me.Here).sqrMagnitude).First();
+                for (int i = 0; i < 60 * 30 && !OnScreen(WELang.T("Terminal")); i++)
+                {
+                    Vector3 d = terminal - me.Here, f = Camera.main.transform.forward;
+                    d.y = f.y = 0f;
+                    f.Normalize();
+                    Vector3 r = Vector3.Cross(Vector3.up, f);
+                    foreach (var (key, on) in new[] { (KeyCode.W, Vector3.Dot(d, f) > 0.3f), (KeyCode.S, Vector3.Dot(d, f) < -0.3f),
+                        (KeyCode.D, Vector3.Dot(d, r) > 0.3f), (KeyCode.A, Vector3.Dot(d, r) < -0.3f) })
+                        if (on) InputState.KeyDown(key); else InputState.KeyUp(key);
+                    Game.Frames(1);
+                }
+                BattleTests.Release(KeyCode.W, KeyCode.S, KeyCode.A, KeyCode.D);
+                VehicleTests.Press(KeyCode.E);
+                Assert.True(WEBunker.MenuOpen, "no terminal at hand");
+                Click(WELang.T("Offline"));
+                for (int i = 0; i < 600 && !OnScreen("START THE BATTLE"); i++) Game.Frames(1);
+                Assert.Equal("MainMenu", Game.Scene);
+                Assert.True(OnScreen("START THE BATTLE"), "the terminal's Offline row did not open the Offline page");
+
+                Click("BACK");
+                for (int i = 0; i < 600 && WELoader.Busy; i++) Game.Frames(1);   // the loader's cover fades first
                 Click("BUNKER");
                 for (int i = 0; i < 1200 && !WEBunker.On; i++) Game.Frames(1);
                 Assert.True(WEBunker.On, "the menu's Bunker row did not bring him home");
