@@ -50,19 +50,10 @@ namespace KINEMATION.ProceduralRecoilAnimationSystem.Runtime
     public class RecoilAnimation : MonoBehaviour
     {
         public bool isAiming;
-        RecoilAnimData data;
-        float fireRate;
-        FireMode fireMode;
         internal int shots;
         internal float lastShot = -1f;
 
-        public void Init(RecoilAnimData data, float fireRate, FireMode fireMode)
-        {
-            this.data = data;
-            this.fireRate = fireRate;
-            this.fireMode = fireMode;
-            shots = 0;
-        }
+        public void Init(RecoilAnimData data, float fireRate, FireMode fireMode) { shots = 0; }
 
         public void Play()
         {
@@ -119,8 +110,6 @@ namespace KINEMATION.FPSAnimationPack.Scripts.Weapon
         {
             if (weaponSettings == null || _activeAmmo >= weaponSettings.ammo) return;
             _isReloading = true;
-            if (characterAnimator) characterAnimator.Play("Reload", -1, 0f);
-            if (weaponAnimator) weaponAnimator.Play("Reload", -1, 0f);
             _activeAmmo = weaponSettings.ammo;
         }
     }

@@ -23,7 +23,6 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
 
     public abstract class CustomYieldInstruction : IEnumerator
     {
@@ -42,7 +41,7 @@ namespace UnityEngine
 
     internal static class Coroutines
     {
-        internal enum Phase { Update, Fixed, EndOfFrame }
+        internal enum Phase { Update, EndOfFrame }
         static readonly List<Coroutine> running = new List<Coroutine>();
 
         internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
@@ -94,7 +93,6 @@ namespace UnityEngine
                 case null: return phase == Phase.Update;
                 case WaitForSeconds _: return phase == Phase.Update && Time.time >= c.WaitUntilTime;
                 case WaitForEndOfFrame _: return phase == Phase.EndOfFrame;
-                case WaitForFixedUpdate _: return phase == Phase.Fixed;
                 case CustomYieldInstruction cy: return phase == Phase.Update && !cy.keepWaiting;
                 case Coroutine child: return phase == Phase.Update && child.Done;
                 case AsyncOperation op: return phase == Phase.Update && op.isDone;

@@ -255,7 +255,6 @@ namespace UnityEngine
                 FlushStarts();
                 Run(m => m.FixedUpdate);
                 PhysicsRunner.Step();
-                Coroutines.Resume(Coroutines.Phase.Fixed);
                 Time.EndFixed();
             }
             InputState.BeginFrame();

@@ -145,14 +145,14 @@ namespace UnityEngine
                 case "Mouse Y": return InputState.MouseDelta.y * 0.1f;
                 case "Mouse ScrollWheel": return InputState.Scroll.y * 0.1f;
             }
-            throw new ArgumentException($"Input Axis {axisName} is not setup.\n To change the input settings use: Edit -> Settings -> Input");
+            throw new ArgumentException($"This player knows no input axis named '{axisName}'.");
         }
         public static float GetAxis(string axisName) => GetAxisRaw(axisName);
         static KeyCode Button(string name) => name switch
         {
             "Fire1" => KeyCode.Mouse0, "Fire2" => KeyCode.Mouse1, "Fire3" => KeyCode.Mouse2,
             "Jump" => KeyCode.Space, "Submit" => KeyCode.Return, "Cancel" => KeyCode.Escape,
-            _ => throw new ArgumentException($"Input Button {name} is not setup.\n To change the input settings use: Edit -> Settings -> Input")
+            _ => throw new ArgumentException($"This player knows no input button named '{name}'.")
         };
         public static bool GetButton(string buttonName) => GetKey(Button(buttonName));
         public static bool GetButtonDown(string buttonName) => GetKeyDown(Button(buttonName));

@@ -10,9 +10,7 @@ namespace UnityEngine
     {
         internal bool done;
         public bool isDone => done;
-        public bool allowSceneActivation { get; set; } = true;
-        public event Action<AsyncOperation> completed;
-        internal void Complete() { done = true; completed?.Invoke(this); }
+        internal void Complete() { done = true; }
     }
 }
 
@@ -35,8 +33,6 @@ namespace UnityEngine.SceneManagement
     public static class SceneManager
     {
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
-        public static event Action<Scene> sceneUnloaded;
-        public static event Action<Scene, Scene> activeSceneChanged;
         public static int sceneCount => Scenes.Loaded.Count;
         public static Scene GetActiveScene() => new Scene(Scenes.Active);
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
@@ -55,13 +51,6 @@ namespace UnityEngine.SceneManagement
             foreach (Action<Scene, LoadSceneMode> d in sceneLoaded.GetInvocationList())
                 try { d(s, m); } catch (Exception e) { Debug.LogException(e); }
         }
-        internal static void RaiseUnloaded(Scene s)
-        {
-            if (sceneUnloaded == null) return;
-            foreach (Action<Scene> d in sceneUnloaded.GetInvocationList())
-                try { d(s); } catch (Exception e) { Debug.LogException(e); }
-        }
-        internal static void RaiseActiveChanged(Scene a, Scene b) { try { activeSceneChanged?.Invoke(a, b); } catch (Exception e) { Debug.LogException(e); } }
     }
 
     internal static class Scenes
@@ -81,7 +70,7 @@ namespace UnityEngine.SceneManagement
             int index = Array.IndexOf(Build, name);
             if (index < 0)
             {
-                Debug.LogError($"Scene '{name}' couldn't be loaded because it has not been added to the build settings or the AssetBundle has not been loaded.");
+                Debug.LogError($"There is no scene '{name}' in this build; nothing is loaded.");
                 return false;
             }
             pending.Add(new Pending { Name = name, Mode = mode, Op = op, Frames = op != null ? 1 : 0 });
@@ -108,7 +97,7 @@ namespace UnityEngine.SceneManagement
             while (pending.Count > 0)
             {
                 var p = pending[0];
-                if (p.Op != null && (p.Frames > 0 || !p.Op.allowSceneActivation)) return;
+                if (p.Op != null && p.Frames > 0) return;
                 pending.RemoveAt(0);
                 Load(p.Name, p.Mode);
                 p.Op?.Complete();
@@ -117,14 +106,12 @@ namespace UnityEngine.SceneManagement
 
         static void Load(string name, LoadSceneMode mode)
         {
-            var old = new Scene(Active);
             if (mode == LoadSceneMode.Single)
             {
                 foreach (var d in Loaded.ToArray())
                 {
                     foreach (var g in Engine.Roots(d.Handle).ToArray()) g.DestroyNow();
                     Loaded.Remove(d);
-                    SceneManager.RaiseUnloaded(new Scene(d.Handle));
                 }
             }
             var n = new Data { Handle = nextHandle++, Name = name };
@@ -133,7 +120,6 @@ namespace UnityEngine.SceneManagement
             {
                 Active = n.Handle;
                 Time.levelLoadTime = Time.time;
-                SceneManager.RaiseActiveChanged(old, new Scene(Active));
             }
             SceneManager.RaiseLoaded(new Scene(n.Handle), mode);
         }

@@ -6,7 +6,7 @@ namespace UnityEngine
     public enum CursorLockMode { None, Locked, Confined }
     public enum CursorMode { Auto, ForceSoftware }
     public enum ShadowQuality { Disable, HardOnly, All }
-    public enum SkinWeights { None = 0, OneBone = 1, TwoBones = 2, FourBones = 4, Unlimited = 255 }
+    public enum SkinWeights { None, OneBone, TwoBones, FourBones, Unlimited }
     public enum AnisotropicFiltering { Disable, Enable, ForceEnable }
     public struct Resolution { public int width, height, refreshRate; }
     public struct FrameTiming { public double cpuFrameTime, gpuFrameTime; }
@@ -18,11 +18,10 @@ namespace UnityEngine
         public static uint GetLatestTimings(uint numFrames, FrameTiming[] timings) => 0;
     }
 
+    // Nothing is drawn by this player, so the render scale the game asks for changes nothing.
     public static class ScalableBufferManager
     {
-        public static float widthScaleFactor { get; private set; } = 1f;
-        public static float heightScaleFactor { get; private set; } = 1f;
-        public static void ResizeBuffers(float widthScale, float heightScale) { widthScaleFactor = Mathf.Clamp01(widthScale); heightScaleFactor = Mathf.Clamp01(heightScale); }
+        public static void ResizeBuffers(float widthScale, float heightScale) { }
     }
     public static class SleepTimeout { public const int NeverSleep = -1; public const int SystemSetting = -2; }
 
@@ -32,8 +31,7 @@ namespace UnityEngine
         public static int width => W;
         public static int height => H;
         public static int sleepTimeout { get; set; } = SleepTimeout.SystemSetting;
-        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
-        public static void SetResolution(int width, int height, FullScreenMode fullscreenMode) { W = width; H = height; fullScreenMode = fullscreenMode; }
+        public static void SetResolution(int width, int height, FullScreenMode fullscreenMode) { W = width; H = height; }
         public static Rect safeArea => new Rect(0f, 0f, W, H);
         public static Resolution currentResolution => new Resolution { width = W, height = H, refreshRate = 60 };
     }

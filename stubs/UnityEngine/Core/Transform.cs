@@ -14,11 +14,8 @@ namespace UnityEngine
         Matrix4x4 l2w;
         bool dirty = true;
 
-        public bool hasChanged { get; set; } = true;
-
         void Changed()
         {
-            hasChanged = true;
             if (dirty) return;
             dirty = true;
             foreach (var c in children) c.Changed();

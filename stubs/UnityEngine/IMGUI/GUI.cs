@@ -28,7 +28,7 @@ namespace UnityEngine
         {
             get
             {
-                if (GUIState.Script == null) throw new System.ArgumentException("You can only call GUI functions from inside OnGUI.");
+                if (GUIState.Script == null) throw new System.ArgumentException("GUI.skin is only there while a script's OnGUI runs.");
                 return currentSkin != null ? currentSkin : DefaultSkin;
             }
             set => currentSkin = value;

@@ -67,7 +67,7 @@ namespace UnityEngine.Networking
 
     public class UnityWebRequest : IDisposable
     {
-        public enum Result { InProgress = 0, Success = 1, ConnectionError = 2, ProtocolError = 3, DataProcessingError = 4 }
+        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
 
         static readonly HttpClient client = new HttpClient(new SocketsHttpHandler { AllowAutoRedirect = true, MaxAutomaticRedirections = 32 })
         { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
@@ -113,14 +113,14 @@ namespace UnityEngine.Networking
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
-            if (disposed) throw new ArgumentNullException("self", "The UnityWebRequest has been disposed");
-            if (sent) throw new InvalidOperationException("UnityWebRequest has already been sent; cannot begin sending the request again");
+            if (disposed) throw new ArgumentNullException("self", "This web request was disposed, so it cannot be sent.");
+            if (sent) throw new InvalidOperationException("This web request was sent already; a request is sent only once.");
             sent = true;
             op = new UnityWebRequestAsyncOperation();
             if (!Uri.TryCreate(url, UriKind.Absolute, out var uri))
-                task = Task.FromResult(new Outcome { result = Result.ConnectionError, error = "Malformed URL" });
+                task = Task.FromResult(new Outcome { result = Result.ConnectionError, error = "The address is not a whole URL." });
             else if (uri.Scheme != "http" && uri.Scheme != "https")
-                task = Task.FromResult(new Outcome { result = Result.ConnectionError, error = "Unsupported Protocol" });
+                task = Task.FromResult(new Outcome { result = Result.ConnectionError, error = "Only http and https addresses can be fetched." });
             else
             {
                 cancel = new CancellationTokenSource();
@@ -146,14 +146,14 @@ namespace UnityEngine.Networking
                 {
                     Interlocked.Exchange(ref handler.expected, resp.Content.Headers.ContentLength ?? -1);
                     try { handler.Begin(); began = true; }
-                    catch (Exception) { return new Outcome { result = Result.DataProcessingError, error = "Failed to receive data", code = code }; }
+                    catch (Exception) { return new Outcome { result = Result.DataProcessingError, error = "The download handler could not take the data.", code = code }; }
                     using var body = await resp.Content.ReadAsStreamAsync(token).ConfigureAwait(false);
                     var buf = new byte[81920];
                     int n;
                     while ((n = await body.ReadAsync(buf, 0, buf.Length, token).ConfigureAwait(false)) > 0)
                     {
                         try { handler.Receive(buf, n); }
-                        catch (Exception) { return new Outcome { result = Result.DataProcessingError, error = "Failed to receive data", code = code }; }
+                        catch (Exception) { return new Outcome { result = Result.DataProcessingError, error = "The download handler could not take the data.", code = code }; }
                         Interlocked.Add(ref handler.received, n);
                     }
                 }
@@ -164,23 +164,23 @@ namespace UnityEngine.Networking
             }
             catch (OperationCanceledException)
             {
-                return new Outcome { result = Result.ConnectionError, error = "Request timeout" };
+                return new Outcome { result = Result.ConnectionError, error = "No answer came before the request's timeout." };
             }
             catch (HttpRequestException e)
             {
                 string why = e.HttpRequestError switch
                 {
-                    HttpRequestError.NameResolutionError => "Cannot resolve destination host",
-                    HttpRequestError.SecureConnectionError => "Unable to complete SSL connection",
-                    HttpRequestError.ConnectionError when e.InnerException is SocketException se && (se.SocketErrorCode == SocketError.HostNotFound || se.SocketErrorCode == SocketError.TryAgain || se.SocketErrorCode == SocketError.NoData) => "Cannot resolve destination host",
-                    HttpRequestError.ResponseEnded or HttpRequestError.InvalidResponse => "Received no data in response",
-                    _ => "Cannot connect to destination host",
+                    HttpRequestError.NameResolutionError => "The server's host name could not be looked up.",
+                    HttpRequestError.SecureConnectionError => "The secure connection to the server could not be set up.",
+                    HttpRequestError.ConnectionError when e.InnerException is SocketException se && (se.SocketErrorCode == SocketError.HostNotFound || se.SocketErrorCode == SocketError.TryAgain || se.SocketErrorCode == SocketError.NoData) => "The server's host name could not be looked up.",
+                    HttpRequestError.ResponseEnded or HttpRequestError.InvalidResponse => "The server closed the connection without an answer.",
+                    _ => "No connection could be made to the server.",
                 };
                 return new Outcome { result = Result.ConnectionError, error = why };
             }
             catch (Exception)
             {
-                return new Outcome { result = Result.ConnectionError, error = "Cannot connect to destination host" };
+                return new Outcome { result = Result.ConnectionError, error = "No connection could be made to the server." };
             }
             finally
             {
@@ -198,7 +198,7 @@ namespace UnityEngine.Networking
                 else if (r.timeout > 0 && Time.realtimeSinceStartup - r.startedAt >= r.timeout)
                 {
                     r.cancel?.Cancel();
-                    r.Finish(new Outcome { result = Result.ConnectionError, error = "Request timeout" });
+                    r.Finish(new Outcome { result = Result.ConnectionError, error = "No answer came before the request's timeout." });
                 }
             }
         }
@@ -222,7 +222,7 @@ namespace UnityEngine.Networking
             if (sent && !done)
             {
                 cancel?.Cancel();
-                Finish(new Outcome { result = Result.ConnectionError, error = "Request aborted" });
+                Finish(new Outcome { result = Result.ConnectionError, error = "The request was disposed before it ended." });
             }
             downloadHandler?.Dispose();
         }

@@ -7,7 +7,7 @@ using UnityEngine.Playables;
 
 namespace UnityEngine.Playables
 {
-    public enum DirectorUpdateMode { DSPClock = 0, GameTime = 1, UnscaledGameTime = 2, Manual = 3 }
+    public enum DirectorUpdateMode { DSPClock, GameTime, UnscaledGameTime, Manual }
 
     internal sealed class GraphData
     {

@@ -21,7 +21,7 @@ namespace Unity.Profiling
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid = 0, None = 1, Temp = 2, TempJob = 3, Persistent = 4 }
+    public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
 
     public struct NativeArray<T> : IDisposable where T : struct
     {

@@ -95,7 +95,7 @@ namespace UnityEngine
         bool CanAccess(string what)
         {
             if (readable) return true;
-            Debug.LogError($"Not allowed to access {what} on mesh '{name}' (isReadable is false; Read/Write must be enabled in import settings)");
+            Debug.LogError($"Mesh '{name}' is not readable, so its {what} cannot be read or written.");
             return false;
         }
 
@@ -193,7 +193,7 @@ namespace UnityEngine
         static bool UVChannel(int ch)
         {
             if (ch >= 0 && ch < 8) return true;
-            Debug.LogError("The uv channel index must be between 0 and 7.");
+            Debug.LogError($"There is no uv channel {ch}: a mesh has channels 0 to 7.");
             return false;
         }
         public void SetUVs(int channel, List<Vector2> uvs) { if (UVChannel(channel)) SetUV(channel, Widen(uvs.ToArray()), "uv"); }
@@ -282,11 +282,11 @@ namespace UnityEngine
 
         bool ValidIndices(IList<int> t, int baseVertex)
         {
-            if (t.Count % 3 != 0) { Debug.LogError("Failed setting triangles. The number of supplied triangle indices must be a multiple of 3."); return false; }
+            if (t.Count % 3 != 0) { Debug.LogError($"Triangles not set: {t.Count} indices do not make whole triangles of 3."); return false; }
             foreach (int i in t)
                 if (i + baseVertex < 0 || i + baseVertex >= verts.Length)
                 {
-                    Debug.LogError($"Failed setting triangles. Some indices are referencing out of bounds vertices. IndexCount: {t.Count}, VertexCount: {verts.Length}");
+                    Debug.LogError($"Triangles not set: index {i + baseVertex} names no vertex of the {verts.Length} in mesh '{name}'.");
                     return false;
                 }
             return true;

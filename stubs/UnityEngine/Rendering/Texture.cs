@@ -62,7 +62,7 @@ namespace UnityEngine
 
         void CheckReadable()
         {
-            if (!readable) throw new InvalidOperationException($"Texture '{name}' is not readable, the texture memory can not be accessed from scripts. You can make the texture readable in the Texture Import Settings.");
+            if (!readable) throw new InvalidOperationException($"Texture '{name}' is not readable, so its pixels cannot be read or written.");
         }
         Color32 Store(Color32 c) { if (fmt == TextureFormat.RGB24) c.a = 255; return c; }
 
