@@ -40,7 +40,7 @@ public static class WEPc
 
     /// <summary>A menu that owns the mouse is open, so a click must not fire.</summary>
     public static bool AnyMenu =>
-        WELoadout.Open || WESettings.Open || WEPhone.Open || WEArmory.IsOpen || WEVip.Open || WEHealth.MenuOpen;
+        WELoadout.Open || WESettings.Open || WEPhone.Open || WEArmory.IsOpen || WEVip.Open || WEHealth.MenuOpen || WEMap.Open;
 
     /// <summary>Steer (x) and throttle (y) from the movement keys, each -1..1; zero on a phone.</summary>
     public static Vector2 DriveKeys()

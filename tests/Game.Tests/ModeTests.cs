@@ -19,6 +19,23 @@ namespace Game.Tests
             return WENet.MySoldier;
         }
 
+        // The map tablet on M; a button under it; a click on the map where a world point shows on it.
+        static void Map(bool open) { if (WEMap.Open != open) VehicleTests.Press(KeyCode.M); Assert.Equal(open, WEMap.Open); }
+
+        static void ClickMap(Vector3 world)
+        {
+            Assert.True(WEMap.MapUV(world, out var uv), "off the map: " + world);
+            float m = Mathf.Min(Screen.width, Screen.height) * 0.86f;      // the map's square in the middle of the screen
+            InputState.MoveMouse(new Vector2((Screen.width - m) * 0.5f + uv.x * m, (Screen.height - m) * 0.5f + uv.y * m)); Game.Frames(1);
+            InputState.KeyDown(KeyCode.Mouse0); Game.Frames(1);
+            InputState.KeyUp(KeyCode.Mouse0); Game.Frames(1);
+        }
+
+        // The player leads a squad of his own, as CREATE on the lobby's squad page asks the host, or leaves it.
+        static void Lead(bool lead) => WENet.Request(70, w => { w.Write((byte)(lead ? 1 : 3)); if (lead) { w.Write("Alpha"); w.Write((byte)0); } });
+
+        static float Flat(Vector3 a, Vector3 b) => new Vector2(a.x - b.x, a.z - b.z).magnitude;
+
         static WEBasePoint HomeOf(int team) => WEFrontGame.Instance.Points.Single(p => p.HomeBase && p.HomeTeam == team);
 
         [Fact]
@@ -238,6 +255,45 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void TheSquadLeaderPlantsHisRallyPointWhereHeStandsAndTakesItDown()
+        {
+            Game.Battle();
+            var me = Me();
+            try
+            {
+                Lead(true);
+                Map(true);
+                Game.Click("Rally point");
+                var rally = Assert.Single(WESquadField.Rallies, s => !s.Fob);
+                Assert.Equal((WENet.Me.Team, WENet.Me.SquadNo), (rally.Team, rally.Squad));
+                Assert.InRange(Flat(rally.At, me.Here), 0f, 0.5f);
+                var spot = WESquadField.SpawnAt(WENet.Me);      // where his squad deploys
+                Assert.True(spot.HasValue && Flat(spot.Value, me.Here) < 2.5f);
+                Game.Click("Take rally down");
+                Assert.DoesNotContain(WESquadField.Rallies, s => !s.Fob);
+            }
+            finally { Map(false); Lead(false); }
+        }
+
+        [Fact]
+        public void TheSquadLeaderLaysOutAFobSiteWhereHeStands()
+        {
+            Game.Battle();
+            var me = Me();
+            try
+            {
+                Lead(true);
+                Map(true);
+                Game.Click("FOB");
+                var fob = WESquadField.Rallies.Last();
+                Assert.Equal((true, WENet.Me.Team, 0f), (fob.Fob, fob.Team, fob.Build));
+                Assert.InRange(Flat(fob.At, me.Here), 0f, 0.5f);
+                Assert.Null(WESquadField.SpawnAt(WENet.Me));     // no deploy point until the side builds it up
+            }
+            finally { Map(false); Lead(false); }
+        }
+
+        [Fact]
         public void WithOneLifeAFallenPlayerIsOutUntilTheNextBattle()
         {
             Game.Battle();
@@ -280,23 +336,28 @@ namespace Game.Tests
                 var notices = new List<string>();
                 battle.Notice += n => notices.Add(n);
                 Vector3 at = new Vector3(-60f, 0f, -30f);
-                WENet.SupportRequest(1, at);
+                Map(true);
+                Game.Click("Supply crate");
+                ClickMap(at);
                 Assert.True(WEBaseCrate.Near(0, at, 2f), "no crate; notices: " + string.Join(" | ", notices));
                 Assert.False(WEBaseCrate.Near(1, at, 2f));
                 var drop = c.Wait(141);
-                float x = drop.ReadSingle(), y = drop.ReadSingle(), z = drop.ReadSingle();
-                Assert.Equal((at.x, WETrenchField.HeightAt(at), at.z, 0), (x, y, z, (int)drop.ReadByte()));
-                WENet.SupportRequest(1, at);
+                Vector3 dropped = new Vector3(drop.ReadSingle(), drop.ReadSingle(), drop.ReadSingle());
+                Assert.Equal((WETrenchField.HeightAt(dropped), 0), (dropped.y, (int)drop.ReadByte()));
+                Assert.InRange(Flat(dropped, at), 0f, 1f);
+                Game.Click("Supply crate");
+                ClickMap(at);
                 Assert.Contains(notices, n => n == "Not ready yet: 120 s" || n == "Not ready yet: 121 s");   // 120 s to wait, rounded up
 
                 // A mortar salvo: every player is warned of each round on its way to the spot.
                 Vector3 target = new Vector3(60f, 0f, 30f);
-                WENet.SupportRequest(0, target);
+                Game.Click("Artillery");
+                ClickMap(target);
                 var shell = c.Wait(135, 5f);
                 Vector3 lands = new Vector3(shell.ReadSingle(), shell.ReadSingle(), shell.ReadSingle());
-                Assert.InRange(new Vector2(lands.x - target.x, lands.z - target.z).magnitude, 0f, 14f);
+                Assert.InRange(Flat(lands, target), 0f, 14f);
             }
-            finally { Lan.Gone(c); }
+            finally { Map(false); Lan.Gone(c); }
         }
 
         [Fact]
@@ -307,17 +368,25 @@ namespace Game.Tests
             using var c = new Lan().Join("Petro", "dev-petro");
             try
             {
+                // Only a squad leader has the orders on his map.
+                Map(true);
+                Assert.DoesNotContain(ScreenRecord.Last, e => e.Clickable && e.Text == "Attack");
+                Lead(true);
+                Game.Frames(2);
                 Vector3 at = new Vector3(0f, 0f, 20f);
-                WENet.OrderRequest((byte)WEOffensive.Order.Attack, at);
+                Game.Click("Attack");
+                ClickMap(at);
                 Assert.Equal(WEOffensive.Order.Attack, WEOffensive.Orders[0]);
                 Assert.Equal(WEFrontGame.Posture.Offensive, WEFrontGame.Instance.Stance[0]);
-                Assert.All(Bots(0), b => Assert.True(b.Attack && b.HasObjective && b.Objective == at));
-                Assert.DoesNotContain(Bots(1), b => b.HasObjective && b.Objective == at);
+                Vector3 spot = WEOffensive.Spots[0];
+                Assert.InRange(Flat(spot, at), 0f, 1f);
+                Assert.All(Bots(0), b => Assert.True(b.Attack && b.HasObjective && b.Objective == spot));
+                Assert.DoesNotContain(Bots(1), b => b.HasObjective && b.Objective == spot);
                 var order = c.Wait(136);
                 Assert.Equal((0, 1), (order.ReadByte(), order.ReadByte()));
                 Assert.Equal("Tester : Attack order given", c.Said("Tester"));
             }
-            finally { Lan.Gone(c); }
+            finally { Map(false); Lead(false); Lan.Gone(c); }
         }
 
         [Fact]
