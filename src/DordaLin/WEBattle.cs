@@ -577,8 +577,8 @@ namespace DordaLin
                 // A host talking to its own battle names the reason a launch fails; a guest's refusal
                 // comes back from the host instead.
                 if (!WENet.Active || (WENet.IsHost && !WENet.Dedicated)) Notice?.Invoke(b.PlayerLaunch() ? "Drone up - " + b.Drones + " left" : b.Drones <= 0 ? "No drones left" : WEBrain.LaunchRefusal.Length > 0 ? WEBrain.LaunchRefusal : "A drone is already up");
-            // Clicking back onto the window recaptures the pointer, unless the free cursor is up.
-            if (WECursor.lockState != CursorLockMode.Locked && !WEPc.Free && WETouch.GetMouseButtonDown(0))
+            // Clicking back onto the window recaptures the pointer, unless the free cursor or the map is up.
+            if (WECursor.lockState != CursorLockMode.Locked && !WEPc.Free && !WEMap.Open && WETouch.GetMouseButtonDown(0))
             {
                 WECursor.lockState = CursorLockMode.Locked;
                 WECursor.visible = false;

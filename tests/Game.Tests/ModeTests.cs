@@ -339,6 +339,7 @@ namespace Game.Tests
                 Map(true);
                 Game.Click("Supply crate");
                 ClickMap(at);
+                Assert.Equal(CursorLockMode.None, Cursor.lockState);     // the pointer stays free on the map: the view took no click
                 Assert.True(WEBaseCrate.Near(0, at, 2f), "no crate; notices: " + string.Join(" | ", notices));
                 Assert.False(WEBaseCrate.Near(1, at, 2f));
                 var drop = c.Wait(141);
