@@ -408,6 +408,7 @@ namespace Game.Tests
         [Fact]
         public void ADedicatedServerRefusesBadNamesAndGoesOnWhenTheSiteCannotBeReached()
         {
+            Game.Menu();      // no battle left running here to slow the frames the server's answers wait on
             using var server = new ServerProcess(7861);
             Assert.True(server.LogSays("serveur dédié sur le port 7861 : salon"), server.Log);
             Assert.True(server.InMenu(), server.Log);
