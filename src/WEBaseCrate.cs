@@ -26,7 +26,7 @@ public static class WEBaseCrate
         SceneManager.sceneLoaded += (s, m) => { Placed[0] = Placed[1] = false; };
     }
 
-    // A side without a crate yet gets one beside its base marker.
+    // A side without a crate yet gets one by its hamlet, where its men deploy, else beside its base marker.
     static void Ensure()
     {
         WEBattle d = WEBattle.Instance;
@@ -36,7 +36,7 @@ public static class WEBaseCrate
             if (Placed[t] || !d.Teams[t].Base) continue;
             Vector3 b = d.Teams[t].Base.position;
             Vector3 toward = -b; toward.y = 0f;
-            Vector3 at = b + (toward.sqrMagnitude > 1f ? toward.normalized : Vector3.forward) * 4f;
+            Vector3 at = WETrenchField.HamletKnown[t] ? WETrenchField.HamletCrate[t] : b + (toward.sqrMagnitude > 1f ? toward.normalized : Vector3.forward) * 4f;
             if (WETrenchField.Active) at.y = WETrenchField.HeightAt(at);
             At[t] = at;
             Placed[t] = true;

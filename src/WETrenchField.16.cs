@@ -282,8 +282,8 @@ public static partial class WETrenchField
         "WE trench wall", "WE barbed wire"
     };
     static int phoneScatter = -1;
-    static readonly bool[] HamletKnown = new bool[2];
-    static readonly Vector3[] HamletCrate = new Vector3[2];
+    internal static readonly bool[] HamletKnown = new bool[2];
+    internal static readonly Vector3[] HamletCrate = new Vector3[2];
     static readonly Vector3[] HamletFacing = new Vector3[2];
     static readonly Vector3[] hamletU = new Vector3[2];
     static readonly Vector3[] hamletCentre = new Vector3[2];

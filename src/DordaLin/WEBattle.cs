@@ -90,7 +90,10 @@ namespace DordaLin
         Quaternion deathHead;
         bool eyesSet, pivotSet, cheekSet, shoulderSet, wasAiming, aimOn, crouchOn, runOn;
         float leanOn;
-        bool surrenderOn;
+        bool surrenderOn, shovelOn, bagOn;
+        AudioClip mic;
+        int micAt;
+        static readonly string[] LootItems = { "ammo", "grenade", "smoke", "bandage", "primary", "pistol" };
         float headAhead, headY, headX;
         bool headAheadSet, headYSet;
 
@@ -399,7 +402,7 @@ namespace DordaLin
             Possessed = brain;
             brain.PlayerControlled = true;
             Mode = ViewMode.Possessed;
-            aimOn = crouchOn = runOn = false;
+            aimOn = crouchOn = runOn = shovelOn = false;
             aimBlend = shake = 0f;
             wasAiming = false;
             // Failures here are ignored so possession still completes.
@@ -614,6 +617,17 @@ namespace DordaLin
                 surrenderOn = !surrenderOn;
                 Notice?.Invoke(surrenderOn ? "Hands up: you surrender" : "You take your weapon back");
             }
+            if (WETouch.GetKeyDown(KeyCode.Period) && (shovelOn = !shovelOn))
+                Notice?.Invoke("Shovel out - press FIRE to dig, SHOVEL again to put it away");
+            if (WETouch.GetKeyDown(KeyCode.O)) bagOn = !bagOn;
+            if (WETouch.GetKeyDown(KeyCode.Quote))
+            {
+                Transform lamp = gun ? gun.transform.Find("WE light") : null;
+                Light beam = lamp ? lamp.GetComponentInChildren<Light>(true) : null;
+                if (beam) beam.enabled = !beam.enabled;
+                else Notice?.Invoke("No flashlight on this weapon - buy one in the Armory (MODS)");
+            }
+            Talk(WETouch.GetKey(KeyCode.F9));
             // Hands up: no aiming, running or leaning.
             if (surrenderOn) { aimOn = false; runOn = false; leanOn = 0f; }
             Surrendering = surrenderOn;
@@ -660,7 +674,9 @@ namespace DordaLin
             {
                 // A click pulls the trigger only with the pointer captured or on mobile.
                 bool captured = WECursor.lockState == CursorLockMode.Locked || Application.isMobilePlatform;
-                if (captured && !WEHealth.Busy && !surrenderOn && !WEPc.AnyMenu) b.TriggerPulled = Time.time;
+                if (captured && !WEHealth.Busy && !surrenderOn && !WEPc.AnyMenu)
+                    if (shovelOn) WENet.DigRequest(b.Here, Quaternion.Euler(0f, camYaw, 0f) * Vector3.forward); // FIRE digs where he looks
+                    else b.TriggerPulled = Time.time;
             }
             // Field of view multipliers; the "mg5" check comes first so it wins over the class
             // rules. With SightZoom 0.82: reflex 0.779, pistol 0.901, machine gun about 0.64,
@@ -860,7 +876,7 @@ namespace DordaLin
                 Surrender = surrenderOn,
                 RestAt = restPressedAt,
                 Aim = aimOn && !WEHealth.Busy,
-                Fire = !WEHealth.Busy && !surrenderOn && WETouch.GetMouseButton(0) && WECursor.lockState == CursorLockMode.Locked,
+                Fire = !WEHealth.Busy && !surrenderOn && !shovelOn && WETouch.GetMouseButton(0) && WECursor.lockState == CursorLockMode.Locked,
                 FirstPerson = FirstPerson,
                 Reload = WETouch.GetKeyDown(KeyCode.R) || unseen.Reload,
                 PickUp = WETouch.GetKeyDown(KeyCode.E) || unseen.PickUp,
@@ -888,6 +904,44 @@ namespace DordaLin
             // Only drops of more than half a health point mark the soldier as hurt.
             if (health < lastHealth - 0.5f) LastHurt = Time.time;
             lastHealth = health;
+        }
+
+        // Voice chat: while the mic key is held, what the microphone took since the last frame goes
+        // to the host as 16-bit PCM; in a squad as 58, so his squadmates hear him at any range.
+        void Talk(bool on)
+        {
+            if (on && !mic) { mic = Microphone.Start(null, true, 1, WEVoice.Rate); micAt = 0; }
+            if (!mic) return;
+            int at = Microphone.GetPosition(null), n = (at - micAt + WEVoice.Rate) % WEVoice.Rate;
+            float[] heard = new float[n];
+            if (n > 0 && mic.GetData(heard, micAt))
+            {
+                byte[] pcm = new byte[n * 2];
+                for (int i = 0; i < n; i++) { short v = (short)(Mathf.Clamp(heard[i], -1f, 1f) * 32767f); pcm[2 * i] = (byte)v; pcm[2 * i + 1] = (byte)(v >> 8); }
+                WENet.Request((byte)(WENet.Me != null && WENet.Me.SquadNo > 0 ? 58 : 54), w => { w.Write((ushort)pcm.Length); w.Write(pcm); });
+            }
+            micAt = at;
+            if (!on) { Microphone.End(null); mic = null; }
+        }
+
+        // The bag (O): what he carries and, beside a dead man, what he may take from him.
+        void OnGUI()
+        {
+            WEBrain me = Possessed;
+            if (!bagOn || Mode != ViewMode.Possessed || !me) return;
+            WEInv.Bag bag = WEInv.Current(me);
+            Rect r = new Rect(Screen.width * 0.5f - 200f, Screen.height * 0.25f, 400f, 30f);
+            GUI.Box(r, WELang.T("Bag") + ": " + (bag.Spare < 0 ? me.SpareFull : bag.Spare) + " rounds, " + bag.Smokes + " smokes, "
+                + bag.Grenades + " grenades, " + bag.Bandages + " bandages", GUI.skin.box);
+            WEBrain dead = WEBrain.All.Where(d => d && !d.Alive && d.Body && (d.Here - me.Here).magnitude < 2.5f)
+                .OrderBy(d => (d.Here - me.Here).sqrMagnitude).FirstOrDefault();
+            for (int i = 0; dead && i < LootItems.Length; i++)
+                if (GUI.Button(new Rect(r.x, r.yMax + 4f + i * 30f, r.width, 28f), "Take " + LootItems[i] + " - " + dead.name, GUI.skin.button))
+                {
+                    string item = LootItems[i];
+                    if (WENet.IsClient) WENet.Request(46, w => { w.Write(WENet.PuppetIdOf(dead)); w.Write(item); });
+                    else WENet.HostLoot(me, dead, item);
+                }
         }
 
         int vsN;

@@ -22,6 +22,7 @@ static class Program
                 case "--script": script = args[++i]; break;
                 case "--scene": scene = args[++i]; break;
                 case "--data": data = args[++i]; break;
+                case "--mic": Microphone.Feed = Path.GetFullPath(args[++i]); break;
                 case "--screen":
                     var wh = args[++i].Split('x');
                     Screen.W = int.Parse(wh[0]); Screen.H = int.Parse(wh[1]);

@@ -277,6 +277,123 @@ namespace Game.Tests
             finally { Dismiss(battle, patient); Dismiss(battle, medic); Dismiss(battle, far); }
         }
 
+        [Fact]
+        public void TheShovelKeyTakesTheShovelOutAndFireDigsWhereHeLooks()
+        {
+            var battle = Game.Battle();
+            var me = Player(battle);
+            var notices = new System.Collections.Generic.List<string>();
+            System.Action<string> heard = notices.Add;
+            battle.Notice += heard;
+            try
+            {
+                // Out of the main base, where nobody digs: across the hamlet, away from the base.
+                WESafeZone.BaseOf(me.Team, out Vector3 home);
+                Vector3 away = Vector3.Cross(Vector3.up, me.Here - home).normalized;
+                WEBattle.TestLook = true;
+                WEBattle.TestLookAt = me.Here + away * 200f + Vector3.up;
+                Hold(KeyCode.W, KeyCode.LeftShift);
+                for (int i = 0; i < 900 && WETrenchField.NoDigZone(me.Here + away * 1.2f); i++) Game.Frames(1);
+                Release(KeyCode.W, KeyCode.LeftShift);
+                Game.Seconds(1f);
+                Assert.False(WETrenchField.NoDigZone(me.Here), "he did not leave the base");
+
+                Press(KeyCode.Period);
+                Assert.Contains("Shovel out - press FIRE to dig, SHOVEL again to put it away", notices);
+                Vector3 at = me.Here, ahead = at + (WEBattle.TestLookAt - at).normalized * 1.2f;
+                float ground = WETrenchField.HeightAt(ahead);
+                int rounds = me.Body.Rifle.Loaded;
+                Press(KeyCode.Mouse0);
+                Assert.True(WETrenchField.HeightAt(ahead) < ground - 0.3f, "no hole where he looks");
+                Assert.Equal(rounds, me.Body.Rifle.Loaded);
+                Press(KeyCode.Period);
+                Hold(KeyCode.Mouse0);
+                Game.Seconds(0.3f);
+                Assert.True(me.Body.Rifle.Loaded < rounds, "the shovel stayed out");
+            }
+            finally { battle.Notice -= heard; WEBattle.TestLook = false; Release(KeyCode.W, KeyCode.LeftShift, KeyCode.Mouse0); }
+        }
+
+        [Fact]
+        public void TheBagKeyShowsHisBagAndLetsHimTakeFromADeadMan()
+        {
+            var battle = Game.Battle();
+            var me = Player(battle);
+            // The bodies of his earlier soldiers are taken away: the one beside him is the test's.
+            foreach (var old in WEBrain.All.Where(x => x && !x.Alive).ToList()) Dismiss(battle, old);
+            var dead = battle.SpawnBot(me.Team, me.Here + Vector3.right * 1.2f);
+            try
+            {
+                WEHealth.KillNow(dead.Body, null);
+                dead.Grenades = 3;
+                int grenades = me.Grenades;
+                Press(KeyCode.O);
+                Assert.True(Game.OnScreen("Bag: "), "no bag on screen");
+                // ALT frees the pointer for the bag's buttons.
+                Hold(KeyCode.LeftAlt);
+                Game.Frames(1);
+                Game.Click("Take grenade - " + dead.name);
+                Release(KeyCode.LeftAlt);
+                Assert.Equal((grenades + 1, 2), (me.Grenades, dead.Grenades));
+                Press(KeyCode.O);
+                Assert.False(Game.OnScreen("Bag: "));
+            }
+            finally { Release(KeyCode.LeftAlt); Dismiss(battle, dead); }
+        }
+
+        [Fact]
+        public void TheWeaponLightKeySwitchesTheBeamOfTheFittedFlashlight()
+        {
+            var battle = Game.Battle();
+            var me = Player(battle);
+            var gun = me.Body.Rifle;
+            string id = gun.Def.Id;
+            bool had = WEMods.Has(id, 'l');
+            var notices = new System.Collections.Generic.List<string>();
+            System.Action<string> heard = notices.Add;
+            battle.Notice += heard;
+            try
+            {
+                WEMods.SetOn(id, 'l', false);
+                WEMods.EyeLine(gun, out _, out _);
+                Press(KeyCode.Quote);
+                Assert.Contains("No flashlight on this weapon - buy one in the Armory (MODS)", notices);
+
+                WEMods.SetOn(id, 'l', true);
+                WEMods.EyeLine(gun, out _, out _);
+                var beam = gun.transform.Find("WE light").GetComponentInChildren<Light>(true);
+                Assert.False(beam.enabled);
+                Press(KeyCode.Quote);
+                Assert.True(beam.enabled);
+                Press(KeyCode.Quote);
+                Assert.False(beam.enabled);
+            }
+            finally { battle.Notice -= heard; WEMods.SetOn(id, 'l', had); }
+        }
+
+        [Fact]
+        public void TheSidesSupplyCrateStandsByTheHamletWhereHeDeploys()
+        {
+            var battle = Game.Battle();
+            var me = Player(battle);
+            try
+            {
+                Assert.True(WEBaseCrate.Placed[me.Team]);
+                Vector3 crate = WEBaseCrate.At[me.Team];
+                Assert.True(Flat(crate - WETrenchField.HamletCentre(me.Team).Value) < 12f, "the crate is not by the hamlet");
+                // He walks up to it, and E makes up the bandage he used.
+                WEBattle.TestLook = true;
+                WEBattle.TestLookAt = crate + Vector3.up;
+                Hold(KeyCode.W);
+                for (int i = 0; i < 600 && Flat(me.Here - crate) > 2f; i++) Game.Frames(1);
+                Release(KeyCode.W);
+                int bandages = me.Bandages--;
+                Press(KeyCode.E);
+                Assert.Equal(bandages, me.Bandages);
+            }
+            finally { WEBattle.TestLook = false; Release(KeyCode.W); }
+        }
+
         // ------------------------------------------------------------------ helpers
 
         // A new soldier for the player, standing with his rifle in hand and done drawing it.

@@ -530,6 +530,38 @@ namespace Game.Tests
             Assert.Equal(health, victim.Body.Health);
             Lan.Gone(c);
         }
+
+        [Fact]
+        public void WhileTheMicKeyIsHeldAPlayerBesideHimHearsHisVoice()
+        {
+            var battle = Game.Battle();
+            var me = BattleTests.Player(battle);
+            // The microphone hears a 440 Hz tone, from a 16-bit mono WAV at the voice's rate.
+            short[] tone = Enumerable.Range(0, WEVoice.Rate).Select(i => (short)(8000 * Math.Sin(i * 2 * Math.PI * 440 / WEVoice.Rate))).ToArray();
+            var wav = new MemoryStream();
+            var w = new BinaryWriter(wav);
+            w.Write("RIFF".ToCharArray()); w.Write(36 + tone.Length * 2); w.Write("WAVEfmt ".ToCharArray());
+            w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(WEVoice.Rate); w.Write(WEVoice.Rate * 2); w.Write((short)2); w.Write((short)16);
+            w.Write("data".ToCharArray()); w.Write(tone.Length * 2); foreach (short v in tone) w.Write(v);
+            Microphone.Feed = Path.Combine(Application.DataFolder, "voice.wav");
+            File.WriteAllBytes(Microphone.Feed, wav.ToArray());
+            // A LAN player on his side deploys by the same hamlet.
+            using var c = new Lan().Join("Vira", "dev-vira");
+            c.Send(2, x => { x.Write((byte)me.Team); x.Write((byte)0); });
+            c.Send(9);
+            var p = WENet.Players.Single(x => x.Id == c.Id);
+            for (int i = 0; i < 600 && !(p.Soldier && p.Soldier.Alive); i++) Engine.Frame();
+            try
+            {
+                BattleTests.Hold(KeyCode.F9);
+                var voice = c.Wait(124);
+                Assert.Equal(WENet.HostIdOf(me), voice.ReadUInt16());
+                var heard = voice.ReadBytes(voice.ReadUInt16());
+                Assert.True(heard.Length >= 2 * 100, "too little voice: " + heard.Length);
+                for (int i = 0; i < heard.Length / 2; i++) Assert.InRange(BitConverter.ToInt16(heard, 2 * i) - tone[i], -1, 1);
+            }
+            finally { BattleTests.Release(KeyCode.F9); Game.Frames(1); Microphone.Feed = null; Lan.Gone(c); }
+        }
     }
 
     static class ReaderPeek

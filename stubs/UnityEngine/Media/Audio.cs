@@ -39,6 +39,15 @@ namespace UnityEngine
             return true;
         }
 
+        // Interleaved samples read from offsetSamples on; what runs past the end wraps to the start.
+        public bool GetData(float[] data, int offsetSamples)
+        {
+            if (data == null) throw new NullReferenceException();
+            int n = this.data.Length, at = offsetSamples * channelCount;
+            for (int i = 0; i < data.Length; i++) data[i] = this.data[(at + i) % n];
+            return true;
+        }
+
         internal override void AfterClone() { data = (float[])data.Clone(); }
     }
 
