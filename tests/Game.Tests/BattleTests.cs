@@ -293,10 +293,10 @@ namespace Game.Tests
                 WEBattle.TestLook = true;
                 WEBattle.TestLookAt = me.Here + away * 200f + Vector3.up;
                 Hold(KeyCode.W, KeyCode.LeftShift);
-                for (int i = 0; i < 900 && WETrenchField.NoDigZone(me.Here + away * 1.2f); i++) Game.Frames(1);
+                for (int i = 0; i < 900 && (WETrenchField.NoDigZone(me.Here - away) || WETrenchField.NoDigZone(me.Here + away * 3f)); i++) Game.Frames(1);
                 Release(KeyCode.W, KeyCode.LeftShift);
                 Game.Seconds(1f);
-                Assert.False(WETrenchField.NoDigZone(me.Here), "he did not leave the base");
+                Assert.False(WETrenchField.NoDigZone(me.Here), "he did not leave the base: " + me.Here);
 
                 Press(KeyCode.Period);
                 Assert.Contains("Shovel out - press FIRE to dig, SHOVEL again to put it away", notices);
