@@ -36,7 +36,7 @@ public static class WEBaseCrate
             if (Placed[t] || !d.Teams[t].Base) continue;
             Vector3 b = d.Teams[t].Base.position;
             Vector3 toward = -b; toward.y = 0f;
-            Vector3 at = WETrenchField.HamletKnown[t] ? WETrenchField.HamletCrate[t] : b + (toward.sqrMagnitude > 1f ? toward.normalized : Vector3.forward) * 4f;
+            Vector3 at = WETrenchField.HamletKnown[t] && !WETrenchField.CityActive ? WETrenchField.HamletCrate[t] : b + (toward.sqrMagnitude > 1f ? toward.normalized : Vector3.forward) * 4f;
             if (WETrenchField.Active) at.y = WETrenchField.HeightAt(at);
             At[t] = at;
             Placed[t] = true;

@@ -284,7 +284,14 @@ namespace Game.Tests
             battle.Notice += heard;
             try
             {
-                // Out of the main base, where nobody digs: across the hamlet, away from the base.
+                // In the main base nobody digs, and he is told so.
+                Press(KeyCode.Period);
+                Press(KeyCode.Mouse0);
+                Assert.Contains(WELang.T("No digging in the main bases"), notices);
+                Press(KeyCode.Period);
+                notices.Clear();
+
+                // Out of the main base: across the hamlet, away from the base.
                 WESafeZone.BaseOf(me.Team, out Vector3 home);
                 Vector3 away = Vector3.Cross(Vector3.up, me.Here - home).normalized;
                 WEBattle.TestLook = true;

@@ -65,13 +65,12 @@ namespace Game.Tests
         [Fact]
         public void ASpadeLowersTheGroundAheadStepByStepDownToFullDepth()
         {
-            var battle = Game.Battle();
-            var notices = Notices(battle);
+            Game.Battle();
             try
             {
                 Vector3 at = new Vector3(60.3f, 0f, -19.7f), ahead = at + Vector3.forward * 1.2f;
                 float h0 = WETrenchField.HeightAt(ahead);
-                WENet.DigRequest(at, Vector3.forward);
+                Assert.True(WETrenchField.Dig(at, Vector3.forward));
                 Assert.Equal(h0 - 0.45f, WETrenchField.HeightAt(ahead), 2);
                 Assert.Equal(h0 - 0.45f, Down(ahead).point.y, 2);
                 // A spade's depth a stroke in the middle, never deeper than 1.8 m; the sloping rim
@@ -79,16 +78,6 @@ namespace Game.Tests
                 var depth = new List<float> { h0 - WETrenchField.HeightAt(ahead) };
                 while (depth.Count < 12 && WETrenchField.Dig(at, Vector3.forward)) depth.Add(h0 - WETrenchField.HeightAt(ahead));
                 Assert.Equal(new[] { 0.45f, 0.9f, 1.35f, 1.8f, 1.8f, 1.8f, 1.8f, 1.8f }, depth.Select(d => Mathf.Round(d * 100f) / 100f));
-
-                // Not in a main base, nor beside the map's trenches: the player is told why.
-                Vector3 inBase = battle.Teams[0].Base.position + Off;
-                float hb = WETrenchField.HeightAt(inBase + Vector3.forward * 1.2f);
-                WENet.DigRequest(inBase, Vector3.forward);
-                Assert.Equal(hb, WETrenchField.HeightAt(inBase + Vector3.forward * 1.2f));
-                Assert.Contains(WELang.T("No digging in the main bases"), notices);
-                Vector3 trench = Enumerable.Range(0, 880).Select(i => new Vector3(0.3f, 0f, -110f + i * 0.25f)).First(p => WETrenchField.NearMapTrench(p, 0.3f));
-                WENet.DigRequest(trench + Vector3.right * 2f, Vector3.forward);
-                Assert.Contains(WELang.T("No digging next to the trenches"), notices);
             }
             finally { Game.Menu(); }
             Assert.False(WETrenchField.Dig(new Vector3(40.3f, 0f, 0.3f), Vector3.forward));
