@@ -257,7 +257,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void TheSquadLeaderLaysOutAFobSiteWhereHeStands()
+        public void TheSquadLeaderLaysOutAFobSiteWhereHeStandsAndTheShovelBuildsItUp()
         {
             Game.Battle();
             var me = Me();
@@ -270,6 +270,13 @@ namespace Game.Tests
                 Assert.Equal((true, WENet.Me.Team, 0f), (fob.Fob, fob.Team, fob.Build));
                 Assert.InRange(Flat(fob.At, me.Here), 0f, 0.5f);
                 Assert.Null(WESquadField.SpawnAt(WENet.Me));     // no deploy point until the side builds it up
+                // The shovel builds it up: FIRE with it out, beside the site.
+                Map(false);
+                BattleTests.Press(KeyCode.Period);
+                BattleTests.Press(KeyCode.Mouse0);
+                Game.Frames(5);
+                Assert.True(fob.Build > 0f, "the shovel did not build up the FOB");
+                BattleTests.Press(KeyCode.Period);
             }
             finally { Map(false); Lead(false); }
         }
