@@ -221,6 +221,7 @@ namespace DordaLin
         {
             // Restores the default time scale and physics step when the battle goes away.
             Time.timeScale = 1f; Time.fixedDeltaTime = 0.02f;
+            WETouch.BlockFire = false;
             if (Instance == this) Instance = null;
         }
 
@@ -440,6 +441,8 @@ namespace DordaLin
 
         void Update()
         {
+            // A menu or the phone takes the clicks, so the left button does not fire.
+            WETouch.BlockFire = WEPc.AnyMenu;
             if (WEGameState.Current == WEGameState.State.Menu) return;
             BattleTime += Time.deltaTime;
             TrackDeaths();

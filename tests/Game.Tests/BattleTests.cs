@@ -114,6 +114,26 @@ namespace Game.Tests
             }
         }
 
+        // The joints hold the player's soldier together through a minute of battle and a fall.
+        [Fact]
+        public void TheSoldiersBodyHoldsTogetherThroughABattleAndAFall()
+        {
+            var battle = Game.Battle();
+            var me = Player(battle);
+            Game.Seconds(60f);
+            Assert.True(me.Alive, Describe(battle, me));
+            Assert.True(Gap(me) < 0.1f, "a part left its socket by " + Gap(me) + " m");
+            var chest = me.Body.Body.Chest.transform;
+            me.Body.Blast(chest.position + chest.forward, 0.3f);
+            for (int i = 0; i < 180 && me.Body.Phase != WEBodyPhase.OnGround; i++) Game.Frames(1);
+            Assert.Equal(WEBodyPhase.OnGround, me.Body.Phase);
+            Assert.True(Gap(me) < 0.15f, "a part left its socket in the fall by " + Gap(me) + " m");
+        }
+
+        // The widest gap between a joint's two anchors on a soldier's body.
+        static float Gap(WEBrain b) => b.Body.Body.Parts.Where(p => p && p.Joint && !p.Severed)
+            .Max(p => Vector3.Distance(p.transform.TransformPoint(p.Joint.anchor), p.Joint.connectedBody.transform.TransformPoint(p.Joint.connectedAnchor)));
+
         [Fact]
         public void AKeyPressReachesTheSoldierHoweverTheFramesFall()
         {
@@ -279,10 +299,10 @@ namespace Game.Tests
 
         // ------------------------------------------------------------------ helpers
 
-        // A new soldier for the player, standing with his rifle in hand and done drawing it.
+        // The player's soldier, standing with his rifle in hand and done drawing it.
         internal static WEBrain Player(WEBattle battle)
         {
-            Game.FreshSoldier(battle);
+            Game.Soldier(battle);
             for (int i = 0; i < 300 && !Ready(battle.Possessed); i++) Game.Frames(1);
             Assert.True(Ready(battle.Possessed), "no player soldier ready");
             Game.Seconds(0.6f);

@@ -9,11 +9,11 @@ namespace Game.Tests
     {
         static void Press(KeyCode k) => VehicleTests.Press(k);
 
-        // A new soldier of the player, with drones to send.
+        // The player's soldier, with drones to send.
         static WEBrain Ready(WEBattle bt)
         {
             if (bt.Possessed) Gone(bt.Possessed.Drone);
-            WEBrain me = Game.FreshSoldier(bt);
+            WEBrain me = Game.Soldier(bt);
             Assert.True(me.Duty == WEBrain.Role.Operator || WEDrones.HasKit(me), "the player carries no drone");
             me.Drones = Mathf.Max(me.Drones, 2);
             return me;

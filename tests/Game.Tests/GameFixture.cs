@@ -74,17 +74,20 @@ namespace Game.Tests
             if (Scene != "MainMenu") { SceneManager.LoadScene("MainMenu"); Frames(5); }
         }
 
-        // A new soldier for the player, sent from the main base as after a death: the stand-in
-        // does not hold a ragdoll's joints (README), so a body worn by earlier tests is not kept.
-        public static WEBrain FreshSoldier(WEBattle battle)
+        // The player's soldier: the one he has, or a new one sent from the main base as after a
+        // death when he is dead, down or not on his feet.
+        public static WEBrain Soldier(WEBattle battle)
         {
             WEBrain old = battle.Possessed;
-            if (old && old.Alive) WEHealth.KillNow(old.Body, null);
-            Frames(3);
-            if (OnScreen(WELang.T("MAIN BASE"))) Click(WELang.T("MAIN BASE"));
             WEBrain me() => WENet.MySoldier;
-            for (int i = 0; i < 60 * 20 && !(me() && me().Alive && me() != old && battle.Possessed == me() && me().Body.Armed); i++) Engine.Frame();
-            Assert.True(me() && me() != old && battle.Possessed == me(), "no new soldier for the player");
+            if (!(old && old.Alive && !WEHealth.IsDown(old) && old == me() && old.Body.Phase == WEBodyPhase.Walking))
+            {
+                if (old && old.Alive) WEHealth.KillNow(old.Body, null);
+                Frames(3);
+                if (OnScreen(WELang.T("MAIN BASE"))) Click(WELang.T("MAIN BASE"));
+                for (int i = 0; i < 60 * 20 && !(me() && me().Alive && me() != old && battle.Possessed == me() && me().Body.Armed); i++) Engine.Frame();
+                Assert.True(me() && me() != old && battle.Possessed == me(), "no new soldier for the player");
+            }
             // The enemy's drones aloft come down: one makes for the nearest man, even in his base.
             foreach (WEDrone d in WEDrone.All.ToArray())
                 if (d && d.Team != me().Team && !d.PlayerFlown) { d.Fall("test"); UnityEngine.Object.Destroy(d.gameObject); }

@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine.Rigidbody, Collision and ContactPoint, and the physics step (Unity engine).
-// PhysicsRunner.Step, once per fixed step: gravity, forces and drag move each awake non-kinematic
-// body, which stops at the first collider in its way; wheels push their bodies; contacts send
+// PhysicsRunner.Step, once per fixed step: joints hold their bodies together and turn them with
+// their drives (Joints.cs); gravity, forces and drag move each awake non-kinematic body, which
+// stops at the first collider in its way; wheels push their bodies; contacts send
 // OnCollisionEnter/Stay.
 using System;
 using System.Collections.Generic;
@@ -265,6 +266,7 @@ namespace UnityEngine
             contacts.Clear();
             var list = new Rigidbody[count];
             Array.Copy(bodies, list, count);
+            JointSolver.Hold(dt);
             foreach (var rb in list)
             {
                 if (rb.destroyed || rb.go == null || !rb.go.activeInHierarchy) continue;
