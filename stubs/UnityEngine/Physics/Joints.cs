@@ -8,9 +8,9 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum ConfigurableJointMotion { Locked = 0, Limited = 1, Free = 2 }
-    public enum RotationDriveMode { XYAndZ = 0, Slerp = 1 }
-    public enum JointProjectionMode { None = 0, PositionAndRotation = 1 }
+    public enum ConfigurableJointMotion { Locked, Limited, Free }
+    public enum RotationDriveMode { XYAndZ, Slerp }
+    public enum JointProjectionMode { None, PositionAndRotation }
 
     public struct JointDrive
     {

@@ -7,7 +7,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
+    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
 
     public struct RaycastHit
     {
@@ -53,7 +53,6 @@ namespace UnityEngine
 
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitBackfaces { get; set; }
-        public static bool queriesHitTriggers { get; set; } = true;
 
         // Transform changes reach the physics scene at each simulation step and here.
         public static void SyncTransforms() => PhysicsWorld.SyncAll();
@@ -148,7 +147,7 @@ namespace UnityEngine
         {
             if (collider1 == null || collider2 == null)
             {
-                Debug.LogError("Ignore collision failed. Both colliders need to be activated when calling this IgnoreCollision");
+                Debug.LogError("IgnoreCollision was given a missing collider: nothing was changed.");
                 return;
             }
             if (ignore)
@@ -412,7 +411,7 @@ namespace UnityEngine
 
         // ---------- filtering ----------
         internal static bool Triggers(QueryTriggerInteraction q)
-            => q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && Physics.queriesHitTriggers);
+            => q != QueryTriggerInteraction.Ignore;   // triggers are hit unless a query asks otherwise
 
         internal static bool Accept(Collider c, int mask, bool triggers)
         {
