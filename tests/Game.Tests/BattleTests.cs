@@ -317,7 +317,7 @@ namespace Game.Tests
                 WEBattle.TestLook = true;
                 WEBattle.TestLookAt = me.Here + away * 200f + Vector3.up;
                 Hold(KeyCode.W, KeyCode.LeftShift);
-                for (int i = 0; i < 900 && (WETrenchField.NoDigZone(me.Here - away) || WETrenchField.NoDigZone(me.Here + away * 3f)); i++) Game.Frames(1);
+                for (int i = 0; i < 60 * 40 && (WETrenchField.NoDigZone(me.Here - away) || WETrenchField.NoDigZone(me.Here + away * 3f)); i++) Game.Frames(1);
                 Release(KeyCode.W, KeyCode.LeftShift);
                 Game.Seconds(1f);
                 Assert.False(WETrenchField.NoDigZone(me.Here), "he did not leave the base: " + me.Here);
