@@ -186,5 +186,38 @@ namespace Game.Tests
             WEWeaponPose.SetMode(other, 7);
             Assert.Equal(0, WEWeaponPose.ModeOf(other));
         }
+
+        // With the phone out (F8), a click on its shutter takes a photo and fires no round, even
+        // with the sights up.
+        [Fact]
+        public void ThePhonesShutterTakesAPhotoAndFiresNoRound()
+        {
+            var bt = Game.Battle();
+            WEBrain me = BattleTests.Player(bt);
+            PlayerPrefs.SetInt("we.own." + WEPhone.ItemId, 1);
+            PlayerPrefs.SetInt("we.gear." + WEPhone.ItemId, 1);
+            DesktopStart(typeof(WEPhone));
+            WEGun gun = me.Body.Rifle;
+            try
+            {
+                BattleTests.AimAhead(bt, me);
+                Press(KeyCode.F8);
+                Assert.True(WEPhone.Open, "no phone after F8");
+                int rounds = gun.Loaded;
+                int photos = System.IO.Directory.GetFiles(Application.persistentDataPath, "DordaLin_*.jpg").Length;
+                // The shutter, in the middle of the phone's bottom bar.
+                InputState.MoveMouse(new Vector2(Screen.width * 0.5f, Screen.height * 0.12f));
+                Press(KeyCode.Mouse0);
+                Game.Seconds(0.3f);
+                Assert.True(System.IO.Directory.GetFiles(Application.persistentDataPath, "DordaLin_*.jpg").Length > photos, "no photo");
+                Assert.Equal(rounds, gun.Loaded);
+            }
+            finally
+            {
+                InputState.KeyUp(KeyCode.Mouse1);
+                if (WEPhone.Open) Press(KeyCode.F8);
+                WEBattle.TestLook = false;
+            }
+        }
     }
 }
