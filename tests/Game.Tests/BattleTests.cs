@@ -331,11 +331,12 @@ namespace Game.Tests
                 Assert.True(WETrenchField.HeightAt(ahead) < ground - 0.3f, "no hole where he looks");
                 Assert.Equal(rounds, me.Body.Rifle.Loaded);
                 Press(KeyCode.Period);
+                AimAhead(battle, me);
                 Hold(KeyCode.Mouse0);
                 Game.Seconds(0.3f);
                 Assert.True(me.Body.Rifle.Loaded < rounds, "the shovel stayed out");
             }
-            finally { battle.Notice -= heard; WEBattle.TestLook = false; Release(KeyCode.W, KeyCode.LeftShift, KeyCode.Mouse0); }
+            finally { battle.Notice -= heard; WEBattle.TestLook = false; Release(KeyCode.W, KeyCode.LeftShift, KeyCode.Mouse0, KeyCode.Mouse1); }
         }
 
         [Fact]
