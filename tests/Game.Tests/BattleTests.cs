@@ -74,6 +74,7 @@ namespace Game.Tests
                 Game.Seconds(1f);
                 Assert.Equal(me.Body.RunSpeed, me.Body.Orders.Speed);
                 Assert.Equal(WECarry.Sprint, me.Body.Orders.Carry);
+                Game.Seconds(1f);
                 Assert.True(Flat(me.Here - start) > 1f, "he did not run");
                 Release(KeyCode.W, KeyCode.LeftShift);
 
@@ -410,8 +411,9 @@ namespace Game.Tests
                 WEBattle.TestLook = true;
                 WEBattle.TestLookAt = crate + Vector3.up;
                 Hold(KeyCode.W);
-                for (int i = 0; i < 600 && Flat(me.Here - crate) > 2f; i++) Game.Frames(1);
+                for (int i = 0; i < 60 * 30 && Flat(me.Here - crate) > 2f; i++) Game.Frames(1);
                 Release(KeyCode.W);
+                Assert.True(Flat(me.Here - crate) <= 2f, "he did not reach the crate: " + Flat(me.Here - crate) + " m");
                 int bandages = me.Bandages--;
                 Press(KeyCode.E);
                 Assert.Equal(bandages, me.Bandages);
