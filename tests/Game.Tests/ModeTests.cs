@@ -12,12 +12,8 @@ namespace Game.Tests
         static IEnumerable<WEBrain> Bots(int team) => WEBrain.All.Where(b => b && b.Alive && b.Team == team && !b.PlayerControlled && !WENet.IsPlayerSoldier(b)).ToList();
 
         // The player's own soldier, alive and in his hands (after a respawn if he had fallen).
-        static WEBrain Me()
-        {
-            for (int i = 0; i < 60 * 20 && !(WENet.MySoldier && WENet.MySoldier.Alive && WEBattle.Instance.Possessed == WENet.MySoldier); i++) Engine.Frame();
-            Assert.True(WENet.MySoldier && WENet.MySoldier.Alive, "the player has no soldier");
-            return WENet.MySoldier;
-        }
+        // The player's soldier standing in the battle, a new one if earlier tests left him dead, down or flying.
+        static WEBrain Me() => Game.Soldier(WEBattle.Instance);
 
         // The map tablet on M; a button under it; a click on the map where a world point shows on it.
         static void Map(bool open) { if (WEMap.Open != open) VehicleTests.Press(KeyCode.M); Assert.Equal(open, WEMap.Open); }
