@@ -765,6 +765,8 @@ namespace DordaLin {
         private void CarryHands(Vector3 chest, Vector3 fwd, Vector3 right, WECarry carry, Vector3 aimAt, out Vector3 grip, out Vector3 support) {
             Vector3 up = Vector3.up;
             Vector3 dir;
+            // The first person carry is held at the hip, pointed where the player looks.
+            if (carry == WECarry.FirstPerson) carry = WECarry.Hip;
             // A pistol is raised for aim, hip and high ready. Its support hand goes to
             // SupportLocal along the aim direction.
             if (Rifle.Pistol) {

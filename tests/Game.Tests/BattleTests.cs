@@ -124,6 +124,14 @@ namespace Game.Tests
             Game.Seconds(60f);
             Assert.True(me.Alive, Describe(battle, me));
             Assert.True(Gap(me) < 0.1f, "a part left its socket by " + Gap(me) + " m");
+            // The rifle at the hip, in his hands: a click fires where he looks, over the heads ahead.
+            WEBattle.TestLook = true;
+            WEBattle.TestLookAt = me.Body.Body.Head.transform.position + Vector3.up * 10f
+                + Vector3.ProjectOnPlane(me.Body.Body.Chest.transform.forward, Vector3.up).normalized * 100f;
+            int rounds = me.Body.Rifle.Loaded;
+            try { Hold(KeyCode.Mouse0); Game.Seconds(0.5f); }
+            finally { Release(KeyCode.Mouse0); WEBattle.TestLook = false; }
+            Assert.True(me.Body.Rifle.Loaded < rounds, "no hip shot: " + Describe(battle, me) + " bore off the aim by " + Vector3.Angle(me.Body.Rifle.Bore, me.Input.AimPoint - me.Body.Rifle.Muzzle));
             var chest = me.Body.Body.Chest.transform;
             me.Body.Blast(chest.position + chest.forward, 0.3f);
             for (int i = 0; i < 180 && me.Body.Phase != WEBodyPhase.OnGround; i++) Game.Frames(1);

@@ -14,6 +14,8 @@ namespace Game.Tests
         {
             if (bt.Possessed) Gone(bt.Possessed.Drone);
             WEBrain me = Game.Soldier(bt);
+            // Out in the field a shot or a jammer can end a flight before the test's click: he flies from his base.
+            if (!WESafeZone.InOwnBase(me)) { WEHealth.KillNow(me.Body, null); me = Game.Soldier(bt); }
             Assert.True(me.Duty == WEBrain.Role.Operator || WEDrones.HasKit(me), "the player carries no drone");
             me.Drones = Mathf.Max(me.Drones, 2);
             return me;
@@ -57,7 +59,7 @@ namespace Game.Tests
             Assert.True(went > 3f, "the drone went " + went + " m ahead");
 
             Press(KeyCode.Mouse0);
-            Assert.False(d, "the drone is still there after the click");
+            Assert.False(d, "the drone is still there after the click: flying " + (d && d.Flying) + ", " + (d ? d.EndReason : "") + ", pilot alive " + me.Alive + ", menu " + WEPc.AnyMenu + ", view " + bt.Mode);
             Assert.False(me.Drone);
             Game.Seconds(1.3f);
             Assert.False(WEDroneCam.Busy, "the lens is still the drone's");

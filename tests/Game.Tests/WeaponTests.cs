@@ -79,6 +79,32 @@ namespace Game.Tests
             }
         }
 
+        // On a phone (the player started with -platform android), a finger held on FIRE fires the
+        // rifle: from the bunker (the stick, then USE at the terminal) to an offline battle on
+        // Marnivka, the intro's OK, then a second on FIRE.
+        [Fact]
+        public void AFingerHeldOnTheTouchFireButtonFiresTheRifle()
+        {
+            Game.Menu();   // the tests' own battle leaves the LAN port to the phone's
+            string script = string.Join("\n", "wait 400", "touch down 1 640 294", "touch up 1 640 294", "wait 10",
+                "touch down 2 200 200", "touch move 2 200 330", "wait 5s", "touch move 2 70 330", "wait 2s",
+                "touch move 2 70 200", "wait 1s", "touch up 2 70 200", "wait 5", "touch down 3 909 164", "touch up 3 909 164",
+                "wait 10", "click \"Offline\"", "wait 150", "click \"MARNIVKA\"", "wait 5", "click \"START THE BATTLE\"",
+                "wait 600", "touch down 1 640 294", "touch up 1 640 294", "wait 60", "screen",
+                "touch down 0 1150 165", "wait 1s", "touch up 0 1150 165", "wait 10", "screen", "quit");
+            string file = System.IO.Path.GetTempFileName();
+            System.IO.File.WriteAllText(file, script);
+            string config = new System.IO.DirectoryInfo(System.AppContext.BaseDirectory.TrimEnd(System.IO.Path.DirectorySeparatorChar)).Parent.Name;
+            var psi = new System.Diagnostics.ProcessStartInfo("dotnet") { WorkingDirectory = Application.ProjectFolder, RedirectStandardOutput = true, UseShellExecute = false };
+            foreach (var a in new[] { System.IO.Path.Combine(Application.ProjectFolder, "stubs", "Player", "bin", config, "net10.0", "Player.dll"),
+                "-platform", "android", "--data", file + ".data", "--script", file }) psi.ArgumentList.Add(a);
+            using var player = System.Diagnostics.Process.Start(psi);
+            string output = player.StandardOutput.ReadToEnd();
+            player.WaitForExit();
+            var rounds = System.Text.RegularExpressions.Regex.Matches(output, @"\) (\d+) \| \d+\n").Select(m => int.Parse(m.Groups[1].Value)).ToList();
+            Assert.True(rounds.Count >= 2 && rounds[rounds.Count - 1] < rounds[0], "the magazine read " + string.Join(", ", rounds) + " on the phone's screen");
+        }
+
         [Fact]
         public void TheTriggerFiresAtTheWeaponsRateAndAReloadTakesTheDefinitionsTime()
         {
