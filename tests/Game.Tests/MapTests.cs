@@ -95,7 +95,8 @@ namespace Game.Tests
                 for (int i = 0; i < 600 && !(WENet.MySoldier && WENet.MySoldier.Alive); i++) Engine.Frame();
                 var me = WENet.MySoldier;
                 Vector3 bunk = WEBunker.SpawnAt(WENet.MyId, out _);
-                Assert.True(Physics.Raycast(bunk + Vector3.up, Vector3.down, out var floor, 3f));
+                // Under the bunk, past the soldier's own body lying there.
+                var floor = Physics.RaycastAll(bunk + Vector3.up, Vector3.down, 3f).Where(h => !WEShotQuery.ZoneOf(h.collider)).OrderBy(h => h.distance).First();
                 Assert.Equal("WE bunker floor", floor.collider.name);
                 Assert.InRange(me.Here.y, bunk.y, bunk.y + 3f);      // he is down in the bunker
                 Assert.False(WEBunker.CanFire(bunk));
