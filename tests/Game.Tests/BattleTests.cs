@@ -65,7 +65,7 @@ namespace Game.Tests
         public void ThePlayersKeysMoveLeanAimFireAndSurrenderHisSoldier()
         {
             var battle = Game.Battle();
-            var me = Player(battle);
+            var me = Player(battle, home: true);   // open ground ahead of him to run on
             var gun = me.Body.Rifle;
             try
             {
@@ -432,9 +432,9 @@ namespace Game.Tests
         // ------------------------------------------------------------------ helpers
 
         // The player's soldier, standing with his rifle in hand and done drawing it.
-        internal static WEBrain Player(WEBattle battle)
+        internal static WEBrain Player(WEBattle battle, bool home = false)
         {
-            Game.Soldier(battle);
+            Game.Soldier(battle, home);
             for (int i = 0; i < 300 && !Ready(battle.Possessed); i++) Game.Frames(1);
             Assert.True(Ready(battle.Possessed), "no player soldier ready");
             Game.Seconds(0.6f);

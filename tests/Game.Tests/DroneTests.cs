@@ -13,9 +13,8 @@ namespace Game.Tests
         static WEBrain Ready(WEBattle bt)
         {
             if (bt.Possessed) Gone(bt.Possessed.Drone);
-            WEBrain me = Game.Soldier(bt);
             // Out in the field a shot or a jammer can end a flight before the test's click: he flies from his base.
-            if (!WESafeZone.InOwnBase(me)) { WEHealth.KillNow(me.Body, null); me = Game.Soldier(bt); }
+            WEBrain me = Game.Soldier(bt, home: true);
             Assert.True(me.Duty == WEBrain.Role.Operator || WEDrones.HasKit(me), "the player carries no drone");
             me.Drones = Mathf.Max(me.Drones, 2);
             return me;

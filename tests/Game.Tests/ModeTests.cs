@@ -134,7 +134,7 @@ namespace Game.Tests
         [Fact]
         public void ALanPlayerReequipsOnlyAtACrateOfHisSide()
         {
-            Game.Battle();
+            Game.Battle(fresh: true);   // no crate dropped by an earlier test by his base
             using var c = new Lan().Join("Yurii", "dev-yurii");
             try
             {
