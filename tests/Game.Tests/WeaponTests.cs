@@ -56,8 +56,8 @@ namespace Game.Tests
                 Assert.Equal(flying + 7, bullets.Flying);
                 // Through 5 cm of wood into the concrete behind.
                 WEWeapons.Shot(null, Sky + Vector3.right * 20f, Vector3.forward, akm, false, Vector3.zero);
-                // Grazing a slab at 2 degrees, some rounds glance off.
-                for (int i = 0; i < 12; i++)
+                // Grazing a slab at 2 degrees, about half the rounds glance off.
+                for (int i = 0; i < 24; i++)
                     WEWeapons.Shot(null, Sky + Vector3.right * 40f, new Vector3(0f, -Mathf.Sin(2f * Mathf.Deg2Rad), Mathf.Cos(2f * Mathf.Deg2Rad)), akm, false, Vector3.zero);
                 Game.Seconds(0.5f);
 
