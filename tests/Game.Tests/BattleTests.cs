@@ -37,7 +37,7 @@ namespace Game.Tests
         [Fact]
         public void BotsThatMeetAnEnemyFightAndKillHim()
         {
-            var battle = Game.Battle();
+            var battle = Game.Battle(fresh: true);   // the corner as the map builds it, with nothing earlier tests left there
             var ours = battle.SpawnBot(0, Range);
             var theirs = battle.SpawnBot(1, Range + new Vector3(0f, 0f, 6f));
             try
@@ -52,7 +52,8 @@ namespace Game.Tests
                 Game.Frames(2);
                 Assert.True(fought, "they never engaged each other");
                 WEBrain winner = ours.Alive ? ours : theirs, loser = ours.Alive ? theirs : ours;
-                Assert.False(loser.Alive, "nobody fell in 20 s");
+                Assert.False(loser.Alive, "nobody fell in 20 s: " + string.Join(", ", new[] { ours, theirs }.Select(b =>
+                    $"{b.name} {b.Current} health={b.Body.Health:0.00} down={WEHealth.IsDown(b)} phase={b.Body.Phase} shots={b.Body.Rifle?.ShotsFired} rounds={b.Body.Rifle?.Loaded} at={b.Here}")));
                 Assert.True(ours.LastShotTime > 0f || theirs.LastShotTime > 0f, "neither fired");
                 Assert.True(WEBullets.Instance.Hits > hits);
                 // The dead man is in the kill feed, credited to the other side.

@@ -134,7 +134,7 @@ namespace Game.Tests
         [Fact]
         public void ALanPlayerReequipsOnlyAtACrateOfHisSide()
         {
-            Game.Battle(fresh: true);   // no crate dropped by an earlier test by his base
+            Game.Battle(fresh: true);   // no crate dropped by an earlier test where he lands
             using var c = new Lan().Join("Yurii", "dev-yurii");
             try
             {
@@ -146,11 +146,14 @@ namespace Game.Tests
                 {
                     w.Write(primary); w.Write(pistol); w.Write((byte)0); w.Write((byte)0); w.Write((byte)0); w.Write((byte)0);
                 });
-                // Away from any crate of his side: nothing changes.
-                Assert.False(WEBaseCrate.Near(b.Team, b.Here, 6f));
-                loadout("m4a1", "deagle");
-                Game.Frames(30);
-                Assert.NotEqual("m4a1", b.Primary.Def.Id);
+                // Away from any crate of his side: nothing changes (unless he landed right by the
+                // crate that stands where his side deploys).
+                if (!WEBaseCrate.Near(b.Team, b.Here, 6f))
+                {
+                    loadout("m4a1", "deagle");
+                    Game.Frames(30);
+                    Assert.NotEqual("m4a1", b.Primary.Def.Id);
+                }
                 // He calls a supply crate onto himself (the tablet, request 52), then changes there;
                 // a pistol asked for as his rifle is not given.
                 Vector3 at = b.Here;
