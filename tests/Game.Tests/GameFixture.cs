@@ -75,14 +75,15 @@ namespace Game.Tests
         }
 
         // The player's soldier: the one he has, or a new one sent from the main base as after a
-        // death when he is dead, down, not on his feet, surrendering or flying a drone, or when
-        // the test needs him fresh at the base (home).
+        // death when he is dead, down, not on his feet, surrendering, flying a drone or out of his
+        // base (where any bot may shoot him in the middle of a test), or when the test needs him
+        // fresh at the base (home).
         public static WEBrain Soldier(WEBattle battle, bool home = false)
         {
             WEBrain old = battle.Possessed;
             WEBrain me() => WENet.MySoldier;
             if (home || !(old && old.Alive && !WEHealth.IsDown(old) && old == me() && old.Body.Phase == WEBodyPhase.Walking
-                && !WEBattle.Surrendering && !WEDroneCam.Busy))
+                && !WEBattle.Surrendering && !WEDroneCam.Busy && (WESafeZone.InOwnBase(old) || WEBunker.On)))
             {
                 if (old && old.Alive) WEHealth.KillNow(old.Body, null);
                 Frames(3);

@@ -133,7 +133,7 @@ namespace Game.Tests
         public void HoldingBreathWhileAimingSteadiesTheAimUntilLetGo()
         {
             var bt = Game.Battle();
-            BattleTests.Player(bt);
+            var me = BattleTests.Player(bt);
             DesktopStart(typeof(WEBreath));
             Game.Frames(1);
             InputState.KeyDown(KeyCode.Mouse1);
@@ -144,7 +144,7 @@ namespace Game.Tests
                 // The game's F7 sits on V unless rebound.
                 InputState.KeyDown(KeyCode.V);
                 Game.Seconds(0.5f);
-                Assert.True(WEBreath.Holding);
+                Assert.True(WEBreath.Holding, $"breath not held: aiming={WEBreath.Aiming} stock={WEBreath.Stock} " + BattleTests.Describe(bt, me));
                 Assert.True(WEBreath.SwayK < 0.2f, "sway " + WEBreath.SwayK);
                 Assert.True(WEBreath.Stock < 1f);
                 // Let go, the aim sways as before and the breath comes back.
