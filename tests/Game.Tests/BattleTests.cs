@@ -432,7 +432,7 @@ namespace Game.Tests
 
         // ------------------------------------------------------------------ helpers
 
-        // The player's soldier, standing with his rifle in hand and done drawing it.
+        // The player's soldier, standing with his rifle in hand and done drawing and reloading it.
         internal static WEBrain Player(WEBattle battle, bool home = false)
         {
             Game.Soldier(battle, home);
@@ -443,7 +443,7 @@ namespace Game.Tests
         }
 
         static bool Ready(WEBrain b) => b && b.Alive && !WEHealth.IsDown(b) && !WEHealth.IsTreating(b)
-            && b.Body.Phase == WEBodyPhase.Walking && b.Body.Armed && !b.Body.Throwing;
+            && b.Body.Phase == WEBodyPhase.Walking && b.Body.Armed && !b.Body.Throwing && !b.Reloading;
 
         // A bot of the test's own taken out of the battle again.
         internal static void Dismiss(WEBattle battle, WEBrain b)

@@ -140,7 +140,7 @@ namespace Game.Tests
             try
             {
                 for (int i = 0; i < 180 && !WEBreath.Aiming; i++) Game.Frames(1);
-                Assert.True(WEBreath.Aiming, "not aiming down the sights");
+                Assert.True(WEBreath.Aiming, "not aiming down the sights: " + BattleTests.Describe(bt, me));
                 // The game's F7 sits on V unless rebound.
                 InputState.KeyDown(KeyCode.V);
                 Game.Seconds(0.5f);
