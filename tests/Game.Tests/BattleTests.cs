@@ -44,20 +44,22 @@ namespace Game.Tests
             {
                 int hits = WEBullets.Instance.Hits;
                 bool fought = false;
-                for (int i = 0; i < 1200 && ours.Alive && theirs.Alive; i++)
+                // A wounded man alone at close range may give up instead: hands up, nobody shoots him.
+                bool Out(WEBrain b) => !b.Alive || b.HandsRaised;
+                for (int i = 0; i < 1200 && !Out(ours) && !Out(theirs); i++)
                 {
                     Game.Frames(1);
                     fought |= ours.Current == WEBrain.Mode.Fight && theirs.Current == WEBrain.Mode.Fight;
                 }
                 Game.Frames(2);
                 Assert.True(fought, "they never engaged each other");
-                WEBrain winner = ours.Alive ? ours : theirs, loser = ours.Alive ? theirs : ours;
-                Assert.False(loser.Alive, "nobody fell in 20 s: " + string.Join(", ", new[] { ours, theirs }.Select(b =>
+                WEBrain loser = Out(ours) ? ours : theirs, winner = loser == ours ? theirs : ours;
+                Assert.True(Out(loser), "nobody fell or gave up in 20 s: " + string.Join(", ", new[] { ours, theirs }.Select(b =>
                     $"{b.name} {b.Current} health={b.Body.Health:0.00} down={WEHealth.IsDown(b)} phase={b.Body.Phase} shots={b.Body.Rifle?.ShotsFired} rounds={b.Body.Rifle?.Loaded} at={b.Here}")));
                 Assert.True(ours.LastShotTime > 0f || theirs.LastShotTime > 0f, "neither fired");
                 Assert.True(WEBullets.Instance.Hits > hits);
-                // The dead man is in the kill feed, credited to the other side.
-                Assert.Contains(battle.Kills, k => k.Victim == loser.name && k.KillerTeam == winner.Team);
+                // A dead man is in the kill feed, credited to the other side.
+                if (!loser.Alive) Assert.Contains(battle.Kills, k => k.Victim == loser.name && k.KillerTeam == winner.Team);
             }
             finally { Dismiss(battle, ours); Dismiss(battle, theirs); }
         }
