@@ -286,7 +286,9 @@ namespace Game.Tests
                 Assert.Equal(WESmoke.Fuse, smoke.Fuse);
                 Assert.Same(me.Body, smoke.Thrower);
                 Game.Seconds(WESmoke.Fuse);
-                Assert.Contains(WESmoke.All, c => c && (c.transform.position - smoke.transform.position).magnitude < 1f);
+                // The cloud stands where the can popped; the spent can may roll on a little.
+                Assert.True(WESmoke.All.Any(c => c && (c.transform.position - smoke.transform.position).magnitude < 3f),
+                    "no cloud by the can at " + smoke.transform.position + ": " + string.Join(", ", WESmoke.All.Where(c => c).Select(c => c.transform.position)));
 
                 Vector3 fragAt = frag.transform.position;
                 Game.Seconds(4.8f - 1.5f - WESmoke.Fuse + 0.1f);
