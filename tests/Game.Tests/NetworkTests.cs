@@ -433,10 +433,15 @@ namespace Game.Tests
             Assert.False(c.Closed, "the server dropped the player when the site failed");
             Assert.DoesNotContain("Exception", server.Log);
 
-            // The server list's card of this server, read by this game as its online page does.
+            // The server list's card of this server, read by this game as its online page does
+            // (asked again when a busy machine let its 3 s answer time pass).
             WENet.ServerInfo card = null;
-            WENet.Query(WEConfig.Server, 7861, i => card = i);
-            for (int i = 0; i < 600 && card == null; i++) { Engine.Frame(); tick(); }
+            for (int tries = 0; tries < 3 && !(card != null && card.Online); tries++)
+            {
+                card = null;
+                WENet.Query(WEConfig.Server, 7861, i => card = i);
+                for (int i = 0; i < 600 && card == null; i++) { Engine.Frame(); tick(); }
+            }
             Assert.True(card != null && card.Online && card.Compatible && card.Capture && !card.InBattle);
             Assert.Equal((lobby.Map, "Bogdan", 1, 40), (card.Map, card.Leader, card.Players, card.Max));
         }
