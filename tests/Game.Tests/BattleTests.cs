@@ -128,9 +128,7 @@ namespace Game.Tests
             Assert.True(me.Alive, Describe(battle, me));
             Assert.True(Gap(me) < 0.1f, "a part left its socket by " + Gap(me) + " m");
             // The rifle at the hip, in his hands: a click fires where he looks, over the heads ahead.
-            WEBattle.TestLook = true;
-            WEBattle.TestLookAt = me.Body.Body.Head.transform.position + Vector3.up * 10f
-                + Vector3.ProjectOnPlane(me.Body.Body.Chest.transform.forward, Vector3.up).normalized * 100f;
+            LookAhead(me);
             int rounds = me.Body.Rifle.Loaded;
             try { Hold(KeyCode.Mouse0); Game.Seconds(0.5f); }
             finally { Release(KeyCode.Mouse0); WEBattle.TestLook = false; }
@@ -466,12 +464,18 @@ namespace Game.Tests
         // of anyone near, and raises his sights (right mouse button held) until they are on it.
         internal static void AimAhead(WEBattle battle, WEBrain me)
         {
-            WEBattle.TestLook = true;
-            WEBattle.TestLookAt = me.Body.Body.Head.transform.position + Vector3.up * 10f
-                + Vector3.ProjectOnPlane(me.Body.Body.Chest.transform.forward, Vector3.up).normalized * 100f;
+            LookAhead(me);
             Hold(KeyCode.Mouse1);
             for (int i = 0; i < 180 && !OnSights(battle, me); i++) Game.Frames(1);
             Assert.True(OnSights(battle, me), "sights not on the aim: " + Describe(battle, me));
+        }
+
+        // The player looks at a point 100 m ahead of his chest and 10 m over his head.
+        static void LookAhead(WEBrain me)
+        {
+            WEBattle.TestLook = true;
+            WEBattle.TestLookAt = me.Body.Body.Head.transform.position + Vector3.up * 10f
+                + Vector3.ProjectOnPlane(me.Body.Body.Chest.transform.forward, Vector3.up).normalized * 100f;
         }
 
         static bool OnSights(WEBattle battle, WEBrain me) =>

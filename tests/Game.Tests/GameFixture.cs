@@ -49,6 +49,17 @@ namespace Game.Tests
             Frames(10);
         }
 
+        // The player program (stubs/Player), built beside the tests in the same configuration.
+        public static string PlayerDll
+        {
+            get
+            {
+                Boot();      // finds the project
+                string config = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)).Parent.Name;
+                return Path.Combine(Application.ProjectFolder, "stubs", "Player", "bin", config, "net10.0", "Player.dll");
+            }
+        }
+
         public static void Frames(int n) { for (int i = 0; i < n; i++) Engine.Frame(); }
         public static void Seconds(float s) => Frames(Mathf.RoundToInt(s * 60f));
 

@@ -222,15 +222,12 @@ namespace Game.Tests
             Directory.CreateDirectory(install);
             File.WriteAllText(Path.Combine(install, "Program.sln"), "");
             Directory.CreateSymbolicLink(Path.Combine(install, "Assets"), Path.Combine(Application.ProjectFolder, "Assets"));
-            // The player is built beside the tests, in the same configuration.
-            string config = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)).Parent.Name;
-            string dll = Path.Combine(Application.ProjectFolder, "stubs", "Player", "bin", config, "net10.0", "Player.dll");
             var psi = new System.Diagnostics.ProcessStartInfo("dotnet")
             {
                 WorkingDirectory = install,
                 RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
             };
-            foreach (var a in new[] { dll, "--data", Path.Combine(Data, "data"), "-batchmode", "-weserver", port.ToString() }.Concat(flags)) psi.ArgumentList.Add(a);
+            foreach (var a in new[] { Game.PlayerDll, "--data", Path.Combine(Data, "data"), "-batchmode", "-weserver", port.ToString() }.Concat(flags)) psi.ArgumentList.Add(a);
             if (privateServer) psi.Environment["WE_PRIVATE"] = "1";
             if (adminCode != null) psi.Environment["WE_ADMIN_CODE"] = adminCode;
             p = System.Diagnostics.Process.Start(psi);

@@ -94,10 +94,8 @@ namespace Game.Tests
                 "touch down 0 1150 165", "wait 1s", "touch up 0 1150 165", "wait 10", "screen", "quit");
             string file = System.IO.Path.GetTempFileName();
             System.IO.File.WriteAllText(file, script);
-            string config = new System.IO.DirectoryInfo(System.AppContext.BaseDirectory.TrimEnd(System.IO.Path.DirectorySeparatorChar)).Parent.Name;
             var psi = new System.Diagnostics.ProcessStartInfo("dotnet") { WorkingDirectory = Application.ProjectFolder, RedirectStandardOutput = true, UseShellExecute = false };
-            foreach (var a in new[] { System.IO.Path.Combine(Application.ProjectFolder, "stubs", "Player", "bin", config, "net10.0", "Player.dll"),
-                "-platform", "android", "--data", file + ".data", "--script", file }) psi.ArgumentList.Add(a);
+            foreach (var a in new[] { Game.PlayerDll, "-platform", "android", "--data", file + ".data", "--script", file }) psi.ArgumentList.Add(a);
             using var player = System.Diagnostics.Process.Start(psi);
             string output = player.StandardOutput.ReadToEnd();
             player.WaitForExit();
