@@ -8,10 +8,10 @@ public class WEKickBox : MonoBehaviour
     static string text = "";
     GUIStyle sBox, sText, sBtn;
 
-    /// <summary>Every line the host sends (109); the kick reasons open the box.</summary>
+    /// <summary>Every line the host sends (109); the kick and one-life reasons open the box.</summary>
     public static void Seen(string status)
     {
-        if (string.IsNullOrEmpty(status) || !status.StartsWith("KICKED") || Application.isBatchMode) return;
+        if (string.IsNullOrEmpty(status) || !(status.StartsWith("KICKED") || status.StartsWith("ONE LIFE")) || Application.isBatchMode) return;
         text = status;
         if (!inst)
         {

@@ -380,7 +380,7 @@ public static class WEMods
     static readonly Dictionary<WEGun, int> checkedAt = new Dictionary<WEGun, int>();
 
     /// <summary>Keeps a soldier's gun dressed as his attachments for it say, once a frame.</summary>
-    static void Fit(WEGun gun)
+    public static void Fit(WEGun gun)
     {
         if (checkedAt.TryGetValue(gun, out int frame) && frame == Time.frameCount) return;
         if (checkedAt.Count > 256)

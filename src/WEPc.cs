@@ -38,9 +38,10 @@ public static class WEPc
         }
     }
 
-    /// <summary>A menu that owns the mouse is open, so a click must not fire.</summary>
+    /// <summary>A menu or a battle panel that owns the mouse is open, so a click must not fire.</summary>
     public static bool AnyMenu =>
-        WELoadout.Open || WESettings.Open || WEPhone.Open || WEArmory.IsOpen || WEVip.Open || WEHealth.MenuOpen || WEMap.Open;
+        WELoadout.Open || WESettings.Open || WEPhone.Open || WEArmory.IsOpen || WEVip.Open || WEHealth.MenuOpen || WEMap.Open
+        || WEVehPanel.Open || WESpawnPick.Showing || WEBunker.MenuOpen || WEWelcome.Open;
 
     /// <summary>Steer (x) and throttle (y) from the movement keys, each -1..1; zero on a phone.</summary>
     public static Vector2 DriveKeys()

@@ -625,6 +625,7 @@ namespace DordaLin
             if (WETouch.GetKeyDown(KeyCode.O)) bagOn = !bagOn;
             if (WETouch.GetKeyDown(KeyCode.Quote))
             {
+                if (gun) WEMods.Fit(gun); // the gun wears its mods before the lamp is looked for
                 Transform lamp = gun ? gun.transform.Find("WE light") : null;
                 Light beam = lamp ? lamp.GetComponentInChildren<Light>(true) : null;
                 if (beam) beam.enabled = !beam.enabled;

@@ -377,7 +377,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void TheWeaponLightKeySwitchesTheBeamOfTheFittedFlashlight()
+        public void TheWeaponLightKeySwitchesTheBeamOfAFlashlightBoughtInTheArmory()
         {
             var battle = Game.Battle();
             var me = Player(battle);
@@ -387,23 +387,28 @@ namespace Game.Tests
             var notices = new System.Collections.Generic.List<string>();
             System.Action<string> heard = notices.Add;
             battle.Notice += heard;
+            Game.FreshData();
             try
             {
                 WEMods.SetOn(id, 'l', false);
-                WEMods.EyeLine(gun, out _, out _);
                 Press(KeyCode.Quote);
                 Assert.Contains("No flashlight on this weapon - buy one in the Armory (MODS)", notices);
 
-                WEMods.SetOn(id, 'l', true);
-                WEMods.EyeLine(gun, out _, out _);
-                var beam = gun.transform.Find("WE light").GetComponentInChildren<Light>(true);
-                Assert.False(beam.enabled);
+                // Level and money enough; he does not aim before the key.
+                PlayerPrefs.SetInt("we.xp", WEXp.XpFor(30));
+                PlayerPrefs.SetInt("we.brv", 100000);
+                // As the Armory's BUY: bought, then mounted.
+                var light = WEBravo.Catalog.Find(i => i.Id == "m:" + id + ":l");
+                Assert.True(WEBravo.Buy(light), WEBravo.FailText);
+                WEBravo.Equip(light, me.Team);
+                Assert.True(WEMods.Has(id, 'l'), "the flashlight was not bought and mounted");
                 Press(KeyCode.Quote);
-                Assert.True(beam.enabled);
+                var beam = gun.transform.Find("WE light")?.GetComponentInChildren<Light>(true);
+                Assert.True(beam && beam.enabled, "no beam at the first press");
                 Press(KeyCode.Quote);
                 Assert.False(beam.enabled);
             }
-            finally { battle.Notice -= heard; WEMods.SetOn(id, 'l', had); }
+            finally { battle.Notice -= heard; WEMods.SetOn(id, 'l', had); Game.FreshData(); }
         }
 
         [Fact]

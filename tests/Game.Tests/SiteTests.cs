@@ -135,6 +135,34 @@ namespace Game.Tests
             Assert.Equal("ONE LIFE - you already died in this round.\nCome back when the next round starts.", again.Wait(109, 20f).ReadString());
         }
 
+        // The game itself on that server: after his death the box over the menu tells him why.
+        [Fact]
+        public void APlayerSentAwayByTheOneLifeRuleIsToldWhyInABox()
+        {
+            Game.Menu();
+            Game.FreshData();
+            using var site = new SiteProcess(8786, "team " + WEAccount.Device + " Wolves");
+            using var server = Server(7868, site, true);
+            void Until(Func<bool> done) { for (int i = 0; i < 60 * 30 && !done(); i++) { Engine.Frame(); server.Frames(1); Thread.Sleep(2); } }
+            const string why = "ONE LIFE - you died.";
+            try
+            {
+                WENet.Join("Bohdan", "127.0.0.1", 7868);
+                Until(() => WENet.IsLeader);
+                WENet.SetMatch("Serebryanka", 0);
+                WENet.StartMatch();
+                Until(() => WENet.MySoldier && WENet.MySoldier.Alive);
+                Assert.True(WENet.MySoldier, server.Log);
+                Application.BatchMode = false;
+                WENet.RequestRespawn();
+                Until(() => Game.OnScreen(why));
+                Assert.True(Game.OnScreen(why), server.Log);
+                Game.Click("OK");
+                Assert.False(Game.OnScreen(why));
+            }
+            finally { Application.BatchMode = true; WENet.Leave(""); Game.Menu(); Game.FreshData(); }
+        }
+
         [Fact]
         public void ADeviceWithoutATeamIsRefusedOnAPrivateServer()
         {

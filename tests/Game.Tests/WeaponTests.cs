@@ -81,7 +81,7 @@ namespace Game.Tests
 
         // On a phone (the player started with -platform android), a finger held on FIRE fires the
         // rifle: from the bunker (the stick, then USE at the terminal) to an offline battle on
-        // Marnivka, the intro's OK, then a second on FIRE.
+        // Marnivka, the intro's OK (which fires nothing), then a second on FIRE.
         [Fact]
         public void AFingerHeldOnTheTouchFireButtonFiresTheRifle()
         {
@@ -90,7 +90,7 @@ namespace Game.Tests
                 "touch down 2 200 200", "touch move 2 200 330", "wait 5s", "touch move 2 70 330", "wait 2s",
                 "touch move 2 70 200", "wait 1s", "touch up 2 70 200", "wait 5", "touch down 3 909 164", "touch up 3 909 164",
                 "wait 10", "click \"Offline\"", "wait 150", "click \"MARNIVKA\"", "wait 5", "click \"START THE BATTLE\"",
-                "wait 600", "touch down 1 640 294", "touch up 1 640 294", "wait 60", "screen",
+                "wait 600", "screen", "touch down 1 640 294", "touch up 1 640 294", "wait 60", "screen",
                 "touch down 0 1150 165", "wait 1s", "touch up 0 1150 165", "wait 10", "screen", "quit");
             string file = System.IO.Path.GetTempFileName();
             System.IO.File.WriteAllText(file, script);
@@ -99,8 +99,10 @@ namespace Game.Tests
             using var player = System.Diagnostics.Process.Start(psi);
             string output = player.StandardOutput.ReadToEnd();
             player.WaitForExit();
-            var rounds = System.Text.RegularExpressions.Regex.Matches(output, @"\) (\d+) \| \d+\n").Select(m => int.Parse(m.Groups[1].Value)).ToList();
-            Assert.True(rounds.Count >= 2 && rounds[rounds.Count - 1] < rounds[0], "the magazine read " + string.Join(", ", rounds) + " on the phone's screen");
+            // The magazine as each screen reads it: before the intro's OK, after it, after FIRE.
+            var rounds = output.Split("> screen").Skip(1).Select(v => System.Text.RegularExpressions.Regex.Match(v, @"\) (\d+) \| \d+\n"))
+                .Where(m => m.Success).Select(m => int.Parse(m.Groups[1].Value)).ToList();
+            Assert.True(rounds.Count == 3 && rounds[1] == rounds[0] && rounds[2] < rounds[1], "the magazine read " + string.Join(", ", rounds) + " on the phone's screen");
         }
 
         [Fact]
