@@ -82,6 +82,7 @@ public partial class WENet : MonoBehaviour
         Map = OfflineMap = map;
         OfflineCapture = capture;
         WEFrontline.Points = capture;
+        WEOneLife.On = false; // only a private server's battle is one-life, not one left from the last server joined
         OffBots[0] = Mathf.Max(0, uaBots);
         OffBots[1] = Mathf.Max(0, ruBots);
         BotCode = MakeBotCode(OffBots[0], OffBots[1]);

@@ -159,8 +159,11 @@ namespace Game.Tests
                 Assert.True(Game.OnScreen(why), server.Log);
                 Game.Click("OK");
                 Assert.False(Game.OnScreen(why));
+                // The offline battle he starts next is not one-life: a death brings a new soldier.
+                Application.BatchMode = true;
+                BattleTests.Player(Game.Battle(), home: true);
             }
-            finally { Application.BatchMode = true; WENet.Leave(""); Game.Menu(); Game.FreshData(); }
+            finally { Application.BatchMode = true; if (WENet.Active && !WENet.IsHost) WENet.Leave(""); Game.FreshData(); }
         }
 
         [Fact]
