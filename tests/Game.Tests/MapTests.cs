@@ -14,10 +14,12 @@ namespace Game.Tests
         // exactly along a mesh's bounding box face).
         static readonly Vector3 Off = new Vector3(0.37f, 0f, 0.41f);
 
+        // What is under that spot, through any soldier standing on it.
         static RaycastHit Down(Vector3 at)
         {
-            Assert.True(Physics.Raycast(at + Vector3.up * 50f, Vector3.down, out var hit, 200f, ~0, QueryTriggerInteraction.Ignore), "nothing under " + at);
-            return hit;
+            var hits = Physics.RaycastAll(at + Vector3.up * 50f, Vector3.down, 200f, ~0, QueryTriggerInteraction.Ignore).Where(h => !WEShotQuery.ZoneOf(h.collider)).OrderBy(h => h.distance).ToList();
+            Assert.True(hits.Count > 0, "nothing under " + at);
+            return hits[0];
         }
 
         // The ground as built, walkable, round both bases, and the base hamlets where men land.
