@@ -2397,6 +2397,7 @@ namespace DordaLin
             if (!WEDrones.MayLaunch(this, out string refusal))
             {
                 if (player) { WENet.TellPlayerOf(this, refusal); }
+                else { nextDrone = Time.time + Range(25f, 45f); }
                 return;
             }
             DroneArea(out Vector3 area);

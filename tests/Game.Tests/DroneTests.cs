@@ -141,6 +141,29 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ABotOperatorToldNoAtTheLaunchGoesOnWithoutHisDroneForAWhile()
+        {
+            var bt = Game.Battle();
+            Vector3 at = bt.BasePoint(0);
+            WEBrain op = bt.Spawn(0, at, WEBrain.Role.Operator), mate = bt.Spawn(0, at + new Vector3(3f, 0f, 0f));
+            WEDrone up = null;
+            try
+            {
+                // His side's one bot drone is already up, so his launch is refused.
+                up = WEDrone.Launch(mate, mate.Here + Vector3.up * 2f, 0f, false, mate.Here + Vector3.up * 2f);
+                op.Drones = 1;
+                op.HasObjective = true; op.Objective = op.Here + new Vector3(0f, 0f, 100f);
+                for (int i = 0; i < 60 * 5 && op.Current != WEBrain.Mode.Pilot; i++) Game.Frames(1);
+                Assert.Equal(WEBrain.Mode.Pilot, op.Current);
+                for (int i = 0; i < 60 * 20 && op.Current == WEBrain.Mode.Pilot; i++) Game.Frames(1);
+                Game.Seconds(5f);
+                Assert.NotEqual(WEBrain.Mode.Pilot, op.Current);
+                Assert.Equal(1, op.Drones);
+            }
+            finally { Gone(up); BattleTests.Dismiss(bt, op); BattleTests.Dismiss(bt, mate); }
+        }
+
+        [Fact]
         public void TheDjiTiltsZoomsSeesInThermalAndDropsItsGrenades()
         {
             var bt = Game.Battle();
