@@ -99,6 +99,7 @@ namespace DordaLin {
         void Setup(WEBattle director) {
             Instance = this;
             Director = director;
+            Winner = -1; Started = false; EndReason = ""; RoundStartedAt = -1f; allTeam = -1; allSince = -1f;
             Points.Clear();
             // Where(p => p) drops points that Unity has already destroyed.
             Points.AddRange(WEBasePoint.All.Where(p => p));
@@ -128,6 +129,7 @@ namespace DordaLin {
             Tickets[0] = Tickets[1] = TicketsAtStart;
             for (int team = 0; team < 2; team++) {
                 unitOf[team].Clear();
+                downSince[team].Clear();
                 // One empty slot per configured bot. Soldiers claim slots below and waves fill the
                 // ones left empty.
                 for (int i = WEMatch.Bots[team]; i > 0; i--) unitOf[team].Add(null);
@@ -144,6 +146,7 @@ namespace DordaLin {
 
         void BuildBases() {
             foreach (var p in WEBasePoint.All.ToList()) if (p) Destroy(p.gameObject);
+            Points.Clear();
             var anchor = new GameObject("Capture points").transform;
             var a = Director.Teams[0].Base ? Director.Teams[0].Base.position : Director.BasePoint(0);
             var b = Director.Teams[1].Base ? Director.Teams[1].Base.position : Director.BasePoint(1);
