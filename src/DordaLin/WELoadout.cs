@@ -99,8 +99,8 @@ namespace DordaLin
             // direction steps once.
             if (dy != 0 && dy != py)
             {
-                // Les lignes 1 et 6 sont sautées à la navigation.
-                do { row = (row - dy + Rows + 1) % (Rows + 1); } while (row == 1 || row == 6);
+                // La ligne 1 est sautée à la navigation, la 6 aussi quand elle n'est pas affichée.
+                do { row = (row - dy + Rows + 1) % (Rows + 1); } while (row == 1 || (row == 6 && !WEWeapons.OurRpg));
             }
             // Left and right do nothing on the EQUIP row.
             if (dx != 0 && dx != px && row < Rows) { Change(row, dx); }
