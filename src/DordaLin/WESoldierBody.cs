@@ -2995,7 +2995,18 @@ namespace DordaLin {
             for (int side = 0; side < 2; side++) {
                 planted[side] += d;
                 footGoals[side] += d;
+                lastFootGoal[side] += d;
+                fpPlant[side] += d;
+                fpFrom[side] += d;
+                fpPos[side] += d;
+                fpRest[side] += d;
             }
+            stepStart += d;
+            stepEnd += d;
+            move.A += d;
+            move.B += d;
+            move.C += d;
+            move.Hand += d;
             weFront += d;
             weKnee += d;
             animRoot += d;
