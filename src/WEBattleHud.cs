@@ -380,7 +380,7 @@ public class WEBattleHud : MonoBehaviour
         {
             // RotateAroundPivot multiplies into GUI.matrix. Restoring it after each arm keeps the
             // rotations from adding up.
-            GUIUtility.RotateAroundPivot(45f + i * 90f, o);
+            GUIUtility.RotateAroundPivot(45f + i * 90f, new Vector2(Screen.width * 0.5f, Screen.height * 0.5f));
             Box(new Rect(o.x + 9 * grow, o.y - 1.5f, 12 * grow, 3), c);
             GUI.matrix = save;
         }
@@ -429,7 +429,7 @@ public class WEBattleHud : MonoBehaviour
             // A bar drawn above centre and rotated by the signed yaw angle. 0° points to the top
             // of the screen and 90° to the right.
             float ang = Vector3.SignedAngle(forward, to, Vector3.up);
-            GUIUtility.RotateAroundPivot(ang, o);
+            GUIUtility.RotateAroundPivot(ang, new Vector2(Screen.width * 0.5f, Screen.height * 0.5f));
             if (pc) Box(new Rect(o.x - 46, o.y - 175, 92, 4), new Color(.75f, .08f, .05f, a * .6f));
             else Box(new Rect(o.x - 70, o.y - 190, 140, 10), new Color(.95f, .15f, .10f, a * .85f));
             GUI.matrix = save;

@@ -234,12 +234,13 @@ namespace UnityEngine
 
     public static class GUIUtility
     {
-        // Rotates what is drawn after this call around a point given in the current GUI space.
+        // Rotates what is drawn after this call around a point given in screen space: as in Unity,
+        // the pivot does not go through GUI.matrix, and the rotation applies after it.
         public static void RotateAroundPivot(float angle, Vector2 pivotPoint)
         {
             Vector3 p = pivotPoint + GUIState.Origin;
-            GUI.matrix = GUI.matrix * Matrix4x4.TRS(p, Quaternion.Euler(0f, 0f, angle), Vector3.one)
-                                    * Matrix4x4.TRS(-p, Quaternion.identity, Vector3.one);
+            GUI.matrix = Matrix4x4.TRS(p, Quaternion.Euler(0f, 0f, angle), Vector3.one)
+                         * Matrix4x4.TRS(-p, Quaternion.identity, Vector3.one) * GUI.matrix;
         }
     }
 
