@@ -435,6 +435,7 @@ public static class WEKinView
         // Rig audio is 2D, with volume capped at 0.9.
         foreach (var src in rig.GetComponentsInChildren<AudioSource>(true)) { src.spatialBlend = 0f; src.volume = Mathf.Min(src.volume, 0.9f); }
         foreach (var r in rig.GetComponentsInChildren<Renderer>(true)) r.forceRenderingOff = true;
+        foreach (var pw in rig.GetComponentsInChildren<FPSWeapon>(true)) packHidden.Add(pw);
         if (player.playerSettings) player.playerSettings.aimSpeed = 3.2f;
         rigBones.Clear();
         // For duplicate bone names, the first transform found is kept.
