@@ -282,7 +282,7 @@ public partial class WENet : MonoBehaviour
         i.Drag = (bits & 64) != 0; i.FirstPerson = (bits & 128) != 0;
         i.Throw = (bits & 256) != 0; i.Jump = (bits & 512) != 0; i.Brake = (bits & 1024) != 0;
         i.Lean = (bits & (1 << 13)) != 0 ? 1f : (bits & (1 << 12)) != 0 ? -1f : 0f;
-        i.Surrender = (bits & DropSnapsAbove) != 0;
+        i.Surrender = (bits & (1 << 14)) != 0;
         p.SemiAuto = (bits & (1 << 11)) != 0;
         i.Weapon = r.ReadSByte(); i.Throttle = r.ReadSingle(); i.Steer = r.ReadSingle();
         i.SeatTo = r.ReadByte();
