@@ -317,7 +317,7 @@ public class WESettings : MonoBehaviour
         // Outside battle the button is greyed out. Afterwards enabled is set back to true, not to
         // a saved value.
         GUI.enabled = battle;
-        if (GUILayout.Button(WELang.T("Customize buttons"), sChip, GUILayout.Height(60f)))
+        if (GUILayout.Button(WELang.T("Customize buttons"), sChip, GUILayout.Height(60f)) && !scrollingNow)
         {
             // The screen closes before the editor starts.
             Hide();
@@ -373,7 +373,7 @@ public class WESettings : MonoBehaviour
         GUILayout.BeginHorizontal();
         GUILayout.Label(WELang.T("Keyboard keys"), sLabel);
         GUILayout.FlexibleSpace();
-        if (GUILayout.Button(WELang.T("Default keys"), sChip, GUILayout.Width(260f), GUILayout.Height(52f)))
+        if (GUILayout.Button(WELang.T("Default keys"), sChip, GUILayout.Width(260f), GUILayout.Height(52f)) && !scrollingNow)
         { WEKeys.ResetAll(); listening = null; }
         GUILayout.EndHorizontal();
         GUILayout.Label(WELang.T("Click an action, then press the new key (Escape: cancel). Mouse side buttons work too."), sAbout);
