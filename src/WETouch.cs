@@ -70,6 +70,7 @@ public static class WETouch {
             case "down":return KeyCode.DownArrow; case "left":return KeyCode.LeftArrow; case "right":return KeyCode.RightArrow;
         }
         // Parses the original name, ignoring case. Enum.Parse also accepts numeric strings.
+        if(n.Length==1 && n[0]>='0' && n[0]<='9') return (KeyCode)((int)KeyCode.Alpha0 + (n[0]-'0'));
         // Anything unparseable is None.
         try{ return (KeyCode)System.Enum.Parse(typeof(KeyCode),name,true); }catch{ return KeyCode.None; }
     }
@@ -78,9 +79,9 @@ public static class WETouch {
     /// Names that are not mapped check only real Input. A throw for an undefined button name reads
     /// as false.
     /// </summary>
-    public static bool GetButton(string b){ return Map(b,GetKey)||Real(()=>Input.GetButton(b)); }
-    public static bool GetButtonDown(string b){ return Map(b,GetKeyDown)||Real(()=>Input.GetButtonDown(b)); }
-    public static bool GetButtonUp(string b){ return Map(b,GetKeyUp)||Real(()=>Input.GetButtonUp(b)); }
+    public static bool GetButton(string b){ return Map(b,GetKey)||(!(b=="Fire1"&&(BlockFire||virtualMouse))&&Real(()=>Input.GetButton(b))); }
+    public static bool GetButtonDown(string b){ return Map(b,GetKeyDown)||(!(b=="Fire1"&&(BlockFire||virtualMouse))&&Real(()=>Input.GetButtonDown(b))); }
+    public static bool GetButtonUp(string b){ return Map(b,GetKeyUp)||(!(b=="Fire1"&&virtualMouse)&&Real(()=>Input.GetButtonUp(b))); }
     /// <summary>
     /// Fire1 goes through GetKey(Mouse0) and then GetMouseButton(0), so BlockFire suppresses it.
     /// </summary>
