@@ -559,7 +559,7 @@ public static partial class WETrenchField
                 for (int i = 0; i < 4; i++) nrms.Add(nm);
                 // The winding follows both sg and the face index, so each copy's triangles face
                 // the way its normal does.
-                if ((k == 0) == (sg > 0f))
+                if ((k == 0) != (sg > 0f))
                 {
                     tris.Add(b); tris.Add(b + 2); tris.Add(b + 1);
                     tris.Add(b); tris.Add(b + 3); tris.Add(b + 2);
