@@ -107,6 +107,7 @@ public static class WEXp {
         int xp = why.StartsWith("quest") ? 2 : 4;
         int add = bravo * xp;
         if (offline) add /= 2; // offline earns half
+        int t0 = Trophies;
         // The kill count rises by bravo/25, at least 1, whether online or offline.
         if (why.StartsWith("enemy killed")) { Bump("kills", Mathf.Max(1, bravo / 25)); if (why.Contains("headshot")) Bump("heads"); }
         else if (why.StartsWith("vehicle")) Bump("vehicles");
@@ -114,7 +115,7 @@ public static class WEXp {
         else if (why.StartsWith("quest")) Bump("quests");
         // Taken before the XP write, so the level popup fires only when this award raises the
         // level.
-        int before = Level, t0 = Trophies;
+        int before = Level;
         PlayerPrefs.SetInt("we.xp", Xp + add);
         Bump("xp", add);
         WESaveLater.Mark();

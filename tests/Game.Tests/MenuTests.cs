@@ -235,6 +235,8 @@ namespace Game.Tests
                 Game.Frames(2);
                 Assert.Equal(kills + 1, WEXp.Stat("kills"));
                 Assert.True(WEBravo.Balance >= 25, "the kill was not paid");
+                // The first kill earns the first war trophy, and the screen says so.
+                Assert.True(Game.OnScreen(WELang.T("New war trophy!")), "no trophy popup for the first kill");
                 int start = WEBravo.Balance;
 
                 // Enough kills, headshots and points for any day's quests but the timed ones.
