@@ -104,7 +104,7 @@ public partial class WENet : MonoBehaviour
     public const int MaxPlayers = 40;
     /// <summary>Players on one side ("Team full (20 max)").</summary>
     public const int MaxPerTeam = 20;
-    /// <summary>Send backlog (bytes) above which snapshots are dropped; also the surrender input bit (1 &lt;&lt; 14).</summary>
+    /// <summary>Send backlog (bytes) above which snapshots are dropped.</summary>
     public const int DropSnapsAbove = 16384;
     /// <summary>Send backlog (bytes) above which the link is killed.</summary>
     public const int KillAbove = 512 * 1024;
