@@ -319,8 +319,8 @@ public partial class WENet : MonoBehaviour
         var inp = br.Input;
         // auto = maintien de la détente, semi = nouvelle pression
         bool wantsFire = g.Def.Auto && (!br.SemiAuto || !g.Def.Semi);
-        // Semi-auto fires only on a trigger pull not yet served and younger than VehDelay seconds.
-        if (!(wantsFire ? inp.Fire : (br.TriggerPulled > predPullServed && Time.time - br.TriggerPulled < VehDelay)) || Time.time < predNext) return;
+        // Semi-auto fires only on a trigger pull not yet served and younger than SemiPullWindow seconds.
+        if (!(wantsFire ? inp.Fire : (br.TriggerPulled > predPullServed && Time.time - br.TriggerPulled < SemiPullWindow)) || Time.time < predNext) return;
         if (!wantsFire) predPullServed = br.TriggerPulled;
         // The RPM is floored at 60, so shots are at most 1 s apart. At 600 RPM the spacing is 0.1
         // s.

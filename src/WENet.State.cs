@@ -119,7 +119,7 @@ public partial class WENet : MonoBehaviour
     /// <summary>Seconds from a death to the respawn.</summary>
     public const float AutoRespawn = 15f;
     /// <summary>Seconds a semi-auto trigger pull stays good for a predicted shot.</summary>
-    const float VehDelay = 0.3f;
+    const float SemiPullWindow = 0.3f;
     /// <summary>SpawnChoice meaning "at the base".</summary>
     public const string BaseChoice = "base";
 
