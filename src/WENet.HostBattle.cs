@@ -389,7 +389,7 @@ public partial class WENet : MonoBehaviour
             //  Bataille hors PointsTargets : les hameaux prennent la place de
             //  la base.
             Vector3? ham = WETrenchField.HamletSpawn(p.Team);
-            if (ham != null) pos = ClearSpot(ham.Value, ClaimWindow, 4);
+            if (ham != null) pos = ClearSpot(ham.Value, 3f, 4);
         }
 
         //  Escouade : le point d'apparition vient de l'escouade.

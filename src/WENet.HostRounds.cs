@@ -197,7 +197,7 @@ public partial class WENet : MonoBehaviour
                 foreach (WEBasePoint p in g.SpawnPoints(team))
                     if (p && p.Label == choice && g.CanSpawnAt(p, team)) return ClearSpot(p.Spawn(), ClaimWindow, 4);
             WEBasePoint at = choice == BaseChoice ? g.HomeOf(team) : g.FrontSpawn(team);
-            if (at) return ClearSpot(at.Spawn(), ClaimWindow, 4);
+            if (at) return ClearSpot(at.Spawn(), 3f, 4);
         }
         return d.BasePoint(team);
     }

@@ -224,7 +224,7 @@ public partial class WENet : MonoBehaviour
     static void PlayExplosion(Vector3 at)
     {
         bool mortar = WEMortar.IsMortar(at);
-        if (WEShotFx.Instance) WEShotFx.Instance.Explosion(at, mortar ? ClaimWindow : 1f);
+        if (WEShotFx.Instance) WEShotFx.Instance.Explosion(at, mortar ? 3f : 1f);
         // Mortar rounds use their own sound and skip the generic explosion audio.
         if (mortar) { WEMortar.Boom(at); return; }
         if (WEAudio.Instance) WEAudio.Instance.Explosion(at, false);
