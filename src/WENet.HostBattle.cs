@@ -236,11 +236,10 @@ public partial class WENet : MonoBehaviour
                         if (b && b.Alive && b.Team == 0 && !b.PlayerControlled && !WECar.CarOf(b) && testBtr.GetIn(b, 1))
                         { Debug.Log("[WE] test : tireur du BTR-80 en place"); break; }
                 }
-                if (testGunner && age < AutoRespawn)
+                if (testGunner && age < 15f)
                 {
                     // The gunner aims 120 m ahead and 45 m up, sweeping ±60 m sideways with a
-                    // period of about 15.7 s. It fires only after 10 s and stops at AutoRespawn
-                    // seconds.
+                    // period of about 15.7 s. It fires only after 10 s and stops at 15 s.
                     Vector3 ga = testBtr.transform.position + testBtr.transform.forward * 120f
                         + testBtr.transform.right * Mathf.Sin(age * 0.4f) * 60f + Vector3.up * 45f;
                     testBtr.GunnerInput(ga, age > 10f);

@@ -217,7 +217,7 @@ public partial class WENet : MonoBehaviour
             else { foreach (var h in pp.HiddenInCar) if (h) h.forceRenderingOff = false; pp.HiddenInCar.Clear(); }
         }
         // en siège masqué : on re-masque régulièrement les renderers que le jeu a pu réactiver
-        if (seatedL && !houseRider && pp.Brain && (Time.frameCount + pp.Parts.Length) % MaxPerTeam == 0)
+        if (seatedL && !houseRider && pp.Brain && (Time.frameCount + pp.Parts.Length) % 20 == 0)
         {
             var skn = pp.Brain.Body ? WESkin.Of(pp.Brain.Body.Body) : null;
             foreach (var r in pp.Brain.GetComponentsInChildren<Renderer>(true))

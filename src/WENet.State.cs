@@ -100,7 +100,7 @@ public partial class WENet : MonoBehaviour
     public static bool MyDriving => MySeat == 0;
 
     // ----------------------------------------------------------------- limits
-    /// <summary>Players on one server; also the vehicle samples kept per puppet.</summary>
+    /// <summary>Players on one server.</summary>
     public const int MaxPlayers = 40;
     /// <summary>Players on one side ("Team full (20 max)").</summary>
     public const int MaxPerTeam = 20;

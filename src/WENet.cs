@@ -426,7 +426,7 @@ public partial class WENet : MonoBehaviour
                 // Connected but not yet joined: allowed 600 s of silence.
                 if (!c.Player.Joined) { if (gap > 600f) dead.Add(c); continue; }
                 // Players waiting to respawn get longer than those with a soldier in the field.
-                if (gap > (c.Player.Soldier != null ? AutoRespawn : 75f)) dead.Add(c);
+                if (gap > (c.Player.Soldier != null ? 15f : 75f)) dead.Add(c);
             }
         foreach (WEConn c in dead)
         {

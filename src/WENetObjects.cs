@@ -311,9 +311,9 @@ public partial class WENet
             // The estimate rises by 25% of the gap and falls by 2%. From 0.1, an off of 0.3 gives
             // 0.15, while an off of 0 gives 0.098.
             vehLate = off > vehLate ? Mathf.Lerp(vehLate, off, 0.25f) : Mathf.Lerp(vehLate, off, 0.02f);
-            // Only the newest MaxPlayers samples are kept.
-            if (p.Buf.Count > MaxPlayers)
-                p.Buf.RemoveRange(0, p.Buf.Count - MaxPlayers);
+            // Only the newest 40 samples are kept.
+            if (p.Buf.Count > 40)
+                p.Buf.RemoveRange(0, p.Buf.Count - 40);
         }
         // The drone section is optional.
         if (rv.BaseStream.Position >= rv.BaseStream.Length) return; // no drone section
@@ -607,8 +607,8 @@ public partial class WENet
         w.Write(flags);
         if (rt != null) w.Write(vehId);
         Vec(w, pelvis);
-        // The bone count is capped to fit its byte and MaxPerTeam.
-        int n = Mathf.Min(bones.Count, MaxPerTeam);
+        // The bone count is capped at 20.
+        int n = Mathf.Min(bones.Count, 20);
         w.Write((byte)n); // bone count, capped
         for (int i = 0; i < n; i++)
         {
