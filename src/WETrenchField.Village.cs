@@ -216,7 +216,7 @@ public static partial class WETrenchField
 
     static void Cellar(Vector2 p, Vector2 entry, Props props)     // the walked shaft - the dugout's mouth
     {
-        float floor = y0 - 2.1f;   // NUDGE-FLOOR: trench floor 2.4→2.1
+        float floor = y0 - 2.1f;   // the pit floor, 2.1 m down
         // the pit, then a ramp from 1.2 m out rising to the surface at 4.8 m.
         for (float lu = -1.3f; lu <= 1.3f; lu += Cell * 0.5f)
             for (float lv = -1.3f; lv <= 1.3f; lv += Cell * 0.5f)
