@@ -63,7 +63,7 @@ public partial class WESkin : MonoBehaviour
                     curNvg = false;
                     AaaVdv = LastVdv;
                     if (aaa) {
-                        try { AttachPack(B2("Spine2"), pack, team); }
+                        try { AttachPack(Bone("Spine2"), pack, team); }
                         catch (System.Exception ex) { UnityEngine.Debug.LogWarning("[WESkin] sac : " + ex.Message); }
                     }
                     helmStrap = FindModule(smrs, "SK_Military_Helmet1_Fastering");
@@ -176,9 +176,6 @@ public partial class WESkin : MonoBehaviour
         // This runs last so a removed helmet stays hidden whatever the mode set.
         KeepHelmetGone();
     }
-
-    Transform B2(string n)
-        => Bone(n);
 
     void IdleSafe(bool arms)
     {
