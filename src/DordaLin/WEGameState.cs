@@ -104,7 +104,7 @@ namespace DordaLin {
         static string BoostText => WELang.T("FPS BOOST") + " : " + WELang.T(WEPerfMode.Boost ? "ON" : "OFF");
 
         void Show() {
-            if (menuCanvas) menuCanvas.gameObject.SetActive(Current == State.Menu);
+            if (menuCanvas) menuCanvas.gameObject.SetActive(Current == State.Menu && !WEBunker.RoutePending);
             if (pauseCanvas) pauseCanvas.gameObject.SetActive(Current == State.Paused);
             // The cursor is freed whenever not playing. Locking it again is left to Resume.
             if (Current != State.Playing) { WECursor.lockState = CursorLockMode.None; WECursor.visible = true; }

@@ -108,8 +108,10 @@ namespace Game.Tests
             try
             {
                 SceneManager.LoadScene("Boot");
-                for (int i = 0; i < 1200 && !(WEBunker.On && WENet.MySoldier); i++) Game.Frames(1);
+                bool menuShown = false;
+                for (int i = 0; i < 1200 && !(WEBunker.On && WENet.MySoldier); i++) { Game.Frames(1); menuShown |= WEBunker.RoutePending && OnScreen("PLAY ONLINE"); }
                 Assert.True(WEBunker.On, "the game did not start in the bunker");
+                Assert.False(menuShown, "the menu showed while the route home was pending");
                 Assert.False(WEBunker.RoutePending);
 
                 // He walks to his bunker's terminal; [E] opens it, and its Offline row opens that menu page.
