@@ -66,12 +66,14 @@ namespace DordaLin
         /// <summary>Raised after every blow delivered through <see cref="Strike"/>.</summary>
         public static event Action<WESoldierBody, WEBone> Hit;
 
+        /// <summary>The man whose weapon last sounded: the shots ApplyShot delivers are his.</summary>
         private WESoldierBody attacker;
         private static readonly RaycastHit[] coverHits = new RaycastHit[16];
 
         /// <summary>Give a man's weapon its sound, wherever the weapon lives.</summary>
         public void Report(Vector3 muzzle, WeaponKind kind, WESoldierBody shooter)
         {
+            attacker = shooter;
             if (WEAudio.Instance)
             {
                 // A grenade has no gunshot of its own; it sounds like the AK.
@@ -144,6 +146,7 @@ namespace DordaLin
         /// <summary>Give a man's weapon its sound, as the mods' sound definition for it says.</summary>
         public void Report(Vector3 muzzle, WEWeaponDef weapon, WESoldierBody shooter)
         {
+            attacker = shooter;
             // Counts as recoiling when the last shot came within 1.7 intervals. An interval of 0.1
             // s gives 0.17 s.
             bool recoiling = shooter && shooter.Rifle && Time.time - shooter.Rifle.LastShotAt <
